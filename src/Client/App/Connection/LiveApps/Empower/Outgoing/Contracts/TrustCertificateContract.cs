@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
+{
+    /// <summary>
+    /// All three members are always written.
+    /// </summary>
+    [DataContract()]
+    public class TrustCertificateContract
+    {
+        [DataMember(Name = "certificateFingerprint")]
+        public string CertificateFingerprint;
+
+        [DataMember(Name = "certificateName")]
+        public string CertificateName;
+
+        [DataMember(Name = "trustCertificate")]
+        public bool TrustCertificate;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.App.Interfaces
+{
+    public interface IPlatformTools
+    {
+        bool ShouldIBeRunning { get; }
+    }
+}

@@ -1,0 +1,18 @@
+namespace Shared.Client.Logic.Components.ControlChannel
+{
+    using Types;
+
+    /// <summary>
+    /// Handles each kind of prompt received on the control channel, one method per kind.
+    /// </summary>
+    public interface IControlChannelHandler
+    {
+        void DisplayMessage(RemedyDisplayMessage remedyDisplayMessage);
+        void OtpAuthentication(RemedyOtp remedyOtp);
+        void RenewPassword(RemedyEnterPassword enterPassword);
+        void Reason(RemedyReason remedyReason);
+        void TokenRenewal(global::Shared.Client.Logic.Components.ControlChannel.Types.TokenRenewal tokenRenewal);
+        void TokenRevocation(ControlChannel.Types.TokenRevocation tokenRevocation);
+        void SessionRemoved(Types.SessionRemoved reason);
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+
+namespace Shared.Client.Logic.Components.UserAction.Types
+{
+	public class RemedyProperties
+	{
+		public string ClaimSuffix { get; }
+		public Guid ProviderId{ get; }
+		public string DisplayName { get; }
+
+		public RemedyProperties(string claimSuffix, Guid providerId, string displayName = null)
+		{
+			ClaimSuffix = claimSuffix;
+			ProviderId = providerId;
+			DisplayName = displayName;
+		}
+		/// <summary>
+		/// A null string gives Guid.Empty. A malformed non-null string makes the Guid constructor
+		/// throw FormatException.
+		/// </summary>
+		public RemedyProperties(string claimsSuffix, string providerId, string displayName = null)
+		{
+			ClaimSuffix = claimsSuffix;
+			ProviderId = providerId == null ? Guid.Empty : new Guid(providerId);
+			DisplayName = displayName;
+		}
+
+		public override string ToString()
+		{
+			return $"ClaimSuffix {ClaimSuffix}, ProviderId {ProviderId}, EntitlementName {DisplayName}";
+		}
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Shared.Client.Logic.Exceptions
+{
+    public class ApiVersionIncompatibleException : Exception
+    {
+        public ApiVersionIncompatibleException(string message, Exception e) : base(message, e)
+        {
+
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Shared.Client.Logic.Exceptions
+{
+    public class OnBoardingOtpException : Exception
+    {
+        public string OtpMessage { get; set; }
+    }
+}

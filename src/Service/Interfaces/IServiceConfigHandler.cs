@@ -1,0 +1,8 @@
+namespace Shared.Service.Interfaces
+{
+    public interface IServiceConfigHandler
+    {
+        void SetConfigRenewed();
+        void Reload();
+    }
+}
