@@ -10,6 +10,12 @@ namespace Shared.Openssl
     public enum SslErrorCode
     {
         NO_ERROR = 0x00,
+        ERR_SUCCESS = NO_ERROR,
+        ERR_CONNECT_CERT_ERROR = ERR_CONNECT_CLIENT_CERT_ERROR,
+        ERR_CONNECT_CYA_ERROR = ERR_CONNECT_CA_CERT_ERROR,
+        LOAD_ID_FAILED = ERR_CONNECT_CLIENT_CERT_ERROR,
+        PINNING_FAILED = ERR_CONNECT_CA_CERT_ERROR,
+        AUTH_METHOD_DENIED = ERR_CONNECT_SPA_ERROR,
         ERR_CONNECT_GENERIC_ERROR = 0x1,
         ERR_CONNECT_DECODE_ERROR = 0x2,
         ERR_CONNECT_SSL_ERROR = 0x3,
@@ -27,8 +33,8 @@ namespace Shared.Openssl
         /// </summary>
         public enum ShimLogLevel
         {
-            NoLog = -1,
-            Level1 = 1,
+            Off = -1,
+            Info = 1,
             Level2 = 2
         }
 
@@ -66,7 +72,7 @@ namespace Shared.Openssl
         public static extern int shim_read(IntPtr b, byte[] buf, int len, int timeout);
 
         [DllImport(DLLNAME)]
-        public static extern int shim_write(IntPtr b, byte[] buf, int len, int timeout);
+        public static extern int shim_write(IntPtr b, byte[] buf, int len, int timeout = 0);
 
         [DllImport(DLLNAME)]
         public static extern string shim_pkcs12_create(string clientCertificate, string clientPrivateKey);

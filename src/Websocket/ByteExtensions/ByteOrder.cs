@@ -1,5 +1,3 @@
-using Shared.Cryptography.Helper;
-
 namespace Shared.Websocket.ByteExtensions
 {
     /// <summary>

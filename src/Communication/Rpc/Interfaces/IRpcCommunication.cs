@@ -37,7 +37,7 @@ namespace Shared.Communication.Rpc.Interfaces
         /// <summary>
         /// When timeout is null the implementation's default timeout applies.
         /// </summary>
-        T RequestWithObject<T>(string method, object parameters, int? timeout = null);
+        T RequestWithObject<T>(string method, object parameters = null, int? timeout = null);
         
         T Request<T>(string method, params object[] parameters);
     

@@ -1,0 +1,155 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Shared.Communication.JsonRpc;
+using Shared.Communication.JsonRpc.Interfaces;
+using Shared.Communication.JsonRpc.Types;
+using Shared.Communication.Rest.Server.Factory;
+using Shared.Communication.Rest.Server.Factory.Interfaces;
+using Shared.Communication.Rpc;
+using Shared.Http;
+using Shared.Http.Exceptions;
+using Shared.Http.Header;
+using Shared.Openssl;
+using Shared.Openssl.Server;
+using Shared.Websocket;
+using Shared.Websocket.Server;
+using Xunit;
+
+namespace Tests
+{
+    public class InfraTests
+    {
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static SocketCommunication Connect(int port)
+        {
+            var socket = new SocketCommunication(new Uri($"http://127.0.0.1:{port}/"), 5, "test client");
+            socket.Connect();
+            return socket;
+        }
+
+        public class FormContract
+        {
+            public string Name { get; set; }
+        }
+
+        private class FormService : IRestServerService
+        {
+            public Type PathToType(HttpUri path) => path.Uri == "/form/echo" ? typeof(FormContract) : null;
+
+            public object Execute(string methodName, object contract, HttpHeaderDictionary headers) =>
+                new {method = methodName, name = ((FormContract) contract).Name};
+        }
+
+        [Fact]
+        public void FormPostOverLoopbackHttp()
+        {
+            var port = FreePort();
+            using (var server = RestServerFactory.CreateWwwFormRestServer(port, new FormService()))
+            {
+                server.Start();
+                using (var http = new HttpConnection(Connect(port), new HttpHostname("127.0.0.1")))
+                {
+                    var form = new HttpMimeType("application/x-www-form-urlencoded");
+                    var response = http.Request(HttpMethod.Post, new HttpUri("/form/echo"), form,
+                        Encoding.UTF8.GetBytes("Name=a%2Bb&x=1"), new HttpHeaderDictionary());
+                    var body = JObject.Parse(response.Body);
+                    Assert.Equal("post_form_echo", (string) body["method"]);
+                    // Form values reach the service still URL-encoded.
+                    Assert.Equal("a%2Bb", (string) body["name"]);
+                    // The same keep-alive connection carries the next request.
+                    Assert.Throws<HttpNotFoundException>(() => http.Request(HttpMethod.Post, new HttpUri("/other"), form,
+                        new byte[0], new HttpHeaderDictionary()));
+                }
+            }
+        }
+
+        private class ServerService : IJsonRpcService
+        {
+            public JsonRpcWorker Worker;
+            public readonly TaskCompletionSource<string> Noted = new TaskCompletionSource<string>();
+
+            public long add(long a, long b) => a + b;
+
+            public object fail() => new JsonRpcRequestError {code = -10, message = "refused"};
+
+            public void test_note(string text, long count) => Noted.TrySetResult(text + count);
+
+            // Asks the other end while handling a call.
+            public string ask() => "client says " + Worker.Request<string>("hello");
+
+            [AllowOnlyOnMainConnection(true)]
+            public void shutdown()
+            {
+            }
+
+            public void on_error(long code, string message)
+            {
+            }
+        }
+
+        private class ClientService : IJsonRpcService
+        {
+            public string hello() => "hi";
+
+            public void on_error(long code, string message)
+            {
+            }
+        }
+
+        [Fact]
+        public void JsonRpcOverWebsocket()
+        {
+            var port = FreePort();
+            var accepted = new TaskCompletionSource<WebsocketServerConnection>();
+            var listener = new TcpSocketListener(port, "websocket test");
+            listener.OnConnectionOpen += communication =>
+            {
+                var connection = new WebsocketServerConnection(communication, "test");
+                connection.Start();
+                accepted.SetResult(connection);
+            };
+            listener.Start();
+            var client = new WebsocketClientConnection(Connect(port), "test");
+            client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/ui"));
+            Assert.True(accepted.Task.Wait(5000));
+
+            var serverService = new ServerService();
+            using (var serverRpc = new JsonRpcWorker(serverService, accepted.Task.Result, "server", false))
+            using (var clientRpc = new JsonRpcWorker(new ClientService(), client, "client", true))
+            {
+                serverService.Worker = serverRpc;
+                var ended = new ManualResetEventSlim();
+                serverRpc.OnDisconnected += ended.Set;
+                serverRpc.Start();
+                clientRpc.Start();
+
+                Assert.Equal(5L, clientRpc.Request<long>("add", 2, 3));
+                Assert.Equal("client says hi", clientRpc.RequestWithObject<string>("ask"));
+                clientRpc.NotificationWithObject("test.note", new {count = 3, text = "n"});
+                Assert.True(serverService.Noted.Task.Wait(5000));
+                Assert.Equal("n3", serverService.Noted.Task.Result);
+                Assert.Equal(-10L, Assert.Throws<RpcException>(() => clientRpc.Request<object>("fail")).RpcError.Code);
+                // The server end is not the main connection.
+                Assert.Throws<RpcException>(() => clientRpc.Request<object>("shutdown"));
+
+                clientRpc.Dispose();
+                Assert.True(ended.Wait(5000));
+            }
+
+            listener.Dispose();
+        }
+    }
+}
