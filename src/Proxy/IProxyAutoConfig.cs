@@ -193,6 +193,12 @@ namespace Shared.Proxy
         }
     }
 
+    public interface IProxyAutoConfig
+    {
+        void SetOsProxyConfig(OsProxyConfig config);
+        OsProxyConfig GetOsProxyConfig();
+    }
+
     /// <summary>
     /// No-op implementation: settings are discarded and reads return the all-disabled defaults.
     /// </summary>

@@ -336,7 +336,7 @@ namespace Shared.Proxy
             if (_tunnelCtx == IntPtr.Zero)
             {
                 _currentVpnGateway.DeadAt = DateTime.Now;
-                _tun.SetSiteStatus(Name, null, null, null, TunSiteStatus.Down, error.error_code);
+                _tun.SetSiteStatus(Name, null, null, null, TunSiteStatus.Down, error.error_code, 0);
                 Log.Info($"Connection to {_currentHost} ({_currentIP}) failed with {error.error_code}.");
                 return error.error_code;
             }
@@ -363,7 +363,7 @@ namespace Shared.Proxy
         {
             if (sendStatus)
             {
-                _tun.SetSiteStatus(Name, null, null, null, TunSiteStatus.Down, SslErrorCode.NO_ERROR);
+                _tun.SetSiteStatus(Name, null, null, null, TunSiteStatus.Down, SslErrorCode.NO_ERROR, 0);
             }
             _tunnelRulesReady = false;
             if (_tunnelCtx != IntPtr.Zero)

@@ -8,7 +8,6 @@ using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Connection.LiveAppCreation;
 using Shared.Client.App.Connection.LiveApps.Legacy.Contracts;
-using Shared.Client.App.Entitlements;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;

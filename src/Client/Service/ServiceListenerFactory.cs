@@ -1,13 +1,11 @@
 using System;
 using System.Security.Principal;
-using Shared.Client.Common.Service;
 using Shared.Communication.JsonRpc;
 using Shared.Communication.JsonRpc.Interfaces;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Debug.Interfaces;
 using Shared.Proxy;
 using Shared.Service.Interfaces;
-using Shared.Service.Tray.Net;
 using Shared.Utility.Version;
 
 namespace Shared.Client.Service

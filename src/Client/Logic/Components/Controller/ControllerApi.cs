@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Shared.Client.App.Interfaces;
-using Shared.Client.App.GenericClient.Types;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
@@ -23,7 +22,6 @@ using Shared.Debug;
 using Shared.Extensions;
 using Shared.Http;
 using Shared.Http.Exceptions;
-using Shared.Http.Contracts;
 using Shared.Utility.Json;
 
 

@@ -1,5 +1,4 @@
 using Shared.Client.App.Interfaces;
-using Shared.Client.App.GenericClient;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;

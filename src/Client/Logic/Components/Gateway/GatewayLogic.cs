@@ -288,7 +288,7 @@ namespace Shared.Client.Logic.Components.Gateway
             }
 
             // A closed channel is dropped here so the block below builds a fresh one.
-            if (_controlChannelClient?.Connection == Connection.Closed)
+            if (_controlChannelClient?.Connection == Connection.Disconnected)
             {
                 Log.Warn($"Gateway connection to '{_gatewayDebugString}' is lost. Will reconnect.");
                 DisposeControlChannel();

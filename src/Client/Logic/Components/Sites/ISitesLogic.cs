@@ -17,7 +17,7 @@ namespace Shared.Client.Logic.Components.Sites
         /// <summary>
         /// The flag says whether the tunnel is connected.
         /// </summary>
-        List<Site> GetSites(bool tunConnect);
+        List<Shared.Client.Vpn.Site> GetSites(bool tunConnect);
 
         /// <summary>
         /// Brings local sites in line with the given sites at the current time.

@@ -10,6 +10,7 @@ namespace Shared.Client.Logic.Components.Ui
         PartiallyConnected,
         NoneConnected,
         Connected,
-        Disconnecting
+        Disconnecting,
+        Disconnected
     }
 }

@@ -348,7 +348,7 @@ namespace Shared.Client.Logic.Components.UserAction
 
         private void HandleOtpResult(OtpAction action)
         {
-            var otpRequestInformation = new OtpRequestInformation(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout);
+            var otpRequestInformation = new OtpRequestInformation(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout, action.Push, action.FIDO2, action.SendPassword);
             try
             {
                 // A typed code cannot be cancelled, so a local flag that never changes is passed.

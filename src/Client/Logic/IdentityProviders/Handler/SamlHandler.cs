@@ -6,7 +6,6 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Service;
-using Shared.Client.Utility;
 using Shared.Communication.Rest.Server.Factory;
 using Shared.Debug;
 using Shared.Http.Server;

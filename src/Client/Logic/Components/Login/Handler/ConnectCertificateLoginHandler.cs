@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Extensions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;

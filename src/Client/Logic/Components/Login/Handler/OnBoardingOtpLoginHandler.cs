@@ -6,7 +6,6 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.Logic.Components.UserAction.Toast;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Resources;
 using Shared.Debug;

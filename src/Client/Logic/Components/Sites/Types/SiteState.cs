@@ -7,6 +7,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
     {
         Disconnected,
         Connected,
-        Up
+        Up,
+        Down = Disconnected
     }
 }

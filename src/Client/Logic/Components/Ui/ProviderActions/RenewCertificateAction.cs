@@ -1,5 +1,4 @@
 using Shared.Client.App.Connection.LiveApps.Legacy.Contracts;
-using Shared.Client.Logic.Components.Managers.ComponentManagers;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.App.Connection.LiveApps.Empower.ServiceState;
 using Shared.Client.App.Connection.LiveApps.Legacy.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Vpn;

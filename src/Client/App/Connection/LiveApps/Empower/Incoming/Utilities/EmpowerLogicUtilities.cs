@@ -19,7 +19,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         /// Returns true only when the action completed within 30 seconds and reported no error
         /// messages; otherwise jsonRpcResult carries the failure.
         /// </summary>
-        public static bool ProcessAction(IAction action, Action<IAction> actionFunc, out EmpowerJsonRpcResult jsonRpcResult)
+        public static bool ProcessAction(IAction action, System.Action<IAction> actionFunc, out EmpowerJsonRpcResult jsonRpcResult)
         {
             jsonRpcResult = null;
             // Only processing actions expose a completion task, so any other action is reported as

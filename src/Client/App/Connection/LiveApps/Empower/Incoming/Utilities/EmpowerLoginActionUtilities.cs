@@ -222,7 +222,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
             }), out jsonRpcResult);
         }
 
-        private static bool ProcessAction(ILoginAction loginAction, Action<ILoginAction> actionFunc, out EmpowerJsonRpcResult jsonRpcResult)
+        private static bool ProcessAction(ILoginAction loginAction, System.Action<ILoginAction> actionFunc, out EmpowerJsonRpcResult jsonRpcResult)
         {
             return EmpowerLogicUtilities.ProcessAction(loginAction, (action =>
             {
@@ -262,7 +262,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         /// Returns true only when the jump completed within 30 seconds and a view update followed;
         /// newViewAction is then the new screen.
         /// </summary>
-        private static bool TryJumpLogic(ILoginAction loginAction, Action<ILoginAction> actionFunc,  EmpowerActionCenter actionCenter, out IViewAction newViewAction)
+        private static bool TryJumpLogic(ILoginAction loginAction, System.Action<ILoginAction> actionFunc,  EmpowerActionCenter actionCenter, out IViewAction newViewAction)
         {
             newViewAction = null;
             if (!(loginAction is IProcessingAction processingAction))

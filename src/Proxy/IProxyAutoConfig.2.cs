@@ -1,8 +1,0 @@
-namespace Shared.Proxy
-{
-    public interface IProxyAutoConfig
-    {
-        void SetOsProxyConfig(OsProxyConfig config);
-        OsProxyConfig GetOsProxyConfig();
-    }
-}

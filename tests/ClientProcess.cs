@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Shared.Communication.JsonRpc;
+using Shared.Communication.JsonRpc.Interfaces;
+using Shared.Openssl;
+using Shared.Websocket;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the program (app/, built as client.dll beside the tests) the way a user does, in its
+    /// own process with a new data folder.
+    /// </summary>
+    public sealed class ClientProcess : IDisposable
+    {
+        public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "client-test-" + Guid.NewGuid());
+        public readonly int UiPort = FreePort();
+        public readonly StringWriter Output = new StringWriter();
+        private readonly Process _process;
+
+        public ClientProcess(string mode, params string[] options)
+        {
+            Directory.CreateDirectory(DataFolder);
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "client.dll"), mode, "--data", DataFolder,
+                         "--ui-port", UiPort.ToString(), "--log", "debug" })
+            {
+                start.ArgumentList.Add(argument);
+            }
+            foreach (var option in options)
+            {
+                start.ArgumentList.Add(option);
+            }
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => Output.WriteLine(e.Data);
+            _process.ErrorDataReceived += (s, e) => Output.WriteLine(e.Data);
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        public bool WaitForExit(int milliseconds) => _process.WaitForExit(milliseconds);
+
+        public bool HasExited => _process.HasExited;
+
+        public UiConnection ConnectUi()
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (true)
+            {
+                try
+                {
+                    return new UiConnection(UiPort);
+                }
+                catch (Exception) when (DateTime.UtcNow < deadline && !_process.HasExited)
+                {
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill(true);
+                _process.WaitForExit(5000);
+            }
+            Directory.Delete(DataFolder, true);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
+    /// <summary>
+    /// Plays the local UI: the project's websocket client with a JSON-RPC worker that records what
+    /// the client pushes (Empower's setModel, Legacy's simplesync.save).
+    /// </summary>
+    public sealed class UiConnection : IJsonRpcService, IDisposable
+    {
+        public readonly JsonRpcWorker Rpc;
+        public readonly BlockingCollection<JObject> Models = new BlockingCollection<JObject>();
+
+        public UiConnection(int port)
+        {
+            var socket = new SocketCommunication(new Uri($"tcp://127.0.0.1:{port}"), 5, "ui");
+            socket.Connect();
+            var websocket = new WebsocketClientConnection(socket, "ui");
+            websocket.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
+            Rpc = new JsonRpcWorker(this, websocket, "ui", true);
+            Rpc.Start();
+        }
+
+        public bool setModel(string view, JToken viewData, JToken appSettings, JToken tunSettings)
+        {
+            Models.Add(new JObject { ["view"] = view, ["viewData"] = viewData, ["appSettings"] = appSettings, ["tunSettings"] = tunSettings });
+            return true;
+        }
+
+        public void simplesync_save(string url, JObject data, string type)
+        {
+            Models.Add(data);
+        }
+
+        public void on_error(long code, string message)
+        {
+        }
+
+        /// <summary>
+        /// Waits for the first pushed model that passes the check.
+        /// </summary>
+        public JObject WaitForModel(Func<JObject, bool> check, int seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (Models.TryTake(out var model, Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)))
+            {
+                if (check(model))
+                {
+                    return model;
+                }
+            }
+            throw new TimeoutException("No matching model arrived.");
+        }
+
+        public void Dispose()
+        {
+            Rpc.Dispose();
+        }
+    }
+}
