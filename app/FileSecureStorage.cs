@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// Secure storage kept in secure.json of the data folder. Authentication certificates are the

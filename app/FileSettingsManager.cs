@@ -3,7 +3,7 @@ using System.IO;
 using Shared.Client;
 using Shared.Client.App.Interfaces;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// Client settings kept in settings.json of the data folder.

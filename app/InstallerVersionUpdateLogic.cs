@@ -6,7 +6,7 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// Runs the downloaded installer once the user confirmed the update.

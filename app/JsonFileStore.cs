@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// A string-keyed JSON file in the data folder; every change is written at once.

@@ -8,7 +8,7 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Debug;
 using Shared.Utility.Version;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// System information of this machine; the device id is kept in the settings.

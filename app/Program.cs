@@ -10,7 +10,7 @@ using Shared.Client.Service;
 using Shared.Debug;
 using Shared.FIDO2;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// The start: the first argument picks the mode, the rest are --name value options.

@@ -2,7 +2,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Openssl.Server;
 using Shared.Service.Interfaces;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// The configurator's channel in service mode: a loopback TCP listener; ServiceListener frames

@@ -4,7 +4,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Openssl;
 using Shared.Service.Interfaces;
 
-namespace ClientApp
+namespace Launcher
 {
     /// <summary>
     /// Text channel to the tunnel-driver service: loopback TCP, one JSON message per line.
