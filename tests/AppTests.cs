@@ -15,10 +15,12 @@ namespace Tests
                 ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
                 var model = ui.WaitForModel(m => (string)m["view"] == "login");
                 Assert.False((bool)model["viewData"]["onboarding"]["displayNameExists"]);
+                ui.Models.Add(model);
+                ui.ApproveOnboarding();
 
                 Assert.Equal(true, ui.Rpc.Request<object>("setDisplayName", "Test device"));
                 ui.WaitForModel(m => (bool)m["viewData"]["onboarding"]["displayNameExists"]);
-                var error = Assert.Throws<RpcException>(() => ui.Rpc.Request<object>("setUrl", "not a url"));
+                var error = Assert.Throws<RpcException>(() => ui.Call("setUrl", "not a url"));
                 Assert.Equal(-200, error.RpcError.Code);
                 Assert.False(client.HasExited);
 

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Communication.JsonRpc;
 using Shared.Communication.JsonRpc.Interfaces;
+using Shared.Communication.Rpc;
 using Shared.Openssl;
 using Shared.Websocket;
 
@@ -116,6 +118,53 @@ namespace Tests
 
         public void on_error(long code, string message)
         {
+        }
+
+        /// <summary>
+        /// Answers the user approval that a new client asks for before its first sign-in.
+        /// </summary>
+        public void ApproveOnboarding()
+        {
+            WaitForModel(m => (string)m["view"] == "login");
+            Call("verifyUserApproval");
+            WaitForModel(m => (bool?)m["viewData"]?["onboarding"]?["userApproval"] == true);
+        }
+
+        /// <summary>
+        /// Signs in with a user's credentials through each onboarding step, as the UI does.
+        /// </summary>
+        public void SignIn(string controllerUrl, string username, string password, string provider = "local")
+        {
+            ApproveOnboarding();
+            Call("setDisplayName", "Test device");
+            WaitForModel(m => (bool?)m["viewData"]?["onboarding"]?["displayNameExists"] == true);
+            Call("setUrl", controllerUrl);
+            WaitForModel(m => m["viewData"]?["profile"]?["certificate"] != null);
+            Call("verifyCertificate");
+            WaitForModel(m => (m["viewData"]?["profile"]?["idp"]?["providers"] as JArray)?.Any(p => (string)p == provider) == true);
+            Call("setIdentityProvider", provider);
+            WaitForModel(m => (string)m["viewData"]?["login"]?["type"] == "credentials");
+            Call("loginCredentials", username, password, false);
+        }
+
+        /// <summary>
+        /// Calls the client as the UI does once a step shows: the client answers -2 while the step
+        /// the call is meant for has not replaced the previous one yet, so that answer is retried.
+        /// </summary>
+        public object Call(string method, params object[] parameters)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (true)
+            {
+                try
+                {
+                    return Rpc.Request<object>(method, parameters);
+                }
+                catch (RpcException e) when (e.RpcError.Code == -2 && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(200);
+                }
+            }
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace Tests
             extend?.Invoke(request);
             var serial = new byte[8];
             RandomNumberGenerator.Fill(serial);
-            return request.Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), serial);
+            return request.Create(ca, ca.NotBefore, ca.NotAfter, serial);
         }
 
         /// <summary>HTTPS server for "localhost": answers each request with its path.</summary>

@@ -39,8 +39,15 @@ namespace Tests
             {
                 throw new InvalidOperationException($"{name} ended before it was ready: {Output}");
             }
-            _process.OutputDataReceived += (s, e) => Log(e.Data);
-            _process.BeginOutputReadLine();
+            // The rest of the output is read on a thread (the stream was read synchronously above).
+            new System.Threading.Thread(() =>
+            {
+                string rest;
+                while ((rest = _process.StandardOutput.ReadLine()) != null)
+                {
+                    Log(rest);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>

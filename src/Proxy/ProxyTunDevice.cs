@@ -5,7 +5,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.TunDriver.Contracts;
+using Shared.Client.Logic.Components.TunDriver.Interfaces;
 using Shared.Debug;
 using Shared.Openssl;
 using Shared.Proxy;
@@ -18,12 +20,16 @@ namespace Shared.Proxy
     /// Bridges gateway sites to a native proxy instance: each connected site is registered as a
     /// gateway with its routes and DNS settings, and the OS proxy auto-config is pointed at the
     /// proxy's PAC server. Packets never pass through this device, so WritePacket does nothing.
+    /// It is also the in-process tunnel driver of proxy mode.
     /// </summary>
-    public class ProxyTunDevice : ITunDevice
+    public class ProxyTunDevice : ITunDevice, ITunDriver
     {
-        public event OnProxySiteStatusChangedDelegate OnSiteStatusChanged;
-        public event OnProxyControlChannelMessageReceivedDelegate OnControlChannelMessageReceived;
-        public event OnProxyControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
+        public event OnSiteStatusChangedDelegate OnSiteStatusChanged;
+        public event OnControlChannelMessageReceivedDelegate OnControlChannelMessageReceived;
+        public event OnControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
+        // Site errors travel in the site statuses; proxy errors are only logged (ProxyError).
+        public event OnErrorDelegate OnError;
+        public event OnConnectionChangedDelegate OnConnectionChanged;
 
         private readonly Sites _sites = new Sites();
         private VpnDeployment _vpnDeployment;
@@ -43,6 +49,8 @@ namespace Shared.Proxy
         private string _ip4;
         private string _ip6;
         private bool _keepConnecting = true;
+        private bool _connected;
+        private bool _outOfSync = true;
 
         /// <summary>
         /// The native proxy keeps these delegates as raw function pointers. Holding them in static
@@ -116,6 +124,86 @@ namespace Shared.Proxy
         public string Ip4 => _ip4;
 
         public bool IsRedeploying => _redeploying;
+
+        public bool Connected => _connected;
+
+        /// <summary>
+        /// True until a site configuration has been deployed since Connect or UnDeploy.
+        /// </summary>
+        public bool OutOfSync => _outOfSync;
+
+        public string DriverName => "SDP proxy";
+
+        /// <summary>
+        /// The proxy runs in this process, so there is no connection to make; a new connection
+        /// holds no deployment yet.
+        /// </summary>
+        public void Connect()
+        {
+            _connected = true;
+            _outOfSync = true;
+            OnConnectionChanged?.Invoke(true);
+        }
+
+        public void Close()
+        {
+            _connected = false;
+            OnConnectionChanged?.Invoke(false);
+        }
+
+        public void UnDeploy()
+        {
+            Logout();
+            _outOfSync = true;
+        }
+
+        /// <summary>
+        /// A configuration without certificate or CA is not deployed and stays out of sync.
+        /// </summary>
+        public void SynchronizeSiteConfig(SiteConfig siteConfig)
+        {
+            Deploy(Serializer.ToJson(SiteConfigToDeploy.ToDeployment(siteConfig)), siteConfig.ClientCertificateP12, siteConfig.CaCert);
+            _outOfSync = _vpnDeployment == null;
+        }
+
+        public void SetLogLevel(LogLevel logLevel)
+        {
+            SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int)logLevel);
+        }
+
+        public void EnableFIPSMode()
+        {
+            Log.Warn("FIPS mode is not available in proxy mode; the site tunnels keep their TLS settings.");
+        }
+
+        /// <summary>
+        /// The control channel gave up on these gateways, so their sites connect again.
+        /// </summary>
+        public void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites)
+        {
+            foreach (DisconnectedGateway gateway in disconnectedSites)
+            {
+                VpnProxySite site;
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.TryGetValue(gateway.SiteId, out site);
+                }
+                if (site != null)
+                    ReconnectSite(site);
+            }
+        }
+
+        public void Dispose()
+        {
+            Logout();
+            if (_proxyRunning)
+            {
+                SdpProxyWrapper.sdp_proxy_stop(_proxyPtr);
+                _sdpProxyThread.Join();
+                SdpProxyWrapper.sdp_proxy_free(_proxyPtr);
+            }
+            GC.SuppressFinalize(this);
+        }
 
         /// <summary>
         /// Never Block or make async calls. The NetInterceptor is redirecting ALL traffic. Open DNS connections
@@ -254,7 +342,7 @@ namespace Shared.Proxy
 
                 // The delegate is copied to a local so that an unsubscribe between the null check
                 // and the call cannot throw.
-                OnProxySiteStatusChangedDelegate osc = OnSiteStatusChanged;
+                OnSiteStatusChangedDelegate osc = OnSiteStatusChanged;
                 osc?.Invoke(_sites, _ip4, _ip6);
             }
         }
@@ -310,7 +398,7 @@ namespace Shared.Proxy
             }
         }
 
-        public void SendToServer(TunDriverControlChannelMessageContract contract)
+        public void SendControlChannelMessage(TunDriverControlChannelMessageContract contract)
         {
             string contractJson = Serializer.ToJson(contract);
             // Remove tokens content from log
@@ -448,7 +536,7 @@ namespace Shared.Proxy
                     site.Value.Status = "disconnected";
                     site.Value.ErrorCode = 0;
                 }
-                OnProxySiteStatusChangedDelegate osc = OnSiteStatusChanged;
+                OnSiteStatusChangedDelegate osc = OnSiteStatusChanged;
                 osc?.Invoke(_sites, _ip4, _ip6);
             }
         }

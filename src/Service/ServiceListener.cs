@@ -29,13 +29,13 @@ namespace Shared.Service
         }
 
         /// <summary>
-        /// The handler is attached after Create returns, so a connection opened before that is not
-        /// handled.
+        /// The handler is attached before the server starts, so every connection is handled.
         /// </summary>
         public void Start()
         {
-            _communicationServer =_communicationServerFactory.Create(true);
+            _communicationServer =_communicationServerFactory.Create(false);
             _communicationServer.OnConnectionOpen += OnConnectionOpen;
+            _communicationServer.Start();
         }
 
         private void OnConnectionOpen(ICommunication communication)

@@ -86,8 +86,10 @@ namespace Shared.Service
 
         public void RequestLogout()
         {
-            // Skips logout while a connect or disconnect is already running.
-            if (_actionCenter.ConnectionStatus == ConnectionStatus.Connecting || _actionCenter.ConnectionStatus == ConnectionStatus.Disconnecting)
+            // Skips logout while a connect or disconnect is already running, and while signing in
+            // (Idle): the waiting retry takes the new config, and the logic can't log out then.
+            if (_actionCenter.ConnectionStatus == ConnectionStatus.Connecting || _actionCenter.ConnectionStatus == ConnectionStatus.Disconnecting
+                || _actionCenter.ConnectionStatus == ConnectionStatus.Idle)
             {
                 return;
             }

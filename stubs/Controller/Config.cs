@@ -73,10 +73,12 @@ namespace StandIn
     {
         public string Username;
         public string Password;
+        public string NextPassword;            // becomes the password after the first sign-in (changed elsewhere)
         public string Provider;                // provider name, null = any
         public string FirstName;
         public string LastName;
         public MfaConfig Mfa;                  // second factor: on-boarding and OTP remedies
+        public string Certificate;             // certificate sign-in: SHA-1 thumbprint of the one accepted certificate, null = any naming the user
         public JObject PasswordWarning;        // {message, expires}
         public string MessageOfTheDay;         // overrides the global one
         public List<string> Sites;             // site names, null = all
@@ -122,6 +124,8 @@ namespace StandIn
         public string Host;                    // TLS name, default Config.HostName
         public int Port;                       // 0 = any free
         public int Weight = 100;
+        public bool Down;                      // true: nothing listens on its port
+        public bool RefuseClientCertificate;   // true: the TLS handshake refuses every client certificate
         [Newtonsoft.Json.JsonIgnore] public int BoundPort;   // the port actually listened on
     }
 

@@ -307,6 +307,11 @@ namespace StandIn
                     ["message"] = "Second factor on-boarding required"
                 });
             }
+            if (user.NextPassword != null)
+            {
+                user.Password = user.NextPassword;
+                user.NextPassword = null;
+            }
             return AuthResponse(NewClaims(user, provider, req), user.Mfa != null ? cookie : null, user);
         }
 
@@ -434,8 +439,13 @@ namespace StandIn
                 {
                     throw new Reply(401, "Signature does not match the certificate");
                 }
-                return _cfg.User(provider.Name, cert.GetNameInfo(X509NameType.SimpleName, false))
-                       ?? throw new Reply(401, "No user for certificate " + cert.Subject);
+                var user = _cfg.User(provider.Name, cert.GetNameInfo(X509NameType.SimpleName, false))
+                           ?? throw new Reply(401, "No user for certificate " + cert.Subject);
+                if (user.Certificate != null && !string.Equals(user.Certificate, cert.Thumbprint, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new Reply(401, "Certificate " + cert.Thumbprint + " is not trusted for " + user.Username);
+                }
+                return user;
             }
             catch (Exception e) when (e is FormatException || e is CryptographicException || e is ArgumentNullException)
             {
@@ -515,12 +525,15 @@ namespace StandIn
                     }
                     var secret = _secrets.GetOrAdd(user.Username, _ => mfa.Secret ?? Pki.NewBase32Secret());
                     var label = Uri.EscapeDataString(_cfg.HostName + ":" + user.Username);
+                    var otpAuthUrl = $"otpauth://totp/{label}?secret={secret}&issuer={Uri.EscapeDataString(_cfg.HostName)}";
                     return new JObject
                     {
                         ["type"] = "Secret",
                         ["secret"] = secret,
-                        ["barcode"] = null,
-                        ["otpAuthUrl"] = $"otpauth://totp/{label}?secret={secret}&issuer={Uri.EscapeDataString(_cfg.HostName)}"
+                        // the otpauth URL as a QR code, base64 of a PNG
+                        ["barcode"] = Convert.ToBase64String(new QRCoder.PngByteQRCode(new QRCoder.QRCodeGenerator()
+                            .CreateQrCode(otpAuthUrl, QRCoder.QRCodeGenerator.ECCLevel.M)).GetGraphic(4)),
+                        ["otpAuthUrl"] = otpAuthUrl
                     };
                 case "radius":
                     var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(12));

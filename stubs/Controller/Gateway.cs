@@ -43,6 +43,11 @@ namespace StandIn
         {
             _listener.Start();
             _gw.BoundPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            if (_gw.Down)
+            {
+                _listener.Stop();
+                return _gw.BoundPort;
+            }
             _ = AcceptLoop();
             return _gw.BoundPort;
         }
@@ -87,6 +92,11 @@ namespace StandIn
                 {
                     try
                     {
+                        if (_g._gw.RefuseClientCertificate)
+                        {
+                            await Refuse();
+                            return;
+                        }
                         _ssl = new SslStream(_tcp.GetStream(), false);
                         await _ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
                         {
@@ -111,6 +121,20 @@ namespace StandIn
                     }
                     _g.Log($"closed: {_ipPackets} IP packets ({_ipBytes} bytes) counted and dropped");
                 }
+            }
+
+            /// <summary>
+            /// Refuses every client certificate: the ClientHello is answered with a fatal bad_certificate alert, the
+            /// alert an OpenSSL gateway sends for a certificate it rejects (SslStream would only close the connection).
+            /// </summary>
+            private async Task Refuse()
+            {
+                var stream = _tcp.GetStream();
+                var header = new byte[5];
+                await stream.ReadExactlyAsync(header);
+                await stream.ReadExactlyAsync(new byte[(header[3] << 8) | header[4]]);
+                await stream.WriteAsync(new byte[] { 0x15, 0x03, 0x03, 0x00, 0x02, 0x02, 42 });
+                _g.Log("refused the client certificate");
             }
 
             private byte[] RoutesPayload()

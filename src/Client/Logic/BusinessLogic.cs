@@ -777,8 +777,8 @@ namespace Shared.Client.Logic
         }
 
         /// <summary>
-        /// The UI is told only when the site list actually changed. The cached list is replaced
-        /// every pass either way.
+        /// The UI is told only when the site list actually changed. The cached list is not replaced
+        /// while the UI is muted, so a change made then is told on the next pass.
         /// </summary>
         private void UpdateAvailableSites()
         {
@@ -789,7 +789,10 @@ namespace Shared.Client.Logic
                 _actionCenterProvider.Sites = sites;
             }
 
-            _currentSites = sites;
+            if (_actionCenterProvider.ShouldNotifyConsumer)
+            {
+                _currentSites = sites;
+            }
         }
 
         /// <summary>

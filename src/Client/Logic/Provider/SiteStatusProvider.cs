@@ -122,6 +122,12 @@ namespace Shared.Client.Logic.Provider
                                 }
                             }
                         }
+                        else if (status.Value.SiteState != SiteState.Down)
+                        {
+                            // A site that is no longer reported (undeployed) is down too.
+                            Log.Info($"TUN removed site '{status.Key}'.");
+                            OnVpndDisconnected?.Invoke(status.Key);
+                        }
                     }
 
                     // The new statuses are stored before the checks below, so every later check
@@ -135,9 +141,8 @@ namespace Shared.Client.Logic.Provider
                     if (sitesRequiringRenewal > 0)
                     {
                         Log.Info($"{sitesRequiringRenewal} sites require VPN certificate renewal.");
-                        // Integer division rounds down: with 5 sites the limit is 2, and with 1
-                        // site it is 0, so a single failing site is enough.
-                        if (sitesRequiringRenewal >= _sites.Statuses.Count / 2 && !HasChangesToDeploy)
+                        // At least half: 1 failing site of 2 is enough, 1 of 3 is not.
+                        if (sitesRequiringRenewal * 2 >= _sites.Statuses.Count && !HasChangesToDeploy)
                         {
                             Log.Info("VPN certificate is not compatible with at least half of the sites. Will renew the VPN certificate.");
                             Log.Info("Note to administrator: Check time synchronization (NTP) among your appliances.");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.TunDriver.Interfaces;
 using Shared.Communication.JsonRpc;
 using Shared.Debug;
@@ -45,7 +46,16 @@ namespace Shared.Client.Logic.Components.TunDriver
                     return;
                 }
 
-                var communication = _communicationFactory.Create();
+                ITextMessageCommunication communication;
+                try
+                {
+                    communication = _communicationFactory.Create();
+                }
+                catch (Exception ex) when (!(ex is IOException))
+                {
+                    throw new IOException($"No channel to the TUN driver: {ex.Message}", ex);
+                }
+
                 if (communication == null)
                 {
                     throw new IOException("No channel to the TUN driver.");

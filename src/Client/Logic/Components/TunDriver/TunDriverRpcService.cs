@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.TunDriver.Interfaces;
@@ -29,7 +30,7 @@ namespace Shared.Client.Logic.Components.TunDriver
         public void on_site_status(JObject sites, string tunIp4, string tunIp6)
         {
             var statuses = sites?.ToObject<Dictionary<string, SiteStatus>>() ?? new Dictionary<string, SiteStatus>();
-            Log.Debug($"Site status from TUN driver: {statuses.Count} sites, tunIp4 '{tunIp4}', tunIp6 '{tunIp6}'");
+            Log.Debug($"Site status from TUN driver: {string.Join("; ", statuses.Select(status => $"{status.Key}: {status.Value}"))}, tunIp4 '{tunIp4}', tunIp6 '{tunIp6}'");
             OnSiteStatusChanged?.Invoke(new Sites.Types.Sites(statuses), tunIp4, tunIp6);
         }
 

@@ -73,8 +73,6 @@ namespace Shared.Client.Logic.Components.UserAction
                 return;
             }
 
-            UpdateConsumableProps(action, props);
-
             action.OnStateUpdated += () =>
             {
                 var state = action.State;
@@ -97,7 +95,8 @@ namespace Shared.Client.Logic.Components.UserAction
                 RemoveCancelledAction(action);
             };
 
-            // Runs after the handlers are attached so an immediate cancel is handled.
+            // Shown only once the handlers are attached, so an immediate answer or cancel is handled.
+            UpdateConsumableProps(action, props);
             InitiateAction(action);
         }
 

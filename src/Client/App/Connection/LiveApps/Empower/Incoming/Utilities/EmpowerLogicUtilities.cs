@@ -30,21 +30,26 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
                 return false;
             }
 
+            // Null entries are dropped and the remaining messages are joined with " - ", so two
+            // errors "A" and "B" become "A - B". They are read when processing ends, because the
+            // model sent right after clears them.
+            string errorString = null;
+            ProcessingDoneDelegate readErrors = () => errorString ??= string.Join(" - ", action.GetErrorMessages().Where(err => err != null).Select(err => err.Message));
+            processingAction.OnProcessingDone += readErrors;
             // The completion task is created before the action runs so that a completion raised
             // during actionFunc is not missed.
             var task = processingAction.CreateCompletionTask(30000);
             actionFunc(action);
             // Blocks the calling thread until the action completes or 30000 ms pass; false here
             // means the timeout was hit.
-            if (!task.Result)
+            var completed = task.Result;
+            processingAction.OnProcessingDone -= readErrors;
+            if (!completed)
             {
                 jsonRpcResult = EmpowerJsonRpcReturnCodes.TimeoutError;
                 return false;
             }
 
-            // Null entries are dropped and the remaining messages are joined with " - ", so two
-            // errors "A" and "B" become "A - B".
-            string errorString = string.Join(" - ", action.GetErrorMessages().Where(err => err != null).Select(err => err.Message));
             if (!string.IsNullOrEmpty(errorString))
             {
                 jsonRpcResult = EmpowerJsonRpcResult.CreateError(-10,

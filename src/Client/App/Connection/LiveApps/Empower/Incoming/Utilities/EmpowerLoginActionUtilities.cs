@@ -188,9 +188,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
                 return false;
             }
 
-            // After the provider submit, the next screen must be both an identity provider screen
-            // and of the requested type; anything else is a general error.
-            if (EmpowerLogicUtilities.WaitUntilCondition(action => action is IdentityProviderLoginAction, actionCenter, out currentViewAction)
+            // After the provider submit, the next screen must be of the requested type; anything
+            // else is a general error.
+            if (EmpowerLogicUtilities.WaitUntilCondition(action => action is TLoginActionType, actionCenter, out currentViewAction)
                 && currentViewAction is TLoginActionType loginActionType)
             {
                 fillActionFunc(loginActionType, contract);

@@ -1,0 +1,54 @@
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Lite mode: the sites run in the client process through the proxy device (VpnProxySite over
+    /// the sdp_proxy stand-in) instead of a tunnel-driver service.
+    /// </summary>
+    public class LiteTests
+    {
+        private const string Config = @"{
+  'providers': [ { 'name': 'local', 'type': 'localdatabase', 'id': '6f1c1c3e-1d7a-4a39-9d3b-3f5f3a0d2a10', 'default': true } ],
+  'users': [ { 'username': 'alice', 'password': 'wonderland', 'provider': 'local', 'firstName': 'Alice' } ],
+  'sites': [
+    { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw-office' } ],
+      'routes': [ '10.1.0.0/16' ], 'allocatedIp': { 'v4': '100.64.1.10' } },
+    { 'name': 'Lab', 'id': '9a3f1e2d-7c6b-4d5a-8e9f-0a1b2c3d4e02', 'gateways': [ { 'name': 'gw-lab' } ],
+      'entitlementBasedRouting': true, 'gatewayRoutes': [ '10.2.5.0/24' ], 'allocatedIp': { 'v4': '100.64.2.10' } }
+  ]
+}";
+
+        private static string[] ConnectedSites(JObject model) =>
+            (model["viewData"]?["sites"] as JArray ?? new JArray()).Where(s => (bool)s["connected"]).Select(s => (string)s["name"]).OrderBy(n => n).ToArray();
+
+        [Fact]
+        public void SitesConnectThroughTheProxyDeviceUntilLogout()
+        {
+            using (var controller = new StandInProcess("Controller", Config.Replace('\'', '"')))
+            using (var client = new ClientProcess("lite", "--proxy-port", ClientProcess.FreePort().ToString(),
+                       "--pac-port", ClientProcess.FreePort().ToString()))
+            using (var ui = client.ConnectUi())
+            {
+                ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
+                var model = ui.WaitForModel(m => (string)m["view"] == "login");
+                Assert.Equal("Lite", (string)model["appSettings"]["clientType"]);
+                ui.Models.Add(model);
+                ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
+
+                ui.WaitForModel(m => ConnectedSites(m).SequenceEqual(new[] { "Lab", "Office" }));
+                Assert.True(SpinWait.SpinUntil(() => controller.Log().Contains("gateway Office/gw-office login accepted: user alice") &&
+                                                     controller.Log().Contains("gateway Lab/gw-lab login accepted: user alice"), 10000));
+                // The gateway's ROUTES packet reached the site through the proxy's control callback.
+                Assert.Matches("route 10.2.5.0/24 via gateway [0-9]", client.Output.ToString());
+
+                ui.Rpc.Notification("logout");
+                ui.WaitForModel(m => (string)m["view"] == "login");
+                Assert.True(SpinWait.SpinUntil(() => controller.Log().Contains("gateway Office/gw-office closed"), 10000));
+            }
+        }
+    }
+}
