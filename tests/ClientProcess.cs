@@ -133,7 +133,7 @@ namespace Tests
         /// <summary>
         /// Signs in with a user's credentials through each onboarding step, as the UI does.
         /// </summary>
-        public void SignIn(string controllerUrl, string username, string password, string provider = "local")
+        public void SignIn(string controllerUrl, string username, string password, bool rememberMe = false, string provider = "local")
         {
             ApproveOnboarding();
             Call("setDisplayName", "Test device");
@@ -144,7 +144,7 @@ namespace Tests
             WaitForModel(m => (m["viewData"]?["profile"]?["idp"]?["providers"] as JArray)?.Any(p => (string)p == provider) == true);
             Call("setIdentityProvider", provider);
             WaitForModel(m => (string)m["viewData"]?["login"]?["type"] == "credentials");
-            Call("loginCredentials", username, password, false);
+            Call("loginCredentials", username, password, rememberMe);
         }
 
         /// <summary>

@@ -44,8 +44,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Sites that are new, changed or whose connection loop has ended start over with the given
-        /// certificate and CA; running sites with the same settings keep their tunnels.
+        /// Sites that are new, changed (a new client certificate too) or whose connection loop has ended
+        /// start over with the given certificate and CA; running sites with the same settings keep their tunnels.
         /// </summary>
         public bool Deploy(SiteConfig config)
         {
@@ -55,7 +55,7 @@ namespace StandIn
                 foreach (var name in _sites.Keys.ToList())
                 {
                     var wanted = config.Sites.FirstOrDefault(site => site.Id == name);
-                    if (wanted.Id == null || wanted != _sites[name].Config || _sites[name].Ended)
+                    if (wanted.Id == null || wanted != _sites[name].Config || _sites[name].Ended || _sites[name].P12 != config.ClientCertificateP12)
                     {
                         Stop(name);
                     }
@@ -201,12 +201,14 @@ namespace StandIn
 
             public readonly Site Config;
             public readonly VpnSite Site;
+            public readonly string P12;
             public volatile bool Ended;
             public volatile string GatewayId;
 
             public SiteDevice(Driver driver, Site config, VpnSite site, string p12, string ca)
             {
                 _driver = driver;
+                P12 = p12;
                 Config = config;
                 Site = site;
                 new Thread(() =>
