@@ -20,9 +20,12 @@ namespace Shared.Client.Spa
             return null;
         }
 
+        /// <summary>
+        /// A config without a key knocks in no mode, as OpenSslSocket does without a SPA config.
+        /// </summary>
         public SpaConfigWithMode ToSpaConfig()
         {
-            return new SpaConfigWithMode { Mode = DefaultMode, Name = Name, Key = Key };
+            return new SpaConfigWithMode { Mode = Key == null ? "none" : DefaultMode, Name = Name, Key = Key };
         }
     }
 }
