@@ -30,6 +30,12 @@ namespace Tests
         {
             Directory.CreateDirectory(DataFolder);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            // Stand-in for the OS handler that opens URLs (a browser): it notes each URL for the test.
+            var opener = Path.Combine(DataFolder, "bin", "xdg-open");
+            Directory.CreateDirectory(Path.GetDirectoryName(opener));
+            File.WriteAllText(opener, $"#!/bin/sh\n# stand-in for the OS URL opener\necho \"$1\" >> '{Path.Combine(DataFolder, "opened")}'\n");
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            start.Environment["PATH"] = Path.GetDirectoryName(opener) + ":" + Environment.GetEnvironmentVariable("PATH");
             foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "client.dll"), mode, "--data", DataFolder,
                          "--ui-port", UiPort.ToString(), "--log", "debug" })
             {
@@ -47,6 +53,20 @@ namespace Tests
         }
 
         public bool WaitForExit(int milliseconds) => _process.WaitForExit(milliseconds);
+
+        /// <summary>
+        /// Waits for the program to open a URL with the OS handler, and returns the URLs opened.
+        /// </summary>
+        public string[] OpenedUrls()
+        {
+            var opened = Path.Combine(DataFolder, "opened");
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!File.Exists(opened) && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(100);
+            }
+            return File.ReadAllLines(opened);
+        }
 
         public bool HasExited => _process.HasExited;
 

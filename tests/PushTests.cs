@@ -238,53 +238,32 @@ namespace Tests
         [Fact]
         public void AppsAreListedAndOpenAfterTheirRemedies()
         {
-            // The default shortcut handler opens addresses with xdg-open; this one writes them down.
-            var bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xdg-" + Guid.NewGuid())).FullName;
-            var opened = Path.Combine(bin, "opened");
-            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {opened}\n");
-            File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-            try
-            {
-                using (var s = new Session(@"[ { 'method': 'on_app_update', 'params': { 'apps': {
+            using (var s = new Session(@"[ { 'method': 'on_app_update', 'params': { 'apps': {
   'wiki': { 'displayName': 'Wiki', 'status': 'Remedy', 'appData': { 'url': 'https://wiki.office.example/', 'colorCode': 3 }, 'remedies': [
     { 'method': 'Reason', 'active': true, 'params': { 'message': 'Why the wiki?', 'claimSuffix': '_wiki', 'actionIdentifier': 'app-why' } },
     { 'method': 'PasswordAuthentication', 'active': true, 'params': { 'message': 'Password for the wiki',
         'providerId': '6f1c1c3e-1d7a-4a39-9d3b-3f5f3a0d2a10', 'claimSuffix': '_wiki', 'actionIdentifier': 'app-pw' } } ] },
   'vault': { 'displayName': 'Vault', 'status': 'Blocked', 'appData': { 'url': 'https://vault.office.example/', 'colorCode': 5 } } } } } ]"))
-                {
-                    Environment.SetEnvironmentVariable("PATH", path);
-                    JArray apps = null;
-                    s.Model(m => (apps = m["viewData"]?["appShortcuts"] as JArray)?.Count == 2);
-                    Assert.Equal(new[] { "vault:Vault:5:False", "wiki:Wiki:3:True" },
-                        apps.Select(a => $"{a["id"]}:{a["name"]}:{a["colorCode"]}:{a["isAvailable"]}").OrderBy(a => a));
-
-                    // Cancelled after its first prompt: answering it opens nothing.
-                    Assert.Equal(true, s.Respond("appTriggered", "wiki"));
-                    var reason = s.Action("reason", a => (string)a["message"] == "Why the wiki?" && (string)a["source"] == "Wiki");
-                    Assert.Equal(true, s.Respond("appCanceled", "wiki"));
-                    Assert.Equal(true, s.Respond("respondReason", (string)reason["id"], "Docs"));
-                    s.Action("reason");
-
-                    Assert.Equal(true, s.Respond("appTriggered", "wiki"));
-                    reason = s.Action("reason", a => true);
-                    Assert.Equal(true, s.Respond("respondReason", (string)reason["id"], "Docs"));
-                    var password = s.Action("enterPasswordCredentials", a => (string)a["message"] == "Password for the wiki");
-                    Assert.Equal(true, s.Respond("respondEnterPassword", (string)password["id"], "wonderland"));
-                    s.Action("enterPasswordCredentials");
-                    var deadline = DateTime.UtcNow.AddSeconds(10);
-                    while (!File.Exists(opened) && DateTime.UtcNow < deadline)
-                    {
-                        System.Threading.Thread.Sleep(200);
-                    }
-                    Assert.Equal(new[] { "https://wiki.office.example/" }, File.ReadAllLines(opened));
-                }
-            }
-            finally
             {
-                Environment.SetEnvironmentVariable("PATH", path);
-                Directory.Delete(bin, true);
+                JArray apps = null;
+                s.Model(m => (apps = m["viewData"]?["appShortcuts"] as JArray)?.Count == 2);
+                Assert.Equal(new[] { "vault:Vault:5:False", "wiki:Wiki:3:True" },
+                    apps.Select(a => $"{a["id"]}:{a["name"]}:{a["colorCode"]}:{a["isAvailable"]}").OrderBy(a => a));
+
+                // Cancelled after its first prompt: answering it opens nothing.
+                Assert.Equal(true, s.Respond("appTriggered", "wiki"));
+                var reason = s.Action("reason", a => (string)a["message"] == "Why the wiki?" && (string)a["source"] == "Wiki");
+                Assert.Equal(true, s.Respond("appCanceled", "wiki"));
+                Assert.Equal(true, s.Respond("respondReason", (string)reason["id"], "Docs"));
+                s.Action("reason");
+
+                Assert.Equal(true, s.Respond("appTriggered", "wiki"));
+                reason = s.Action("reason", a => true);
+                Assert.Equal(true, s.Respond("respondReason", (string)reason["id"], "Docs"));
+                var password = s.Action("enterPasswordCredentials", a => (string)a["message"] == "Password for the wiki");
+                Assert.Equal(true, s.Respond("respondEnterPassword", (string)password["id"], "wonderland"));
+                s.Action("enterPasswordCredentials");
+                Assert.Equal(new[] { "https://wiki.office.example/" }, s.Client.OpenedUrls());
             }
         }
 

@@ -146,12 +146,6 @@ namespace Tests
         [Fact]
         public void SamlSignInTakesTheResponsePostedByTheBrowser()
         {
-            // The OS handler that opens URLs: it notes the URL for the test, which then plays the browser.
-            var handlerFolder = Directory.CreateTempSubdirectory().FullName;
-            var openedUrls = Path.Combine(handlerFolder, "opened");
-            File.WriteAllText(Path.Combine(handlerFolder, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{openedUrls}'\n");
-            File.SetUnixFileMode(Path.Combine(handlerFolder, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            Environment.SetEnvironmentVariable("PATH", handlerFolder + ":" + Environment.GetEnvironmentVariable("PATH"));
             using (var controller = StartController())
             using (var client = StartClient())
             using (var ui = Ready(client))
@@ -161,12 +155,8 @@ namespace Tests
                 WaitForLogin(ui, "saml");
                 Assert.Equal(true, Call(ui, "loginSaml"));
 
-                var deadline = DateTime.UtcNow.AddSeconds(10);
-                while (!File.Exists(openedUrls) && DateTime.UtcNow < deadline)
-                {
-                    Thread.Sleep(100);
-                }
-                var idp = new Uri(File.ReadAllLines(openedUrls)[0]);
+                // The program opened the identity provider with the OS handler; the test plays the browser.
+                var idp = new Uri(client.OpenedUrls()[0]);
                 var signInPage = browser.GetStringAsync(idp).Result;
                 var postBack = SubmitForm(browser, idp, signInPage, new Dictionary<string, string> { ["username"] = "alice", ["password"] = "wonderland" });
                 Assert.Contains("SAMLResponse", postBack);
@@ -174,7 +164,6 @@ namespace Tests
                 WaitForSignedIn(ui);
                 Assert.Contains("signed client certificate CN=alice, OU=sso", controller.Log());
             }
-            Directory.Delete(handlerFolder, true);
         }
 
         /// <summary>Posts the page's form as a browser does: its inputs, some filled in by the user.</summary>

@@ -33,9 +33,11 @@ namespace Shared.Openssl
         /// </summary>
         public enum ShimLogLevel
         {
-            Off = -1,
-            Info = 1,
-            Level2 = 2
+            NoLog = -1,
+            Level1 = 1,
+            Level2 = 2,
+            Off = NoLog,
+            Info = Level1
         }
 
         private const string DLLNAME = "shim";

@@ -1,9 +1,14 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using Shared.Client.Logic.Components.Sites.Types;
 
 namespace Shared.Proxy
 {
+    public delegate void OnProxyControlChannelErrorReceivedDelegate(string siteId);
+    public delegate void OnProxyControlChannelMessageReceivedDelegate(string siteId, object message);
+    public delegate void OnProxySiteStatusChangedDelegate(Sites sites, string tunIp4, string tunIp6);
+
     /// <summary>
     /// Raw bindings to the sdp_proxy native library. A handle from sdp_proxy_new is passed to every
     /// call and finally released with sdp_proxy_free.

@@ -18,8 +18,8 @@ namespace Shared.Service.Headless
 
         protected override void Logout()
         {
-            // Passes through RequestLogout, which does nothing while a connection change is
-            // already running.
+            // Passes through RequestLogout, which does nothing while a connection change or a
+            // sign-in is already running.
             _serviceUiHandler.RequestLogout();
         }
         

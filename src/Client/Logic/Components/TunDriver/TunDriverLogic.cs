@@ -105,19 +105,7 @@ namespace Shared.Client.Logic.Components.TunDriver
         {
             lock (_lock)
             {
-                try
-                {
-                    if (_tunDriver.Connected)
-                    {
-                        _tunDriver.UnDeploy();
-                    }
-                }
-                catch (IOException ex)
-                {
-                    Log.Warn($"Undeploy on {_tunDriver.DriverName} failed: {ex.Message}");
-                }
-
-                _tunDriver.Close();
+                UnDeployAndClose();
                 _siteConfigToDeploy = _siteStatusProvider.SiteConfig;
                 _reconnectTimeout.TimeoutBehavior = Timeout.Behavior.Inactive;
                 Status = LogicStatus.Working;
@@ -138,20 +126,25 @@ namespace Shared.Client.Logic.Components.TunDriver
 
             lock (_lock)
             {
-                try
-                {
-                    if (_tunDriver.Connected)
-                    {
-                        _tunDriver.UnDeploy();
-                    }
-                }
-                catch (IOException ex)
-                {
-                    Log.Warn($"Undeploy on {_tunDriver.DriverName} failed: {ex.Message}");
-                }
-
-                _tunDriver.Close();
+                UnDeployAndClose();
             }
+        }
+
+        private void UnDeployAndClose()
+        {
+            try
+            {
+                if (_tunDriver.Connected)
+                {
+                    _tunDriver.UnDeploy();
+                }
+            }
+            catch (IOException ex)
+            {
+                Log.Warn($"Undeploy on {_tunDriver.DriverName} failed: {ex.Message}");
+            }
+
+            _tunDriver.Close();
         }
 
         private void SynchronizeDriver()

@@ -7,6 +7,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     /// </summary>
     public interface IRemedyControlChannelAction : IControlChannelAction, IUserActionConsumable
     {
-        string Message { get; }
     }
 }
