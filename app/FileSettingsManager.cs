@@ -17,6 +17,10 @@ namespace Launcher
         {
             _dataFolder = dataFolder;
             _store = new JsonFileStore(Path.Combine(dataFolder, "settings.json"));
+            if (int.TryParse(_store.Get("deviceClaimsUpdateInterval"), out var interval))
+            {
+                TimeoutSettings.DeviceClaimsUpdateInterval = interval;
+            }
         }
 
         public bool IsService { get; set; }

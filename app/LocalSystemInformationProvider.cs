@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
@@ -71,8 +72,55 @@ namespace Launcher
         }
 
         /// <summary>
-        /// A console program sees no user input devices, so the user never counts as idle.
+        /// Seconds since the last user input in the X session named by DISPLAY (screen saver
+        /// extension); 0 where there is no X session.
         /// </summary>
-        public int SystemIdleTime => 0;
+        public int SystemIdleTime
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+                {
+                    return 0;
+                }
+                var display = XOpenDisplay(null);
+                if (display == IntPtr.Zero)
+                {
+                    return 0;
+                }
+                try
+                {
+                    var info = new XScreenSaverInfo();
+                    return XScreenSaverQueryInfo(display, XDefaultRootWindow(display), ref info) != 0 ? (int)(info.Idle / 1000) : 0;
+                }
+                finally
+                {
+                    XCloseDisplay(display);
+                }
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct XScreenSaverInfo
+        {
+            public nuint Window;
+            public int State;
+            public int Kind;
+            public nuint TilOrSince;
+            public nuint Idle;
+            public nuint EventMask;
+        }
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [DllImport("libX11.so.6")]
+        private static extern nuint XDefaultRootWindow(IntPtr display);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        [DllImport("libXss.so.1")]
+        private static extern int XScreenSaverQueryInfo(IntPtr display, nuint drawable, ref XScreenSaverInfo info);
     }
 }

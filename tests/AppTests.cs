@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Communication.Rpc;
 using Xunit;
@@ -30,21 +34,59 @@ namespace Tests
         }
 
         [Fact]
-        public void DeviceScriptOutputReachesTheControllerAsAClaim()
+        public void DeviceClaimsReachControllerAndGatewayAndAChangedResultIsSentAgain()
         {
-            using (var controller = new StandInProcess("Controller", @"{
-                'providers': [ { 'name': 'local', 'type': 'localdatabase', 'id': '6f1c1c3e-1d7a-4a39-9d3b-3f5f3a0d2a10' } ],
-                'users': [ { 'username': 'alice', 'password': 'wonderland' } ],
-                'sites': [ { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw' } ] } ],
-                'deviceScripts': [ { 'name': 'hostinfo', 'content': 'echo scripted-$1', 'args': 'ok' } ]
-            }".Replace('\'', '"')))
-            using (var client = new ClientProcess("client", "--tun-port", ClientProcess.FreePort().ToString()))
-            using (var ui = client.ConnectUi())
+            // Its own data folder, so that settings.json is there at the start: claims are rebuilt every second.
+            var data = Path.Combine(Path.GetTempPath(), "client-test-" + Guid.NewGuid());
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "settings.json"), "{ \"deviceClaimsUpdateInterval\": \"1\" }");
+            var state = Path.Combine(data, "state");
+            var marker = Path.Combine(data, "marker");
+            File.WriteAllText(state, "first");
+            try
             {
-                ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
-                ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
-                ui.WaitForModel(m => (string)m["view"] != "login");
-                Assert.Contains("\"hostinfo\":\"scripted-ok\"", controller.Log());
+                using (var controller = new StandInProcess("Controller", @"{
+                    'providers': [ { 'name': 'local', 'type': 'localdatabase', 'id': '6f1c1c3e-1d7a-4a39-9d3b-3f5f3a0d2a10' } ],
+                    'users': [ { 'username': 'alice', 'password': 'wonderland' } ],
+                    'sites': [ { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw' } ],
+                                 'routes': [ '10.1.0.0/16' ], 'allocatedIp': { 'v4': '100.64.1.10' } } ],
+                    'onDemandClaims': [ { 'claimName': 'marker', 'command': 'fileExists', 'parameters': { 'path': 'MARKER' } },
+                                        { 'claimName': 'runtime', 'command': 'processRunning', 'parameters': { 'name': 'dotnet' } } ],
+                    'deviceScripts': [ { 'name': 'hostinfo', 'content': 'echo scripted-$(cat $1)', 'args': 'STATE' } ]
+                }".Replace("MARKER", marker).Replace("STATE", state).Replace('\'', '"')))
+                using (var driver = new StandInProcess("TunDriver", "{ \"port\": 0 }"))
+                using (var client = new ClientProcess("client", "--tun-port", driver.Addresses["tundriver"].Split(':')[1], "--data", data))
+                using (var ui = client.ConnectUi())
+                {
+                    // Waits for a line of the stand-in's log that holds all the texts.
+                    bool Printed(params string[] texts)
+                    {
+                        var deadline = DateTime.UtcNow.AddSeconds(15);
+                        while (!controller.Log().Split('\n').Any(line => texts.All(line.Contains)))
+                        {
+                            if (DateTime.UtcNow > deadline)
+                            {
+                                return false;
+                            }
+                            Thread.Sleep(100);
+                        }
+                        return true;
+                    }
+
+                    ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
+                    ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
+                    Assert.True(Printed("controller device claims of alice", "\"marker\":false", "\"runtime\":true", "\"hostinfo\":\"scripted-first\""), controller.Log());
+
+                    // Changed results reach the gateway with a scheduled update.
+                    Assert.True(Printed("gateway Office/gw login accepted"), controller.Log());
+                    File.WriteAllText(state, "second");
+                    File.WriteAllText(marker, "");
+                    Assert.True(Printed("device claims changed", "\"marker\":true", "\"hostinfo\":\"scripted-second\""), controller.Log());
+                }
+            }
+            finally
+            {
+                Directory.Delete(data, true);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -26,7 +27,12 @@ namespace Tests
         public readonly StringWriter Output = new StringWriter();
         private readonly Process _process;
 
-        public ClientProcess(string mode, params string[] options)
+        public ClientProcess(string mode, params string[] options) : this(null, mode, options)
+        {
+        }
+
+        /// <summary>Starts the program with these environment variables added (e.g. DISPLAY).</summary>
+        public ClientProcess(IDictionary<string, string> environment, string mode, params string[] options)
         {
             Directory.CreateDirectory(DataFolder);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -36,6 +42,10 @@ namespace Tests
             File.WriteAllText(opener, $"#!/bin/sh\n# stand-in for the OS URL opener\necho \"$1\" >> '{Path.Combine(DataFolder, "opened")}'\n");
             File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             start.Environment["PATH"] = Path.GetDirectoryName(opener) + ":" + Environment.GetEnvironmentVariable("PATH");
+            foreach (var variable in environment ?? new Dictionary<string, string>())
+            {
+                start.Environment[variable.Key] = variable.Value;
+            }
             foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "client.dll"), mode, "--data", DataFolder,
                          "--ui-port", UiPort.ToString(), "--log", "debug" })
             {

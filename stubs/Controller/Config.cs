@@ -28,6 +28,7 @@ namespace StandIn
         public int InactivityTimeoutMinutes;
         public string MessageOfTheDay;
         public string ClientUpdateUrl;
+        public string Installer;                      // content of the client installer served at <saml-idp http>/download/installer.sh; offered as clientUpdateUrl when that is unset
         public bool TamperProofing;
         public bool DeviceRingfence;
         public JArray RingfenceRules = new JArray();

@@ -62,6 +62,13 @@ namespace StandIn
                     await SamlIdp(ctx);
                     return;
                 }
+                if (method == "GET" && path == "/download/installer.sh" && _cfg.Installer != null)
+                {
+                    Program.Log("controller GET /download/installer.sh -> 200");
+                    ctx.Response.ContentType = "application/octet-stream";
+                    await ctx.Response.WriteAsync(_cfg.Installer);
+                    return;
+                }
                 CheckApiVersion(ctx.Request.Headers.Accept.ToString());
                 var body = await ReadBody(ctx);
                 answer = await Route(method, path, ctx, body);
@@ -696,7 +703,7 @@ namespace StandIn
                 ["ringfenceRules"] = _cfg.RingfenceRules,
                 ["deviceRingfence"] = _cfg.DeviceRingfence,
                 ["tamperProofing"] = _cfg.TamperProofing,
-                ["clientUpdateUrl"] = _cfg.ClientUpdateUrl,
+                ["clientUpdateUrl"] = _cfg.ClientUpdateUrl ?? (_cfg.Installer == null ? null : SamlIdpUrl.Replace("/saml/idp", "/download/installer.sh")),
                 ["messageOfTheDay"] = user.MessageOfTheDay ?? _cfg.MessageOfTheDay
             };
         }

@@ -414,7 +414,7 @@ namespace StandIn
                 return new JObject { ["jsonrpc"] = "2.0", ["result"] = true };
             }
 
-            /// <summary>Logs what the client's new tokens carry beyond the old ones (answers to remedies).</summary>
+            /// <summary>Logs what the client's new tokens carry beyond the old ones (answers to remedies, changed device claims).</summary>
             private void LogChanges(JObject claims, JObject device)
             {
                 if (_claims != null && claims["plainClaims"] is JObject plain)
@@ -423,6 +423,10 @@ namespace StandIn
                     {
                         _g.Log($"new claim {claim.Name} = {claim.Value.ToString(Formatting.None)}");
                     }
+                }
+                if (_device != null && device != null && !JToken.DeepEquals(device, _device))
+                {
+                    _g.Log("device claims changed: " + device.ToString(Formatting.None));
                 }
                 if (device?["reason"] != null && !JToken.DeepEquals(device["reason"], _device?["reason"]))
                 {

@@ -76,6 +76,8 @@ namespace Shared.Client.DeviceClaims
                 _onDemandClaims = onDemandClaims ?? new List<OnDemandClaimContract>();
                 _deviceScriptChecksums = deviceScriptChecksums ?? new List<DeviceScriptChecksumContract>();
                 Update(downloadFunction);
+                // From now on the token is rebuilt every update interval, so a changed result is sent again.
+                _scheduledUpdate ??= new Timer(_ => ScheduledUpdate(), null, TimeSpan.FromSeconds(_deviceClaimsUpdateInterval), TimeSpan.FromSeconds(_deviceClaimsUpdateInterval));
             }
         }
 

@@ -181,12 +181,18 @@ namespace Shared.Client.Logic
         }
 
         /// <summary>
-        /// The controller URL argument is not passed on to the login logic.
+        /// A controller URL handed in (a MIME or provided URL) starts the login at the controller
+        /// step with that URL.
         /// </summary>
         public LoginLogic Create(LoginData loginData, bool autoLogin = false,
                                  string unparsedControllerUrl = null)
         {
-            return new LoginLogic(_loginHandlerFactory, loginData, autoLogin);
+            var loginLogic = new LoginLogic(_loginHandlerFactory, loginData, autoLogin);
+            if (unparsedControllerUrl != null)
+            {
+                loginLogic.Restart(unparsedControllerUrl);
+            }
+            return loginLogic;
         }
     }
 

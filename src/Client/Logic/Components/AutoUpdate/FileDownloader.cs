@@ -100,7 +100,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             _downloading = true;
             var downloadDestinationPath = _downloadDestinationPath;
-            var directionPath = Directory.GetParent(downloadDestinationPath);
+            var directionPath = new DirectoryInfo(downloadDestinationPath);
             if (!directionPath.Exists)
             {
                 directionPath.Create();

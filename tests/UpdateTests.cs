@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Client updates offered by the controller, and the user approval asked once per data folder.
+    /// </summary>
+    public class UpdateTests
+    {
+        private const string Config = @"{
+  'providers': [ { 'name': 'local', 'type': 'localdatabase', 'id': '6f1c1c3e-1d7a-4a39-9d3b-3f5f3a0d2a10', 'default': true } ],
+  'users': [ { 'username': 'alice', 'password': 'wonderland', 'provider': 'local' } ],
+  'sites': [ { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw' } ] } ],
+  'installer': '#!/bin/sh\necho installed > $(dirname $0)/../installed\n'
+}";
+
+        private static ClientProcess StartClient(params string[] options) =>
+            new ClientProcess("client", new[] { "--tun-port", ClientProcess.FreePort().ToString() }.Concat(options).ToArray());
+
+        private static UiConnection Ready(ClientProcess client)
+        {
+            var ui = client.ConnectUi();
+            ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
+            return ui;
+        }
+
+        private static JObject UpdateAction(JObject model, string state) =>
+            (model["viewData"]?["userActions"] as JArray)?.OfType<JObject>().FirstOrDefault(a => (string)a["updateState"] == state);
+
+        [Fact]
+        public void OfferedUpdateIsDownloadedAndRunsOnceConfirmed()
+        {
+            using (var controller = new StandInProcess("Controller", Config.Replace('\'', '"')))
+            using (var client = StartClient())
+            using (var ui = Ready(client))
+            {
+                ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
+                var informed = UpdateAction(ui.WaitForModel(m => UpdateAction(m, "informed") != null), "informed");
+                Assert.Contains("GET /download/installer.sh", controller.Log());
+                Assert.Equal(true, ui.Call("respondClientUpdate", (string)informed["id"]));
+                ui.WaitForModel(m => UpdateAction(m, "confirmed") != null);
+
+                // After the countdown the downloaded installer runs.
+                var marker = Path.Combine(client.DataFolder, "installed");
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (!File.Exists(marker) && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(200);
+                }
+                Assert.Equal("installed\n", File.ReadAllText(marker));
+            }
+        }
+
+        [Fact]
+        public void UserApprovalIsAskedOnlyUntilGiven()
+        {
+            using (var first = StartClient())
+            {
+                using (var ui = Ready(first))
+                {
+                    ui.WaitForModel(m => (bool?)m["viewData"]?["onboarding"]?["userApproval"] == false);
+                    Assert.Equal(true, ui.Call("verifyUserApproval"));
+                    ui.WaitForModel(m => (bool?)m["viewData"]?["onboarding"]?["userApproval"] == true);
+                    ui.Rpc.NotificationWithObject("quit", new object[0]);
+                    Assert.True(first.WaitForExit(20000));
+                }
+
+                using (var second = StartClient("--data", first.DataFolder))
+                using (var ui = Ready(second))
+                {
+                    var login = ui.WaitForModel(m => (string)m["view"] == "login");
+                    Assert.Equal(true, (bool?)login["viewData"]["onboarding"]["userApproval"]);
+                }
+            }
+        }
+    }
+}
