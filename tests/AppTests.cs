@@ -14,9 +14,8 @@ namespace Tests
         public void EmpowerUiGetsTheLoginStepAndQuitEndsTheProgram()
         {
             using (var client = new ClientProcess("client"))
-            using (var ui = client.ConnectUi())
+            using (var ui = client.ConnectEmpower())
             {
-                ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
                 var model = ui.WaitForModel(m => (string)m["view"] == "login");
                 Assert.False((bool)model["viewData"]["onboarding"]["displayNameExists"]);
                 ui.Models.Add(model);

@@ -62,6 +62,23 @@ namespace Tests
             _process.BeginErrorReadLine();
         }
 
+        /// <summary>
+        /// The client mode with no tunnel-driver service behind its pipe port, for jobs that end at
+        /// sign-in.
+        /// </summary>
+        public static ClientProcess WithoutTunnelDriver(params string[] options) =>
+            new ClientProcess("client", new[] { "--tun-port", FreePort().ToString() }.Concat(options).ToArray());
+
+        /// <summary>
+        /// Connects an Empower UI that asks the client to sign in by itself where it can.
+        /// </summary>
+        public UiConnection ConnectEmpower()
+        {
+            var ui = ConnectUi();
+            ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
+            return ui;
+        }
+
         public bool WaitForExit(int milliseconds) => _process.WaitForExit(milliseconds);
 
         /// <summary>

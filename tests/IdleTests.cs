@@ -27,9 +27,8 @@ namespace Tests
                 using (var driver = new StandInProcess("TunDriver", "{}"))
                 using (var client = new ClientProcess(new Dictionary<string, string> { ["DISPLAY"] = display }, "client",
                            "--tun-port", driver.Addresses["tundriver"].Split(':')[1]))
-                using (var ui = client.ConnectUi())
+                using (var ui = client.ConnectEmpower())
                 {
-                    ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
                     ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
                     ui.WaitForModel(m => (string)m["view"] != "login");
                     var signedOut = ui.WaitForModel(m => (string)m["view"] == "login", 90);

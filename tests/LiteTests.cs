@@ -31,9 +31,8 @@ namespace Tests
             using (var controller = new StandInProcess("Controller", Config.Replace('\'', '"')))
             using (var client = new ClientProcess("lite", "--proxy-port", ClientProcess.FreePort().ToString(),
                        "--pac-port", ClientProcess.FreePort().ToString()))
-            using (var ui = client.ConnectUi())
+            using (var ui = client.ConnectEmpower())
             {
-                ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
                 var model = ui.WaitForModel(m => (string)m["view"] == "login");
                 Assert.Equal("Lite", (string)model["appSettings"]["clientType"]);
                 ui.Models.Add(model);

@@ -37,16 +37,6 @@ namespace Tests
   'sites': [ { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw' } ] } ]
 }").Replace('\'', '"'));
 
-        private static ClientProcess StartClient(params string[] options) =>
-            new ClientProcess("client", new[] { "--tun-port", ClientProcess.FreePort().ToString() }.Concat(options).ToArray());
-
-        private static UiConnection Ready(ClientProcess client)
-        {
-            var ui = client.ConnectUi();
-            ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
-            return ui;
-        }
-
         private static object Call(UiConnection ui, string method, params object[] parameters) =>
             ui.Call(method, parameters);
 
@@ -89,10 +79,10 @@ namespace Tests
         public void CredentialsSignInIsRememberedUntilLogout()
         {
             using (var controller = StartController())
-            using (var first = StartClient())
+            using (var first = ClientProcess.WithoutTunnelDriver())
             {
                 var secureFile = Path.Combine(first.DataFolder, "secure.json");
-                using (var ui = Ready(first))
+                using (var ui = first.ConnectEmpower())
                 {
                     Onboard(ui, controller, "local");
                     WaitForLogin(ui, "credentials");
@@ -108,8 +98,8 @@ namespace Tests
                 }
 
                 // The next start signs in by itself; logout removes the remembered credentials.
-                using (var second = StartClient("--data", first.DataFolder))
-                using (var ui = Ready(second))
+                using (var second = ClientProcess.WithoutTunnelDriver("--data", first.DataFolder))
+                using (var ui = second.ConnectEmpower())
                 {
                     WaitForSignedIn(ui);
                     Assert.Contains("wonderland", File.ReadAllText(secureFile));
@@ -128,10 +118,10 @@ namespace Tests
             using (var certificate = new CertificateRequest("CN=alice", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
                        .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
             using (var controller = StartController($"{{ 'username': 'alice', 'certificate': '{certificate.Thumbprint}' }}"))
-            using (var client = StartClient())
+            using (var client = ClientProcess.WithoutTunnelDriver())
             {
                 File.WriteAllBytes(Path.Combine(client.DataFolder, "alice.p12"), certificate.Export(X509ContentType.Pkcs12));
-                using (var ui = Ready(client))
+                using (var ui = client.ConnectEmpower())
                 {
                     Onboard(ui, controller, "cert");
                     var login = Login(WaitForLogin(ui, "certificate"));
@@ -147,8 +137,8 @@ namespace Tests
         public void SamlSignInTakesTheResponsePostedByTheBrowser()
         {
             using (var controller = StartController())
-            using (var client = StartClient())
-            using (var ui = Ready(client))
+            using (var client = ClientProcess.WithoutTunnelDriver())
+            using (var ui = client.ConnectEmpower())
             using (var browser = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
             {
                 Onboard(ui, controller, "sso");
@@ -181,8 +171,8 @@ namespace Tests
         public void OneTimeCodesOnBoardTheSecondFactor()
         {
             using (var controller = StartController())
-            using (var client = StartClient())
-            using (var ui = Ready(client))
+            using (var client = ClientProcess.WithoutTunnelDriver())
+            using (var ui = client.ConnectEmpower())
             {
                 Onboard(ui, controller, "local");
                 WaitForLogin(ui, "credentials");
@@ -215,8 +205,8 @@ namespace Tests
         public void PushAndSecurityKeyOnBoardTheSecondFactor()
         {
             using (var controller = StartController())
-            using (var client = StartClient())
-            using (var ui = Ready(client))
+            using (var client = ClientProcess.WithoutTunnelDriver())
+            using (var ui = client.ConnectEmpower())
             {
                 Onboard(ui, controller, "local");
                 WaitForLogin(ui, "credentials");
@@ -240,7 +230,7 @@ namespace Tests
         public void LegacyUiSignsInByAnsweringItsTasks()
         {
             using (var controller = StartController())
-            using (var client = StartClient())
+            using (var client = ClientProcess.WithoutTunnelDriver())
             using (var ui = client.ConnectUi())
             {
                 var answers = new Dictionary<string, object>

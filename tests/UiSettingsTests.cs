@@ -23,9 +23,6 @@ namespace Tests
   'sites': [ { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw' } ] } ]
 }".Replace('\'', '"'));
 
-        private static ClientProcess StartClient(params string[] options) =>
-            new ClientProcess("client", new[] { "--tun-port", ClientProcess.FreePort().ToString() }.Concat(options).ToArray());
-
         private static JObject Stored(ClientProcess client, string file) =>
             File.Exists(Path.Combine(client.DataFolder, file)) ? JObject.Parse(File.ReadAllText(Path.Combine(client.DataFolder, file))) : new JObject();
 
@@ -53,11 +50,10 @@ namespace Tests
         public void SettingsFromTheUiAreStoredShownAndWiped()
         {
             using (var controller = StartController())
-            using (var first = StartClient())
+            using (var first = ClientProcess.WithoutTunnelDriver())
             {
-                using (var ui = first.ConnectUi())
+                using (var ui = first.ConnectEmpower())
                 {
-                    ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
                     ui.ApproveOnboarding();
                     Assert.Equal(true, ui.Call("setAutoStart", true));
                     ui.WaitForModel(m => (bool)m["appSettings"]["autoStart"]);
@@ -81,7 +77,7 @@ namespace Tests
                 Assert.Contains("ca:127.0.0.1", Stored(first, "secure.json").Properties().Select(p => p.Name));
 
                 // The Legacy UI of the next start shows the stored auto start, sets the log level and wipes.
-                using (var second = StartClient("--data", first.DataFolder))
+                using (var second = ClientProcess.WithoutTunnelDriver("--data", first.DataFolder))
                 using (var ui = second.ConnectUi())
                 {
                     ui.Rpc.NotificationWithObject("ready", null);
@@ -107,10 +103,9 @@ namespace Tests
             using (var controller = StartController())
             {
                 var configUrl = ConfigUrl(controller);
-                using (var client = StartClient())
-                using (var ui = client.ConnectUi())
+                using (var client = ClientProcess.WithoutTunnelDriver())
+                using (var ui = client.ConnectEmpower())
                 {
-                    ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
                     ui.ApproveOnboarding();
                     // The config's fingerprint trusts the CA and its provider skips the provider step.
                     Assert.Equal(66L, ui.Call("setMimeUrl", configUrl, "Mime device"));
@@ -126,7 +121,7 @@ namespace Tests
 
                 // Legacy: a URL during sign-in restarts at the controller step with it; one while
                 // signed in waits for the next sign-in (after logout).
-                using (var client = StartClient())
+                using (var client = ClientProcess.WithoutTunnelDriver())
                 using (var ui = client.ConnectUi())
                 {
                     ui.Rpc.NotificationWithObject("ready", null);

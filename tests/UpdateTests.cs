@@ -19,16 +19,6 @@ namespace Tests
   'installer': '#!/bin/sh\necho installed > $(dirname $0)/../installed\n'
 }";
 
-        private static ClientProcess StartClient(params string[] options) =>
-            new ClientProcess("client", new[] { "--tun-port", ClientProcess.FreePort().ToString() }.Concat(options).ToArray());
-
-        private static UiConnection Ready(ClientProcess client)
-        {
-            var ui = client.ConnectUi();
-            ui.Rpc.NotificationWithObject("ready", new object[] { "empower", new { autoLogin = true } });
-            return ui;
-        }
-
         private static JObject UpdateAction(JObject model, string state) =>
             (model["viewData"]?["userActions"] as JArray)?.OfType<JObject>().FirstOrDefault(a => (string)a["updateState"] == state);
 
@@ -36,8 +26,8 @@ namespace Tests
         public void OfferedUpdateIsDownloadedAndRunsOnceConfirmed()
         {
             using (var controller = new StandInProcess("Controller", Config.Replace('\'', '"')))
-            using (var client = StartClient())
-            using (var ui = Ready(client))
+            using (var client = ClientProcess.WithoutTunnelDriver())
+            using (var ui = client.ConnectEmpower())
             {
                 ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
                 var informed = UpdateAction(ui.WaitForModel(m => UpdateAction(m, "informed") != null), "informed");
@@ -59,9 +49,9 @@ namespace Tests
         [Fact]
         public void UserApprovalIsAskedOnlyUntilGiven()
         {
-            using (var first = StartClient())
+            using (var first = ClientProcess.WithoutTunnelDriver())
             {
-                using (var ui = Ready(first))
+                using (var ui = first.ConnectEmpower())
                 {
                     ui.WaitForModel(m => (bool?)m["viewData"]?["onboarding"]?["userApproval"] == false);
                     Assert.Equal(true, ui.Call("verifyUserApproval"));
@@ -70,8 +60,8 @@ namespace Tests
                     Assert.True(first.WaitForExit(20000));
                 }
 
-                using (var second = StartClient("--data", first.DataFolder))
-                using (var ui = Ready(second))
+                using (var second = ClientProcess.WithoutTunnelDriver("--data", first.DataFolder))
+                using (var ui = second.ConnectEmpower())
                 {
                     var login = ui.WaitForModel(m => (string)m["view"] == "login");
                     Assert.Equal(true, (bool?)login["viewData"]["onboarding"]["userApproval"]);
