@@ -96,7 +96,7 @@ namespace Launcher
                     var actionCenter = new ActionCenter(ClientType.Lite);
                     using (var tunDevice = new ProxyTunDevice(null, "localhost", ushort.Parse(options.GetValueOrDefault("proxy-port", "3128")),
                                ushort.Parse(options.GetValueOrDefault("pac-port", "3198"))))
-                    using (var app = new App(LogicFactory.Proxy(appConfig, tunDevice, actionCenter, new InstallerVersionUpdateLogic(settings, actionCenter)),
+                    using (var app = new App(LogicFactory.Proxy(appConfig, tunDevice, actionCenter, new LinkOnlyVersionUpdateLogic(actionCenter)),
                                new LocalServiceListenerFactory(int.Parse(options.GetValueOrDefault("ui-port", "29200")), App.DefaultQuitOnConnectionLost, actionCenter)))
                     {
                         app.RunUntilExit();

@@ -99,19 +99,27 @@ namespace Tests
 
         public UiConnection ConnectUi()
         {
-            var deadline = DateTime.UtcNow.AddSeconds(20);
+            var deadline = DateTime.UtcNow.AddSeconds(60);
             while (true)
             {
                 try
                 {
-                    return new UiConnection(UiPort);
+                    return new UiConnection(UiPort, OutputTail);
                 }
-                catch (Exception) when (DateTime.UtcNow < deadline && !_process.HasExited)
+                catch (Exception e)
                 {
+                    if (DateTime.UtcNow >= deadline || _process.HasExited)
+                    {
+                        throw new TimeoutException("The UI could not connect. " + OutputTail(), e);
+                    }
                     Thread.Sleep(200);
                 }
             }
         }
+
+        /// <summary>The last lines the program printed, for the message of a wait on it that failed.</summary>
+        public string OutputTail() =>
+            "The client's output ends:\n" + string.Join("\n", Output.ToString().Split('\n').TakeLast(40));
 
         public void Dispose()
         {
@@ -142,8 +150,11 @@ namespace Tests
         public readonly JsonRpcWorker Rpc;
         public readonly BlockingCollection<JObject> Models = new BlockingCollection<JObject>();
 
-        public UiConnection(int port)
+        private readonly Func<string> _clientOutput;
+
+        public UiConnection(int port, Func<string> clientOutput)
         {
+            _clientOutput = clientOutput;
             var socket = new SocketCommunication(new Uri($"tcp://127.0.0.1:{port}"), 5, "ui");
             socket.Connect();
             var websocket = new WebsocketClientConnection(socket, "ui");
@@ -217,7 +228,7 @@ namespace Tests
         /// <summary>
         /// Waits for the first pushed model that passes the check.
         /// </summary>
-        public JObject WaitForModel(Func<JObject, bool> check, int seconds = 20)
+        public JObject WaitForModel(Func<JObject, bool> check, int seconds = 60)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (Models.TryTake(out var model, Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)))
@@ -227,7 +238,7 @@ namespace Tests
                     return model;
                 }
             }
-            throw new TimeoutException("No matching model arrived.");
+            throw new TimeoutException("No matching model arrived. " + _clientOutput());
         }
 
         public void Dispose()

@@ -1,6 +1,8 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Shared.Communication.Rpc;
 using Xunit;
 
 namespace Tests
@@ -19,18 +21,21 @@ namespace Tests
       'routes': [ '10.1.0.0/16' ], 'allocatedIp': { 'v4': '100.64.1.10' } },
     { 'name': 'Lab', 'id': '9a3f1e2d-7c6b-4d5a-8e9f-0a1b2c3d4e02', 'gateways': [ { 'name': 'gw-lab' } ],
       'entitlementBasedRouting': true, 'gatewayRoutes': [ '10.2.5.0/24' ], 'allocatedIp': { 'v4': '100.64.2.10' } }
-  ]
+  ],
+  'installer': '#!/bin/sh\necho installed > $(dirname $0)/../installed\n'
 }";
 
         private static string[] ConnectedSites(JObject model) =>
             (model["viewData"]?["sites"] as JArray ?? new JArray()).Where(s => (bool)s["connected"]).Select(s => (string)s["name"]).OrderBy(n => n).ToArray();
 
+        private static ClientProcess StartLite() =>
+            new ClientProcess("lite", "--proxy-port", ClientProcess.FreePort().ToString(), "--pac-port", ClientProcess.FreePort().ToString());
+
         [Fact]
         public void SitesConnectThroughTheProxyDeviceUntilLogout()
         {
             using (var controller = new StandInProcess("Controller", Config.Replace('\'', '"')))
-            using (var client = new ClientProcess("lite", "--proxy-port", ClientProcess.FreePort().ToString(),
-                       "--pac-port", ClientProcess.FreePort().ToString()))
+            using (var client = StartLite())
             using (var ui = client.ConnectEmpower())
             {
                 var model = ui.WaitForModel(m => (string)m["view"] == "login");
@@ -47,6 +52,24 @@ namespace Tests
                 ui.Rpc.Notification("logout");
                 ui.WaitForModel(m => (string)m["view"] == "login");
                 Assert.True(SpinWait.SpinUntil(() => controller.Log().Contains("gateway Office/gw-office closed"), 10000));
+            }
+        }
+
+        [Fact]
+        public void OfferedUpdateIsShownAsALinkOnly()
+        {
+            using (var controller = new StandInProcess("Controller", Config.Replace('\'', '"')))
+            using (var client = StartLite())
+            using (var ui = client.ConnectEmpower())
+            {
+                ui.SignIn(controller.Addresses["controller"], "alice", "wonderland");
+                var update = ui.WaitForModel(m => (m["viewData"]?["userActions"] as JArray)?.Any(a => (string)a["updateState"] == "show-link") == true)
+                    ["viewData"]["userActions"].First(a => (string)a["updateState"] == "show-link");
+                Assert.Equal(controller.Addresses["saml-idp"].Replace("/saml/idp", "/download/installer.sh"), (string)update["updateLink"]);
+                Assert.Equal(true, ui.Call("respondClientUpdate", (string)update["id"]));
+                Assert.Throws<RpcException>(() => ui.Rpc.Request<object>("respondClientUpdate", "no-such-id"));
+                Assert.DoesNotContain("GET /download/installer.sh", controller.Log());
+                Assert.False(Directory.Exists(Path.Combine(client.DataFolder, "installer")));
             }
         }
     }

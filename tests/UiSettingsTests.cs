@@ -58,10 +58,13 @@ namespace Tests
                     Assert.Equal(true, ui.Call("setAutoStart", true));
                     ui.WaitForModel(m => (bool)m["appSettings"]["autoStart"]);
                     Assert.Equal("true", (string)Stored(first, "settings.json")["autoStart"]);
-                    // The bundle has English only: another locale falls back to it.
-                    Assert.Equal(true, ui.Call("setLocale", "de-DE"));
-                    WaitForOutput(first, "Setting locale to de-DE.");
-                    Assert.Contains("display name", Assert.Throws<RpcException>(() => ui.Call("setDisplayName", "bad<name>")).RpcError.Message);
+                    // A failing step answers in the locale's language where the bundle has it, else in English.
+                    Assert.Equal(true, ui.Call("setLocale", "de-AT"));
+                    WaitForOutput(first, "Setting locale to de-AT.");
+                    Assert.Equal("Der Gerätename darf keine Sonderzeichen enthalten.", Assert.Throws<RpcException>(() => ui.Call("setDisplayName", "bad<name>")).RpcError.Message);
+                    Assert.Equal(true, ui.Call("setLocale", "fr-FR"));
+                    WaitForOutput(first, "Setting locale to fr-FR.");
+                    Assert.Equal("The display name may not contain special characters.", Assert.Throws<RpcException>(() => ui.Call("setDisplayName", "bad<name>")).RpcError.Message);
                     // A display name and a trusted CA fill settings and secure storage.
                     Assert.Equal(true, ui.Call("setDisplayName", "Test device"));
                     ui.WaitForModel(m => (bool?)m["viewData"]?["onboarding"]?["displayNameExists"] == true);
