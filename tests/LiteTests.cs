@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Communication.Rpc;
@@ -47,7 +48,7 @@ namespace Tests
                 Assert.True(SpinWait.SpinUntil(() => controller.Log().Contains("gateway Office/gw-office login accepted: user alice") &&
                                                      controller.Log().Contains("gateway Lab/gw-lab login accepted: user alice"), 10000));
                 // The gateway's ROUTES packet reached the site through the proxy's control callback.
-                Assert.Matches("route 10.2.5.0/24 via gateway [0-9]", client.Output.ToString());
+                Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(client.Output.ToString(), "route 10.2.5.0/24 via gateway [0-9]"), 10000), client.OutputTail());
 
                 ui.Rpc.Notification("logout");
                 ui.WaitForModel(m => (string)m["view"] == "login");
