@@ -355,7 +355,8 @@ namespace Shared.Client.Logic.Components.Ui
         {
             Log.Debug("[RemoveRequestWithType: " + actionType + "]");
             var actionsWithType = new List<IAction>();
-            foreach (var action in _actions)
+            // A copy is enumerated: the logic thread may request new input meanwhile.
+            foreach (var action in new List<IAction>(_actions))
             {
                 // A throwaway contract is built only to read its Type. Matches are collected
                 // first, because removing while enumerating _actions would throw
