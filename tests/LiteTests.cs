@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>
     /// Lite mode: the sites run in the client process through the proxy device (VpnProxySite over
-    /// the sdp_proxy stand-in) instead of a tunnel-driver service.
+    /// the sdp_proxy stand-in) instead of a tunnel-driver service, and client updates are shown as a link.
     /// </summary>
     public class LiteTests
     {
