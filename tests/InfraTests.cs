@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,6 +17,7 @@ using Shared.Http.Exceptions;
 using Shared.Http.Header;
 using Shared.Openssl;
 using Shared.Openssl.Server;
+using Shared.Utility;
 using Shared.Websocket;
 using Shared.Websocket.Server;
 using Xunit;
@@ -150,6 +152,35 @@ namespace Tests
             }
 
             listener.Dispose();
+        }
+
+        [Fact]
+        public void RemovingFolderContentsEmptiesEverySubfolder()
+        {
+            var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            foreach (var folder in new[] {"a", "b", Path.Combine("b", "c")})
+            {
+                Directory.CreateDirectory(Path.Combine(root, folder));
+                File.WriteAllText(Path.Combine(root, folder, "file.txt"), "x");
+            }
+
+            Assert.True(Filesystem.RemoveFilesInFolder(root));
+            Assert.Empty(Directory.GetFileSystemEntries(root));
+            Assert.True(Filesystem.RemoveFolder(root));
+            Assert.False(Directory.Exists(root));
+        }
+
+        [Fact]
+        public void SchedulerWithoutAutoScheduleTriggersOnce()
+        {
+            var triggered = 0;
+            var scheduler = new UpdateScheduler(50, false);
+            scheduler.Triggered += () => Interlocked.Increment(ref triggered);
+            scheduler.ScheduleNewUpdate();
+            Thread.Sleep(600);
+            scheduler.Reset();
+
+            Assert.Equal(1, triggered);
         }
     }
 }

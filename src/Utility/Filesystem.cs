@@ -90,9 +90,7 @@ namespace Shared.Utility
 
             foreach (var directory in dirInfo.GetDirectories())
             {
-                // Once success is false the short-circuit skips RemoveFolder, so later subfolders
-                // are no longer emptied before the plain Delete below.
-                success = success && RemoveFolder(directory.FullName);
+                success = RemoveFilesInFolder(directory) && success;
 
                 try
                 {
