@@ -59,9 +59,8 @@ namespace Shared.Utility
 
                 _timer = new Timer();
                 _timer.Elapsed += NotifyTriggered;
-                // A new Timer starts at 100 ms, so this gives 100 + interval; for an interval of
-                // 5000 it fires after 5100 ms.
-                _timer.Interval += _interval;
+                _timer.AutoReset = false;
+                _timer.Interval = _interval;
                 _timer.Enabled = true;
             }
         }
