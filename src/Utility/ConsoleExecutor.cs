@@ -22,9 +22,11 @@ namespace Shared.Utility
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            var process = new Process { StartInfo = info };
-            process.Start();
-            return process.StandardOutput.ReadToEnd().TrimEnd(Environment.NewLine.ToCharArray());
+            using (var process = new Process { StartInfo = info })
+            {
+                process.Start();
+                return process.StandardOutput.ReadToEnd().TrimEnd(Environment.NewLine.ToCharArray());
+            }
         }
 
         /// <summary>

@@ -42,9 +42,8 @@ namespace Shared.Utility.Version
             }
 
             var versionAttribute = entryAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
-            // FullName includes version and culture, not just the name. Version is null when the
-            // informational attribute is missing.
-            return new ApplicationVersion(entryAssembly.FullName, versionAttribute?.InformationalVersion);
+            // Version is null when the informational attribute is missing.
+            return new ApplicationVersion(entryAssembly.GetName().Name, versionAttribute?.InformationalVersion);
         }
     }
 }
