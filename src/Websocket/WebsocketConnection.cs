@@ -17,6 +17,7 @@ namespace Shared.Websocket
 
     private readonly bool _useMasking;
     private MemoryStream _memoryStream = new MemoryStream();
+    private MemoryStream _textFragments = new MemoryStream();
     private bool _running = true;
     private DateTime _timeSinceLastPacketReceive = DateTime.UtcNow;
     private DateTime _timeSinceLastPacketSent = DateTime.UtcNow;
@@ -56,7 +57,7 @@ namespace Shared.Websocket
     private void HandlePing(WebsocketFrame frame)
     {
       Shared.Debug.Log.Trace("Received ping message");
-      WebsocketConnectionTransmit.SendPongMessage(Stream, frame.Payload, _useMasking);
+      WebsocketConnectionTransmit.SendPongMessage(Stream, new WebsocketPayload(UnmaskTextIfNeeded(frame)), _useMasking);
       _timeSinceLastPacketSent = DateTime.UtcNow;
     }
 
@@ -69,7 +70,7 @@ namespace Shared.Websocket
     {
       ushort closeReason = 0;
       if (frame.PayloadLength >= sizeof(ushort)) { 
-        closeReason = frame.Payload.Data.ToUInt16(ByteOrder.BigEndian);
+        closeReason = UnmaskTextIfNeeded(frame).ToUInt16(ByteOrder.BigEndian);
       }
       Shared.Debug.Log.Trace( string.Format("Received close message:{0}", closeReason));
       SetStatus(WebsocketStatus.Closed);
@@ -155,8 +156,21 @@ namespace Shared.Websocket
         var payload = ReadPayload(frame);
         frame.Payload = new WebsocketPayload(payload);
 
-        if (frame.Opcode == WebsocketOpcode.Text) {
+        if (frame.Opcode == WebsocketOpcode.Text && frame.IsFin) {
           return OctetsToText(frame);
+        }
+
+        // A longer text comes as a first frame and continuation frames, the last one with FIN set.
+        if (frame.Opcode == WebsocketOpcode.Text || frame.Opcode == WebsocketOpcode.Continuation) {
+          if (frame.Opcode == WebsocketOpcode.Text) {
+            _textFragments = new MemoryStream();
+          }
+          var octets = UnmaskTextIfNeeded(frame);
+          _textFragments.Write(octets, 0, octets.Length);
+          if (frame.IsFin) {
+            return Encoding.UTF8.GetString(_textFragments.ToArray());
+          }
+          continue;
         }
 
         HandleNonTextOpcode(frame);

@@ -9,11 +9,11 @@ namespace Shared.Websocket
     {
       var headers = new HttpHeaderDictionary();
       headers.Add("Upgrade", "websocket");
-      headers.Add("Host", url.Host);
+      headers.Add("Host", url.Authority);
       headers.Add("Connection", "Upgrade");
       headers.Add("Sec-WebSocket-Version", "13");
 
-      key = "dGhlIHNhbXBsZSBub25jZQ==";
+      key = WebsocketHelper.CreateClientKey();
       headers.Add("Sec-WebSocket-Key", key);
 
       if (acceptHeader != null)
