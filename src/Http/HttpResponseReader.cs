@@ -88,21 +88,18 @@ namespace Shared.Http
 			if (size < 0)
 				throw new IOException("Invalid chunk size.");
 
+			// the last chunk is followed by one more \r\n, wait for it too
+			if (size == 0 && _bufferPosition < index + 2 + offset + 2)
+				return null;
+
 			// remove the bits we just used.
 			SkipBuffer(index + 2 + offset); // remove and also + 2 because we want to remove the \r\n too
 
 			// what is our size?
 			if (size == 0)
 			{
-				// this is the last chunk...
-				if (_chunkCount > 0)
-				{
-					if (_bufferPosition != 0)
-					{
-						// remove the first \r\n
-						SkipBuffer(offset);
-					}
-				}
+				// this is the last chunk, remove the \r\n that ends the body
+				SkipBuffer(2);
 				return PayloadIsDone();
 			}
 			// otherwise
@@ -227,6 +224,8 @@ namespace Shared.Http
 				// RFC-2616
 				// HTTP header fields are colon separated.
 				var index = line.IndexOf(':');
+				if (index == -1)
+					continue;
 				var key = line.Substring(0, index).Trim();
 				var value = line.Substring(index + 1).Trim(); // rest of the line is value
 
@@ -242,11 +241,11 @@ namespace Shared.Http
 
 			// read first line
 			var index = input.IndexOf('\n');
-			var firstLine = input.Substring(0, index);
+			var firstLine = index == -1 ? input : input.Substring(0, index);
 			firstLine = firstLine.Trim(); // if we got DOS line endings (also possibly including legacy macintosh line endings)
 
 			// remaining lines are header tags.
-			var dictionary = ParseDictionary(input.Substring(index + 1));
+			var dictionary = ParseDictionary(index == -1 ? string.Empty : input.Substring(index + 1));
 
 			// handle first line of the response
 			var fli = ParseFirstLine(firstLine);
@@ -271,8 +270,7 @@ namespace Shared.Http
 
 			// RFC2616
 			// \r\n\r\n = end of HTTP header. Now the payload is waiting.
-			var dataString = Encoding.UTF8.GetString(bufferCopy, 0, bufferCopy.Length);
-			var indexOfDelimiter = dataString.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+			var indexOfDelimiter = bufferCopy.AsSpan().IndexOf("\r\n\r\n"u8);
 
 			if (indexOfDelimiter != -1)
 			{
@@ -294,7 +292,7 @@ namespace Shared.Http
 				_lastResponse = VerifyHeader(header);
 
 				if (_lastResponse.Version != "HTTP/1.1")
-					return null; // FAIL
+					throw new IOException("Unsupported HTTP version: " + _lastResponse.Version);
 
 				// determine if we should wait for a payload or not.
 

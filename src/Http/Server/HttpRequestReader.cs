@@ -127,6 +127,8 @@ namespace Shared.Http.Server
 				// RFC-2616
 				// HTTP header fields are colon separated.
 				var index = s.IndexOf(':');
+				if (index == -1)
+					continue;
 				var key = s.Substring(0, index).Trim();
 				var value = s.Substring(index + 1).Trim(); // rest of the line is value
 
@@ -144,13 +146,13 @@ namespace Shared.Http.Server
 			// find the end of the first line
 			var index = input.IndexOf('\n');
 
-			var firstLine = input.Substring(0, index);
+			var firstLine = index == -1 ? input : input.Substring(0, index);
 
 			// In case of DOS line endings, we still have a \r on the line since we only split on \n
 			firstLine = firstLine.Trim();
 
 			// remaining lines are header tags.
-			var dictionary = ParseDictionary(input.Substring(index + 1));
+			var dictionary = ParseDictionary(index == -1 ? string.Empty : input.Substring(index + 1));
 
 			// handle first line of the request
 			var fli = ParseFirstLine(firstLine);
@@ -174,8 +176,7 @@ namespace Shared.Http.Server
 
 			// RFC2616
 			// \r\n\r\n = end of HTTP header. Now the payload is waiting.
-			var dataString = Encoding.UTF8.GetString(bufferCopy, 0, bufferCopy.Length);
-			int indexOfDelimiter = dataString.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+			int indexOfDelimiter = bufferCopy.AsSpan().IndexOf("\r\n\r\n"u8);
 
 			if (indexOfDelimiter != -1)
 			{

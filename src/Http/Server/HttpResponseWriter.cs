@@ -12,7 +12,7 @@ namespace Shared.Http.Server
 				return;
 
 			// build the response string.
-			var string_response = string.Format("{0} {1} {2}\n", "HTTP/1.1", response.Code.Code, response.CodeText);
+			var string_response = string.Format("{0} {1} {2}\r\n", "HTTP/1.1", response.Code.Code, response.CodeText);
 
 			// construct the dictionary
 			var dictionary = new HttpHeaderDictionary(response.Headers);

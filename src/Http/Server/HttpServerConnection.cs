@@ -22,6 +22,7 @@ namespace Shared.Http.Server
 		public void Dispose()
 		{
 			_running = false;
+			_stream.Dispose();
 		}
 
 		public void Process()
@@ -36,8 +37,8 @@ namespace Shared.Http.Server
 					// feed it.
 					HttpRequest request = _reader.FeedData(buffer);
 					
-					// if we got a request we try to handle it.
-					if (request != null)
+					// if we got a request we try to handle it, and then any further request already buffered.
+					while (request != null)
 					{
 					    HttpResponse response;
 					    try
@@ -52,6 +53,7 @@ namespace Shared.Http.Server
 					        response = new HttpResponse(headers, new HttpResponseCode(500), "Error", message, "");
 					    }
 					    HttpResponseWriter.WriteResponse(_stream, response);
+					    request = _reader.FeedData(new byte[0]);
 					}
 				}
 			}

@@ -46,7 +46,7 @@ namespace Shared.Websocket.Server
       header.Add("Upgrade", "websocket");
       header.Add("Sec-WebSocket-Accept", result);
 
-      var response = new HttpResponse(header, new HttpResponseCode(101), "Switching Protocols\r", "");
+      var response = new HttpResponse(header, new HttpResponseCode(101), "Switching Protocols", "");
 
       HttpResponseWriter.WriteResponse(Stream, response);
     }
