@@ -36,6 +36,7 @@ namespace Shared.Base.Stream
         public void Dispose()
         {
             Release();
+            _takeEvent.Dispose();
         }
 
         public void Release()

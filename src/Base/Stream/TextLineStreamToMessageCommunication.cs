@@ -12,6 +12,7 @@ namespace Shared.Base.Stream
         private readonly ICommunication _communication;
 
         private string _textBuffer = string.Empty;
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
         public TextLineStreamToMessageCommunication(ICommunication communication)
         {
@@ -41,7 +42,10 @@ namespace Shared.Base.Stream
 
                 // Lines already buffered are returned before this blocks for more bytes.
                 var readData = _communication.Read();
-                _textBuffer += Encoding.UTF8.GetString(readData, 0, readData.Length);
+                // The decoder keeps the bytes of a character split across reads until the rest comes.
+                var chars = new char[_decoder.GetCharCount(readData, 0, readData.Length)];
+                _decoder.GetChars(readData, 0, readData.Length, chars, 0);
+                _textBuffer += new string(chars);
             }
         }
 

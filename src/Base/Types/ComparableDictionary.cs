@@ -31,7 +31,12 @@ namespace Shared.Base.Types {
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            var hash = 0;
+            foreach (var entry in this)
+            {
+                hash += System.HashCode.Combine(entry.Key, entry.Value);
+            }
+            return hash;
         }
     }
 }

@@ -35,7 +35,12 @@ namespace Shared.Base.Types
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            var hash = 0;
+            foreach (var item in this)
+            {
+                hash += item?.GetHashCode() ?? 0;
+            }
+            return hash;
         }
     }
 }

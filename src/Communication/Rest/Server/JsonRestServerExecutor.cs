@@ -27,8 +27,9 @@ namespace Shared.Communication.Rest.Server
         }
 
         /// <summary>
-        /// Returns true when the content type is invalid. A missing charset counts as utf-8. Case
-        /// and spaces around the media type must match exactly, so "Application/JSON" is rejected.
+        /// Returns true when the content type is invalid. A missing charset counts as utf-8, and the
+        /// charset may be in any case. Case and spaces around the media type must match exactly, so
+        /// "Application/JSON" is rejected.
         /// </summary>
         protected override bool IsInvalidContentType(string contentType)
         {
@@ -39,7 +40,7 @@ namespace Shared.Communication.Rest.Server
                 charset = split[1].Trim();
             }
 
-            return split[0] != "application/json" || charset != "charset=utf-8";
+            return split[0] != "application/json" || !string.Equals(charset, "charset=utf-8", StringComparison.OrdinalIgnoreCase);
         }
     }
 }
