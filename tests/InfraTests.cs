@@ -1,19 +1,25 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Shared.Base.Stream;
+using Shared.Base.Stream.Interfaces;
+using Shared.Base.Types;
 using Shared.Communication.JsonRpc;
 using Shared.Communication.JsonRpc.Interfaces;
 using Shared.Communication.JsonRpc.Types;
+using Shared.Communication.Rest.Server;
 using Shared.Communication.Rest.Server.Factory;
 using Shared.Communication.Rest.Server.Factory.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Http;
 using Shared.Http.Exceptions;
 using Shared.Http.Header;
+using Shared.Http.Server;
 using Shared.Openssl;
 using Shared.Openssl.Server;
 using Shared.Websocket;
@@ -74,6 +80,101 @@ namespace Tests
                         new byte[0], new HttpHeaderDictionary()));
                 }
             }
+        }
+
+        [Fact]
+        public void JsonRestTakesTheCharsetInAnyCase()
+        {
+            var headers = new HttpHeaderDictionary();
+            headers.Add("Content-Type", "application/json; charset=UTF-8");
+            var request = new HttpRequest(HttpMethod.Post, headers, new HttpUri("/form/echo"), "{\"Name\":\"a\"}");
+            Assert.Equal(200, new JsonRestServerExecutor(new FormService()).Execute(request).Code.Code);
+        }
+
+        private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
+
+        [Fact]
+        public void RequestReaderCountsHeaderBytes()
+        {
+            var request = new HttpRequestReader().FeedData(Bytes("POST /caf\u00e9 HTTP/1.1\r\nContent-Length: 2\r\n\r\nhi"));
+            Assert.Equal("/caf\u00e9", request.Path.Uri);
+            Assert.Equal("hi", request.Body);
+        }
+
+        [Fact]
+        public void ResponseReaderTakesBareStatusLinesAndWholeChunkedBodies()
+        {
+            var reader = new HttpResponseReader();
+            Assert.Equal(200, reader.FeedData(Bytes("HTTP/1.1 200 OK\r\n\r\n")).Code.Code);
+            Assert.Equal("", reader.FeedData(Bytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n0\r\n\r\n")).Body);
+            // The CRLF that ends the last chunk comes in a later read.
+            Assert.Null(reader.FeedData(Bytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n2\r\nhi\r\n0\r\n")));
+            Assert.Equal("hi", reader.FeedData(Bytes("\r\n")).Body);
+            Assert.Equal("ok", reader.FeedData(Bytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok")).Body);
+        }
+
+        private class ChunkCommunication : ICommunication
+        {
+            public readonly Queue<byte[]> Chunks = new Queue<byte[]>();
+            public void Send(byte[] data) { }
+            public byte[] Read(int extraTimeout = 0) => Chunks.Dequeue();
+            public void Connect(string ipAddress = null) { }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void TextLinesKeepACharacterSplitAcrossReads()
+        {
+            var bytes = Bytes("caf\u00e9\n");
+            var communication = new ChunkCommunication();
+            communication.Chunks.Enqueue(bytes[..4]);
+            communication.Chunks.Enqueue(bytes[4..]);
+            Assert.Equal("caf\u00e9", new TextLineStreamToMessageCommunication(communication).ReadMessage());
+        }
+
+        [Fact]
+        public void ComparableCollectionsWithTheSameContentAreOneKey()
+        {
+            var lists = new HashSet<ComparableList> {new ComparableList(new[] {"a", "b"})};
+            Assert.Contains(new ComparableList(new[] {"b", "a"}), lists);
+            var dictionaries = new HashSet<ComparableDictionary> {new ComparableDictionary(new Dictionary<string, object> {{"k", "v"}})};
+            Assert.Contains(new ComparableDictionary(new Dictionary<string, object> {{"k", "v"}}), dictionaries);
+        }
+
+        [Fact]
+        public void WebsocketHandshakesSendFreshKeys()
+        {
+            var url = new Uri("ws://127.0.0.1/ui");
+            WebsocketRequestHandshake.GenerateWebsocketRequestHandshake(url, null, out var first);
+            WebsocketRequestHandshake.GenerateWebsocketRequestHandshake(url, null, out var second);
+            Assert.NotEqual(first, second);
+        }
+
+        [Fact]
+        public void WebsocketCarriesTextLongerThanOneFrame()
+        {
+            var port = FreePort();
+            var accepted = new TaskCompletionSource<WebsocketServerConnection>();
+            var listener = new TcpSocketListener(port, "websocket test");
+            listener.OnConnectionOpen += communication =>
+            {
+                var connection = new WebsocketServerConnection(communication, "test");
+                connection.Start();
+                accepted.SetResult(connection);
+            };
+            listener.Start();
+            var client = new WebsocketClientConnection(Connect(port), "test");
+            client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/ui"));
+            Assert.True(accepted.Task.Wait(5000));
+
+            // The sender splits this into a 64 KiB frame and a continuation frame.
+            var text = new string('x', 70000);
+            client.SendMessage(text);
+            Assert.Equal(text, accepted.Task.Result.ReadMessage());
+
+            client.Dispose();
+            accepted.Task.Result.Dispose();
+            listener.Dispose();
         }
 
         private class ServerService : IJsonRpcService
