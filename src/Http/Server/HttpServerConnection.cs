@@ -22,7 +22,6 @@ namespace Shared.Http.Server
 		public void Dispose()
 		{
 			_running = false;
-			_stream.Dispose();
 		}
 
 		public void Process()
