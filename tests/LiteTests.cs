@@ -23,6 +23,7 @@ namespace Tests
     { 'name': 'Lab', 'id': '9a3f1e2d-7c6b-4d5a-8e9f-0a1b2c3d4e02', 'gateways': [ { 'name': 'gw-lab' } ],
       'entitlementBasedRouting': true, 'gatewayRoutes': [ '10.2.5.0/24' ], 'allocatedIp': { 'v4': '100.64.2.10' } }
   ],
+  'dnsServers': [ '10.1.0.53' ], 'dnsSearchDomains': [ 'office.example', 'dns.server.10.1.0.53' ],
   'installer': '#!/bin/sh\necho installed > $(dirname $0)/../installed\n'
 }";
 
@@ -49,6 +50,8 @@ namespace Tests
                                                      controller.Log().Contains("gateway Lab/gw-lab login accepted: user alice"), 10000));
                 // The gateway's ROUTES packet reached the site through the proxy's control callback.
                 Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(client.Output.ToString(), "route 10.2.5.0/24 via gateway [0-9]"), 10000), client.OutputTail());
+                // A mapped search domain without a domain part is taken whole.
+                Assert.True(SpinWait.SpinUntil(() => client.Output.ToString().Contains("DNS rewriter: servers '10.1.0.53', domains 'office.example,dns.server.10.1.0.53'"), 10000), client.OutputTail());
 
                 ui.Rpc.Notification("logout");
                 ui.WaitForModel(m => (string)m["view"] == "login");

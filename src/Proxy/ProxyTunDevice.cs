@@ -745,7 +745,7 @@ namespace Shared.Proxy
                                     periods++;
                                 }
                                 gw = domain.Substring(idx + 1);
-                                Log.Info("DNS Server: " + domain.Substring(dnsStart, idx - dnsStart) + " will be used for DNS Search Domain: " + gw);
+                                Log.Info("DNS Server: " + domain.Substring(dnsStart, (idx == -1 ? domain.Length : idx) - dnsStart) + " will be used for DNS Search Domain: " + gw);
                             }
                             else
                             {
