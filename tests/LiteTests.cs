@@ -1,9 +1,21 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Shared.Client.Logic.Components.TunDriver.Contracts;
 using Shared.Communication.Rpc;
+using Shared.Proxy;
+using Shared.Utility.Json;
+using Shared.Vpn;
 using Xunit;
 
 namespace Tests
@@ -21,7 +33,7 @@ namespace Tests
     { 'name': 'Office', 'id': '0b8e7d4c-2f6a-4b1e-8c3d-5a6f7e8d9c01', 'gateways': [ { 'name': 'gw-office' } ],
       'routes': [ '10.1.0.0/16' ], 'allocatedIp': { 'v4': '100.64.1.10' } },
     { 'name': 'Lab', 'id': '9a3f1e2d-7c6b-4d5a-8e9f-0a1b2c3d4e02', 'gateways': [ { 'name': 'gw-lab' } ],
-      'entitlementBasedRouting': true, 'gatewayRoutes': [ '10.2.5.0/24' ], 'allocatedIp': { 'v4': '100.64.2.10' } }
+      'entitlementBasedRouting': true, 'gatewayRoutes': [ '10.2.5.0/24', '2001:db8:5::/48' ], 'allocatedIp': { 'v4': '100.64.2.10', 'v6': 'fd00:2::10' } }
   ],
   'dnsServers': [ '10.1.0.53' ], 'dnsSearchDomains': [ 'office.example', 'dns.server.10.1.0.53' ],
   'installer': '#!/bin/sh\necho installed > $(dirname $0)/../installed\n'
@@ -50,6 +62,7 @@ namespace Tests
                                                      controller.Log().Contains("gateway Lab/gw-lab login accepted: user alice"), 10000));
                 // The gateway's ROUTES packet reached the site through the proxy's control callback.
                 Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(client.Output.ToString(), "route 10.2.5.0/24 via gateway [0-9]"), 10000), client.OutputTail());
+                Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(client.Output.ToString(), "route 2001:db8:5::/48 via gateway [0-9]"), 10000), client.OutputTail());
                 // A mapped search domain without a domain part is taken whole.
                 Assert.True(SpinWait.SpinUntil(() => client.Output.ToString().Contains("DNS rewriter: servers '10.1.0.53', domains 'office.example,dns.server.10.1.0.53'"), 10000), client.OutputTail());
 
@@ -74,6 +87,92 @@ namespace Tests
                 Assert.Throws<RpcException>(() => ui.Rpc.Request<object>("respondClientUpdate", "no-such-id"));
                 Assert.DoesNotContain("GET /download/installer.sh", controller.Log());
                 Assert.False(Directory.Exists(Path.Combine(client.DataFolder, "installer")));
+            }
+        }
+
+        /// <summary>A gateway on loopback for the proxy device in this process: TLS only; notes each tunnel opened and closed.</summary>
+        private static TcpListener StartGateway(BlockingCollection<string> events, out string caPem)
+        {
+            var ca = ShimTests.MakeCa("Gateway CA");
+            var key = RSA.Create(2048);
+            var cert = ShimTests.Issue(ca, "gateway", key).CopyWithPrivateKey(key);
+            caPem = ca.ExportCertificatePem();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    _ = Task.Run(async () =>
+                    {
+                        using var ssl = new SslStream(client.GetStream());
+                        try
+                        {
+                            await ssl.AuthenticateAsServerAsync(cert);
+                            events.Add("opened");
+                            while (await ssl.ReadAsync(new byte[4096]) > 0)
+                            {
+                            }
+                        }
+                        catch (IOException)
+                        {
+                        }
+                        events.Add("closed");
+                    });
+                }
+            });
+            return listener;
+        }
+
+        private static string Deployment(int port, params string[] routes) =>
+            Serializer.ToJson(new VpnDeployment
+            {
+                Sites = { new VpnSite("Office", "100.64.1.10", null, routes.ToList(),
+                    new List<VpnGateway> { new VpnGateway { Id = "gw-office", Hostname = "127.0.0.1", Port = port, Protocol = "tls", Weight = 1 } },
+                    new List<string>(), null, false) }
+            });
+
+        private static ProxyTunDevice NewDevice() =>
+            new ProxyTunDevice(null, "localhost", (ushort)ClientProcess.FreePort(), (ushort)ClientProcess.FreePort(), 1);
+
+        [Fact]
+        public void ControlMessageToASiteWithoutTunnelIsAControlChannelError()
+        {
+            using (var device = NewDevice())
+            {
+                var errors = new List<string>();
+                device.OnControlChannelErrorReceived += errors.Add;
+                var message = new TunDriverControlChannelMessageContract { SiteId = "Office", Message = JObject.Parse("{'jsonrpc':'2.0','method':'ping'}") };
+                // Nothing deployed yet, then a site whose gateway does not answer.
+                device.SendControlChannelMessage(message);
+                device.Deploy(Deployment(ClientProcess.FreePort(), "10.1.0.0/16"), "", "");
+                device.SendControlChannelMessage(message);
+                Assert.Equal(new[] { "Office", "Office" }, errors);
+            }
+        }
+
+        [Fact]
+        public void NewDeploymentClosesTheTunnelsOfTheOldOne()
+        {
+            var events = new BlockingCollection<string>();
+            var gateway = StartGateway(events, out var ca);
+            var port = ((IPEndPoint)gateway.LocalEndpoint).Port;
+            try
+            {
+                using (var device = NewDevice())
+                {
+                    device.Deploy(Deployment(port, "10.1.0.0/16"), "", ca);
+                    Assert.True(events.TryTake(out var first, 10000));
+                    Assert.Equal("opened", first);
+                    device.Deploy(Deployment(port, "10.1.0.0/16", "10.3.0.0/16"), "", ca);
+                    var next = new[] { events.Take(new CancellationTokenSource(10000).Token), events.Take(new CancellationTokenSource(10000).Token) };
+                    Assert.Equal(new[] { "closed", "opened" }, next.OrderBy(e => e));
+                }
+            }
+            finally
+            {
+                gateway.Stop();
             }
         }
     }

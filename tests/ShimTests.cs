@@ -23,7 +23,7 @@ namespace Tests
     /// </summary>
     public class ShimTests
     {
-        private static X509Certificate2 MakeCa(string name)
+        internal static X509Certificate2 MakeCa(string name)
         {
             var request = new CertificateRequest("CN=" + name, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
@@ -31,7 +31,7 @@ namespace Tests
             return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         }
 
-        private static X509Certificate2 Issue(X509Certificate2 ca, string subject, RSA key, Action<CertificateRequest> extend = null)
+        internal static X509Certificate2 Issue(X509Certificate2 ca, string subject, RSA key, Action<CertificateRequest> extend = null)
         {
             var request = new CertificateRequest("CN=" + subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             extend?.Invoke(request);

@@ -239,10 +239,11 @@ namespace Shared.Proxy
 
                 // While a redeploy or restart is running, sites are torn down on purpose, so a
                 // close must not start a competing reconnect.
+                // ReconnectSite pauses, so it runs on its own thread and not on the proxy's.
                 if (!vpn.IsRedeploying && site != null)
                 {
                     Log.Info("Vpn Site '" + site.Name + "' closed. Reconnecting.");
-                    vpn.ReconnectSite(site);
+                    new Thread(() => vpn.ReconnectSite(site)) { IsBackground = true }.Start();
                 }
             }
         }
@@ -371,8 +372,13 @@ namespace Shared.Proxy
 
             // still the bug - but this time only when the gateway ips change
             // DNS Search domains are not part of VpnDeployment
+            // A renewed certificate or CA is kept for later connects without a redeploy.
             if (newDeployment.Equals(_vpnDeployment))
+            {
+                _p12 = p12;
+                _ca = ca;
                 return;
+            }
 
             // _redeploying suppresses close-triggered reconnects in VpnProxySiteClose. It is
             // always cleared in finally, even if Redeploy throws.
@@ -404,9 +410,13 @@ namespace Shared.Proxy
             // Remove tokens content from log
             contractJson = Regex.Replace(contractJson, "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             bool isSend = false;
-            lock(_vpnDeployment.Sites)
+            VpnProxySite site;
+            lock(_vpnProxySites)
             {
-                VpnProxySite site = _vpnProxySites[contract.SiteId];
+                _vpnProxySites.TryGetValue(contract.SiteId, out site);
+            }
+            if (site != null)
+            {
                 Log.Debug("SendToServer / " + site.Name + " : " + contractJson);
                 isSend = site.SendTo(Serializer.ToJson(contract.Message), true);
             }
@@ -517,7 +527,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
             }
 
@@ -569,12 +582,19 @@ namespace Shared.Proxy
             string newIp6 = null;
 
             _keepConnecting = true;
-            // A reset drops every gateway registered by an earlier deployment before the new sites
-            // are added.
+            // A reset drops every gateway registered by an earlier deployment, and their tunnels
+            // are closed, before the new sites are added.
             if(_vpnProxySites.Count > 0)
             {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    foreach (VpnProxySite oldSite in _vpnProxySites.Values)
+                    {
+                        oldSite.CloseTunnel(false);
+                    }
+                    _vpnProxySites.Clear();
+                }
             }
             foreach (VpnSite site in _vpnDeployment.Sites)
             {
