@@ -392,10 +392,10 @@ namespace Shared.Proxy
         private static bool IsIP6Routeable(byte[] addr)
         {
             byte first = addr[0];
-            // Check for ff00::/8 Multicast, fe80::/10 Link Local, 2001::/16 and 2002::/16 RFC 4773
+            // Check for ff00::/8 Multicast, fe80::/10 Link Local, 2001::/23 RFC 4773 and 2002::/16
             if (first == 0xff ||
                 (first == 0xfe && ((addr[1] & 0xC0) == 0x80)) ||
-                (first == 0x20 && (addr[1] == 0x01 || addr[1] == 0x02)))
+                (first == 0x20 && ((addr[1] == 0x01 && (addr[2] & 0xFE) == 0) || addr[1] == 0x02)))
                 return false;
             // After the loop, i is the index of the first nonzero byte. 16 means :: and 15 with a
             // final byte of 1 means ::1.
@@ -699,9 +699,10 @@ namespace Shared.Proxy
                             _currentVpnGateway.AppsUnhealthy = GetUInt32(packet, 9);
                             _currentVpnGateway.AppsHealthTime = DateTime.Now;
                             Log.Info($"[{_currentVpnGateway.Id}] Got AppHealth {_currentVpnGateway.AppsUnhealthy}/{_currentVpnGateway.AppsTotal}");
+                            // This runs on the proxy's thread, which ReconnectSite must not pause.
                             if (!CheckAppHealth())
                             {
-                                _tun.ReconnectSite(this);
+                                new System.Threading.Thread(() => _tun.ReconnectSite(this)) { IsBackground = true }.Start();
                             }
                         }
                         else
