@@ -130,6 +130,7 @@ namespace Shared.Proxy
             //Try and download content directly
             if (_proxyAutoConfigUrl != string.Empty && _proxyAutoConfigEnabled)
             {
+                HttpWebResponse wpadResponse = null;
                 try
                 {
                     var wpadRequest = (HttpWebRequest)WebRequest.Create(_proxyAutoConfigUrl);
@@ -138,7 +139,7 @@ namespace Shared.Proxy
                     wpadRequest.AllowAutoRedirect = true;
                     wpadRequest.MaximumAutomaticRedirections = 3;
 
-                    var wpadResponse = (HttpWebResponse)wpadRequest.GetResponse();
+                    wpadResponse = (HttpWebResponse)wpadRequest.GetResponse();
                     var stream = wpadResponse.GetResponseStream();
 
                     var sr = new StreamReader(stream, Encoding.UTF8);
@@ -150,13 +151,15 @@ namespace Shared.Proxy
                     {
                         rawText = thePage;
                     }
-
-                    // Not reached if reading throws, in which case the response is left open.
-                    wpadResponse.Close();
                 }
                 catch (Exception e)
                 {
                     Log.Warn("Couldn't get the current PAC script content - " + e.Message);
+                }
+                finally
+                {
+                    // Also reached when reading throws, so the response is never left open.
+                    wpadResponse?.Close();
                 }
             }
             else if (TotalProxies > 1)

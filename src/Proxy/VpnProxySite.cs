@@ -759,15 +759,15 @@ namespace Shared.Proxy
         }
 
         /// <summary>
-        /// Routes missing from the new set are removed, and new ones are added unless they are
-        /// already among the static Routes. The new list then replaces the old one, so a static
-        /// route is never added twice.
+        /// Routes missing from the new set are removed unless they are among the static Routes,
+        /// and new ones are added unless they are already among the static Routes. The new list
+        /// then replaces the old one, so a static route is never added twice.
         /// </summary>
         private void UpdateDynamicRoutes(List<string> routes)
         {
             foreach (string route in _dynamicRoutes)
             {
-                if (!routes.Exists(x => x.Equals(route)))
+                if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug("Route " + route + " was removed, removing from SdpProxy");
                     _tun.RemoveSiteRoute((long)ProxySiteId, route);
