@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Shared.Base.Stream.Interfaces;
+using Shared.Client.App.Connection;
+using Shared.Client.App.Connection.Interfaces;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Communication.Rpc;
 using Xunit;
 
@@ -89,6 +96,34 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A UI connection in memory: the test adds what the UI sends, and completing it closes the connection.
+        /// </summary>
+        private class UiPipe : ITextMessageCommunication
+        {
+            public readonly BlockingCollection<string> Incoming = new BlockingCollection<string>();
+            public void SendMessage(string message) { }
+            public string ReadMessage() => Incoming.TryTake(out var message, -1) ? message : null;
+            public void Dispose() => Incoming.CompleteAdding();
+        }
+
+        [Fact]
+        public void AUiThatLeavesBeforeReadyLetsTheNextBecomeMain()
+        {
+            var handler = new LiveAppHandler(new ActionCenter(ClientType.Full), false);
+            var left = new UiPipe();
+            left.Incoming.CompleteAdding();
+            var creation = Task.Run(() => handler.CreateLiveApp(left));
+            Assert.True(creation.Wait(5000));
+            Assert.Null(creation.Result);
+
+            var ui = new UiPipe();
+            ui.Incoming.Add("{\"jsonrpc\":\"2.0\",\"method\":\"ready\",\"params\":[\"legacy\",null]}");
+            Assert.True(((ILiveApp)handler.CreateLiveApp(ui)).IsMainConnection);
+            handler.Dispose();
+            ui.Dispose();
+        }
+
         [Fact]
         public void LegacyUiGetsTheModelThroughSimpleSync()
         {
@@ -99,6 +134,8 @@ namespace Tests
                 var model = ui.WaitForModel(m => m["status"] != null);
                 var status = ui.Rpc.Request<JObject>("getStatus");
                 Assert.Equal((string)model["status"], (string)status["status"]);
+                // Before sign-in there are no site connections to reinitialize.
+                Assert.Null(ui.Rpc.Request<object>("reinitializeConnections"));
             }
         }
     }

@@ -88,6 +88,14 @@ namespace Shared.Client.App.Connection
 			}
 			catch (IOException)
 			{
+				// A connection lost before ready gives the main slot back for the next connection.
+				if (isReallyMainConnection)
+				{
+					lock (_connections)
+					{
+						_mainConnectionAvailable = true;
+					}
+				}
 				return null;
 			}
 
@@ -100,9 +108,9 @@ namespace Shared.Client.App.Connection
 			var communicationFormat = new LiveAppCreationCommunication(appFactory, communication, isReallyMainConnection);
 			try
 			{
-				// Blocks on Result, so failures arrive wrapped in an AggregateException, not as a
-				// bare IOException.
-				return communicationFormat.CreateReadyTask().Result;
+				// GetResult rethrows the IOException of a lost connection bare, not wrapped in an
+				// AggregateException.
+				return communicationFormat.CreateReadyTask().GetAwaiter().GetResult();
 			}
 			catch (Exception e)
 			{

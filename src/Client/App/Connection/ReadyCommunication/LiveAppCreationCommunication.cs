@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading.Tasks;
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.App.Connection.Interfaces;
@@ -24,11 +25,12 @@ namespace Shared.Client.App.Connection.ReadyCommunication
             var liveAppCreationRpcService = new LiveAppCreationRpcService(this);
             _readyRpc = new JsonRpcWorker(liveAppCreationRpcService, communication, "UI Ready worker", isMainConnection);
             _readyTaskSource = new TaskCompletionSource<ILiveApp>();
+            _readyRpc.OnDisconnected += () => _readyTaskSource.TrySetException(new IOException("Connection lost before ready."));
         }
 
         /// <summary>
-        /// Starts listening. The returned task completes only when CreateLiveApp runs after a ready
-        /// call.
+        /// Starts listening. The returned task completes when CreateLiveApp runs after a ready
+        /// call, and fails with an IOException when the connection is lost first.
         /// </summary>
         public Task<ILiveApp> CreateReadyTask()
         {
