@@ -291,8 +291,17 @@ namespace Shared.Client.Logic
             _siteStatusProvider?.Dispose();
             Shutdown();
             _tokenProvider.OnClaimsTokenUpdated -= TokenProviderOnClaimsTokenUpdated;
+            _tokenProvider.OnEntitlementTokensUpdated -= TokenProviderOnEntitlementTokenUpdated;
+            _actionCenterProvider.OnShutdown -= HandleOnShutdown;
             _actionCenterProvider.OnLogout -= HandleOnLogout;
             _actionCenterProvider.OnReady -= HandleOnReady;
+            _actionCenterProvider.OnWipeData -= HandleOnWipeData;
+            _actionCenterProvider.OnSettingsUpdated -= HandleOnSettingsUpdate;
+            _actionCenterProvider.OnEncodedMimeUrlInvoked -= HandleOnEncodedMimeUrlInvoked;
+            _actionCenterProvider.OnLocaleInvoked -= HandleOnLocaleInvoked;
+            _actionCenterProvider.OnReinitializeConnections -= HandleOnReinitializeConnections;
+            _actionCenterProvider.OnConfirmVersionUpdateInvoked -= HandleOnConfirmVersionUpdateInvoked;
+            _actionCenterProvider.OnCleanUpState -= ActionCenterProviderOnCleanUpState;
             Log.Debug("Dispose finished");
         }
 
@@ -571,20 +580,22 @@ namespace Shared.Client.Logic
         /// </summary>
         private void UpdateToQueuedState()
         {
-            if (_queuedState == null)
+            var queuedState = _queuedState;
+            if (queuedState == null)
             {
                 return;
             }
 
-            Log.Debug($"Queued state '{_queuedState}']");
+            Log.Debug($"Queued state '{queuedState}']");
 
-            if (_queuedState is DisconnectingState)
+            if (queuedState is DisconnectingState)
             {
                 _actionCenterProvider.CleanUp();
             }
 
-            UpdateInternalState(_queuedState);
-            _queuedState = null;
+            UpdateInternalState(queuedState);
+            // Cleared only if no other state was queued meanwhile, which is then applied next pass.
+            Interlocked.CompareExchange(ref _queuedState, null, queuedState);
         }
 
         /// <summary>
@@ -680,7 +691,8 @@ namespace Shared.Client.Logic
         {
             Log.Info("Site connections will be reinitialized.");
 
-            _tunDriverLogic.ReinitializeConnections();
+            // Outside a signed-in session there is no TUN driver logic and nothing to reinitialize.
+            _tunDriverLogic?.ReinitializeConnections();
 
             if (_internalState is LoggedInState loggedInState)
             {
