@@ -1,3 +1,4 @@
+using Shared.Client.App.Connection.LiveApps.Legacy.Contracts;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Xunit;
@@ -20,6 +21,13 @@ namespace Tests
             Assert.True(task.Result);
 
             Assert.False(new DisplayMessageAction("x").CreateCompletionTask(50).Result);
+        }
+
+        [Fact]
+        public void OneTimePinFilledInByTheUiIsNotWrittenOut()
+        {
+            var answer = new LiveOtpActionContract("Second factor please", null, false, false) { Pin = "482913" };
+            Assert.DoesNotContain("482913", answer.ToString());
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Client.App.Connection.LiveAppCreation;
 using Shared.Client.App.Connection.LiveApps.Legacy.Contracts;
@@ -61,16 +62,14 @@ namespace Shared.Client.App.Connection.LiveApps.Legacy
 		}
 
 		/// <summary>
-		/// Static and not locked, so ids are unique only while one logic per process calls this, as
-		/// the comment below notes.
+		/// Static and incremented atomically, so ids stay unique across the logics of all UI
+		/// connections.
 		/// </summary>
 		private static int _uniqueId = 0;
 
 		private static string GenerateNewId()
 		{
-			// we only use one logic per process
-			_uniqueId++;
-			return _uniqueId.ToString();
+			return Interlocked.Increment(ref _uniqueId).ToString();
 		}
 
 		public void Ready()
@@ -81,17 +80,25 @@ namespace Shared.Client.App.Connection.LiveApps.Legacy
 
 		public LiveUiContract GetStatus()
 		{
-			return CreateLiveUiContract();
+			// Under the push lock, as building the contract registers ids in the map.
+			lock (_lock)
+			{
+				return CreateLiveUiContract();
+			}
 		}
 
 		private IAction FindAction(string id)
 		{
 			IAction action;
 
-			if (!_actionToUi.GetObjectFromId(id, out action))
+			// The map is read under the push lock that guards its writes.
+			lock (_lock)
 			{
-				// An unknown id throws, so the null check in CancelTask never applies.
-				throw new Exception("Could not find task:" + id);
+				if (!_actionToUi.GetObjectFromId(id, out action))
+				{
+					// An unknown id throws, so the null check in CancelTask never applies.
+					throw new Exception("Could not find task:" + id);
+				}
 			}
 			return action;
 		}
@@ -105,7 +112,8 @@ namespace Shared.Client.App.Connection.LiveApps.Legacy
 
 		public void FeedTask(string id, JContainer contract)
 		{
-			Log.Trace($"[FeedTask: id '{id}', result '{contract}']");
+			// The result is not logged, as it can hold a one-time PIN or a password.
+			Log.Trace($"[FeedTask: id '{id}']");
 			IAction task = FindAction(id);
 		
 			try

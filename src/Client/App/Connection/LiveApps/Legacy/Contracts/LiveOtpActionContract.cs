@@ -33,11 +33,10 @@ namespace Shared.Client.App.Connection.LiveApps.Legacy.Contracts {
         }
 
         /// <summary>
-        /// Prints only Pin, not the base message, so the PIN shows up wherever this object is
-        /// logged.
+        /// The PIN is masked, so it does not show up wherever this object is logged.
         /// </summary>
         public override string ToString() {
-            return "Pin: " + Pin;
+            return "Pin: *****";
         }
     }
 }
