@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Client.App.Interfaces;
 
@@ -66,7 +67,18 @@ namespace Shared.Client.Logic.IdentityProviders
                 case "Shared.Client.Types.Provider.ProviderType":
                     return typeof(ProviderType_BackwardCompatiblity);
                 default:
-                    return Assembly.GetExecutingAssembly().GetType(typeName);
+                    // Only the types a stored provider is made of are bound; any other type is
+                    // refused rather than left to the formatter's own resolution.
+                    var type = Assembly.GetExecutingAssembly().GetType(typeName);
+                    if (type != null && (typeof(IdentityProvider).IsAssignableFrom(type) || type == typeof(SecureCertificate)))
+                    {
+                        return type;
+                    }
+                    if (typeName == typeof(Guid).FullName)
+                    {
+                        return typeof(Guid);
+                    }
+                    throw new SerializationException($"Type '{typeName}' is not a part of a stored provider");
             }
         }
     }
