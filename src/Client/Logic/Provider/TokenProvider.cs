@@ -55,7 +55,10 @@ namespace Shared.Client.Logic.Provider
         /// </summary>
         public void CleanUp()
         {
-            RevocationTime.Clear();
+            lock (RevocationTime)
+            {
+                RevocationTime.Clear();
+            }
             ClaimsToken = null;
             AuthorizationData = null;
         }
@@ -114,12 +117,16 @@ namespace Shared.Client.Logic.Provider
         /// </summary>
         public int GetRevocationTime(string tokenId)
         {
-            if (!RevocationTime.TryGetValue(tokenId, out var dateTime))
+            DateTime dateTime;
+            lock (RevocationTime)
             {
-                return 0;
-            }
+                if (!RevocationTime.TryGetValue(tokenId, out dateTime))
+                {
+                    return 0;
+                }
 
-            RevocationTime.Remove(tokenId);
+                RevocationTime.Remove(tokenId);
+            }
             return (int)(dateTime - DateTime.Now).TotalSeconds;
         }
 
