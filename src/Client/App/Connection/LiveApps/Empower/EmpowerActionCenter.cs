@@ -68,6 +68,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             ActionCenter.OnConnectionStatus -= CurrentViewUpdated;
             ActionCenter.OnSitesUpdated -= SitesUpdated;
             ActionCenter.OnSendCurrentState -= SendState;
+            ActionCenter.OnAppShortcutsUpdated -= AppShortcutsUpdated;
             ActionCenter.OnTunDriverSettingsChanged -= TunSettingsUpdated;
         }
 

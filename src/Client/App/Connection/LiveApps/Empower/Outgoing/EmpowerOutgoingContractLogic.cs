@@ -124,15 +124,14 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
         /// </summary>
         private void SendModel()
         {
-            _appModel.View = _empowerActionCenter.CurrentView;
-            var viewAction = _empowerActionCenter.ViewAction;
-
-            // The contract is built outside the lock; only the compare-and-send step is
-            // serialized, so two callers cannot both send the same model.
-            var appModelContract = CreateAppModel(viewAction, _appModel);
-
+            // The contract is built, compared and sent under one lock, so two callers cannot both
+            // send the same model, nor one send a model older than the last one sent.
             lock (_modelLock)
             {
+                _appModel.View = _empowerActionCenter.CurrentView;
+                var viewAction = _empowerActionCenter.ViewAction;
+                var appModelContract = CreateAppModel(viewAction, _appModel);
+
                 // Skips sending when the serialized contract equals the last one sent, so repeated
                 // events with unchanged data produce no traffic.
                 if (CompareJson(appModelContract, _lastSetModelContract))

@@ -140,7 +140,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
                 // The current view is checked first so a screen that is already showing satisfies
                 // the condition without waiting for an update.
                 var currentViewAction = actionCenter.ViewAction;
-                if (conditionAction(actionCenter.ViewAction))
+                if (conditionAction(currentViewAction))
                 {
                     taskCompletionSource.TrySetResult(new Tuple<bool, IViewAction>(true, currentViewAction));
                     return;

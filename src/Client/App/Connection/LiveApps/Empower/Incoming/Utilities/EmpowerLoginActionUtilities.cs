@@ -64,7 +64,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
             controlerUrlAction.ControllerUrlDisplayString = url;
             if (!ProcessActionSubmit(controlerUrlAction, out jsonRpcResult))
             {
-                var errorMessage = GetValidationError(viewAction);
+                var errorMessage = GetValidationError(controlerUrlAction);
                 Log.Warn($"Controller could not be reached. '{errorMessage}'");
                 jsonRpcResult = EmpowerJsonRpcResult.CreateErrorWithCustomMessage(errorMessage);
                 return false;
@@ -103,7 +103,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
 
             if (!ProcessActionSubmit(identityProviderLoginAction, out jsonRpcResult))
             {
-                var errorMessage = GetValidationError(viewAction);
+                var errorMessage = GetValidationError(identityProviderLoginAction);
                 Log.Warn($"Could not connect using IDP. '${errorMessage}'");
                 jsonRpcResult = EmpowerJsonRpcResult.CreateErrorWithCustomMessage(DisplayMessages.LoginValidationFailed);
                 return false;
@@ -182,7 +182,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
 
             if (!ProcessActionSubmit(identityProviderLoginAction, out jsonRpcResult))
             {
-                var errorMessage = GetError(viewAction);
+                var errorMessage = GetError(identityProviderLoginAction);
                 Log.Warn($"Could not connect using IDP '${errorMessage}'");
                 jsonRpcResult = EmpowerJsonRpcResult.CreateErrorWithCustomMessage(errorMessage);
                 return false;
