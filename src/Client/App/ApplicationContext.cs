@@ -27,16 +27,17 @@ namespace Shared.Client.App
 
 		public virtual void Dispose()
 		{
-			if(_businessLogic == null)
+			// Taken once, so the logic thread and this call never both dispose it.
+			var businessLogic = Interlocked.Exchange(ref _businessLogic, null);
+			if(businessLogic == null)
 			{
 				return;
 			}
 
 			// Shutdown comes before Dispose so the logic can stop before its resources are
 			// released.
-			_businessLogic?.Shutdown();
-			_businessLogic?.Dispose();
-			_businessLogic = null;
+			businessLogic.Shutdown();
+			businessLogic.Dispose();
 		}
 
 		protected void ShutdownBusinessLogic()
@@ -56,7 +57,7 @@ namespace Shared.Client.App
 			_businessLogicThread = LongThread.Run(() =>
 			{
 				_businessLogic.Start();
-				_businessLogic?.Dispose();
+				Interlocked.Exchange(ref _businessLogic, null)?.Dispose();
 				Log.Debug("BusinessLogic Thread ended");
 			}, "Business Logic");
 		}

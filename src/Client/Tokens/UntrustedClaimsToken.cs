@@ -85,8 +85,8 @@ namespace Shared.Client.Tokens
 
 		protected bool Equals(UntrustedClaimsToken other)
 		{
-			// Equality compares the contents, but GetHashCode uses the dictionary reference, so
-			// two equal tokens can give different hash codes.
+			// Equality compares the contents, and GetHashCode uses the claim count, so equal
+			// tokens give equal hash codes.
 			return other.Plain.ContentEquals(Plain);
 		}
 
@@ -94,7 +94,7 @@ namespace Shared.Client.Tokens
 		{
 			unchecked
 			{
-				return (Plain != null ? Plain.GetHashCode() : 0);
+				return (Plain != null ? Plain.Count : 0);
 			}
 		}
 	}
