@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Xunit;
 
 namespace Tests
@@ -43,6 +44,23 @@ namespace Tests
                     Thread.Sleep(200);
                 }
                 Assert.Equal("installed\n", File.ReadAllText(marker));
+            }
+        }
+
+        [Fact]
+        public void MalformedUpdateAddressDoesNotBlockTheNextDownload()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            try
+            {
+                var downloader = new FileDownloader(folder);
+                Assert.Throws<UriFormatException>(() => downloader.Download("installer.sh"));
+                // The next address is tried, not turned away as a download in progress.
+                Assert.Throws<UriFormatException>(() => downloader.Download("installer.sh"));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
 

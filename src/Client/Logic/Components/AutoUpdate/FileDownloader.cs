@@ -98,7 +98,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 return;
             }
 
-            _downloading = true;
             var downloadDestinationPath = _downloadDestinationPath;
             var directionPath = new DirectoryInfo(downloadDestinationPath);
             if (!directionPath.Exists)
@@ -110,7 +109,17 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             var downloadFileName = new Uri(url).LocalPath;
             downloadDestinationPath = Path.Combine(downloadDestinationPath, Path.GetFileName(downloadFileName));
             Log.Info($"Starting downloading package to '{downloadDestinationPath}' from '{url}'.");
-            DownloadFile(url, downloadDestinationPath);
+            _downloading = true;
+            try
+            {
+                DownloadFile(url, downloadDestinationPath);
+            }
+            catch
+            {
+                // A download that failed to start does not block the next one.
+                _downloading = false;
+                throw;
+            }
         }
 
         /// <summary>
