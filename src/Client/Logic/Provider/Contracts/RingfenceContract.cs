@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Logic.Provider.Contracts
@@ -21,12 +22,13 @@ namespace Shared.Client.Logic.Provider.Contracts
         public List<string> Ports { get; set; }
 
         /// <summary>
-        /// Hosts and Ports are compared by reference, so two lists with the same items are not
-        /// equal.
+        /// Hosts and Ports are compared by content and in order.
         /// </summary>
         private bool Equals(RingfenceContract other)
         {
-            return string.Equals(Name, other.Name) && string.Equals(Action, other.Action) && string.Equals(Protocol, other.Protocol) && string.Equals(Direction, other.Direction) && Equals(Hosts, other.Hosts) && Equals(Ports, other.Ports);
+            return string.Equals(Name, other.Name) && string.Equals(Action, other.Action) && string.Equals(Protocol, other.Protocol) && string.Equals(Direction, other.Direction) &&
+                   (Hosts == other.Hosts || Hosts != null && other.Hosts != null && Hosts.SequenceEqual(other.Hosts)) &&
+                   (Ports == other.Ports || Ports != null && other.Ports != null && Ports.SequenceEqual(other.Ports));
         }
 
         public override bool Equals(object obj)
@@ -49,8 +51,8 @@ namespace Shared.Client.Logic.Provider.Contracts
                 hashCode = (hashCode * 397) ^ (Action != null ? Action.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Protocol != null ? Protocol.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Direction != null ? Direction.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Hosts != null ? Hosts.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Ports != null ? Ports.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Hosts != null ? Hosts.Aggregate(0, (h, host) => (h * 397) ^ (host?.GetHashCode() ?? 0)) : 0);
+                hashCode = (hashCode * 397) ^ (Ports != null ? Ports.Aggregate(0, (h, port) => (h * 397) ^ (port?.GetHashCode() ?? 0)) : 0);
                 return hashCode;
             }
         }

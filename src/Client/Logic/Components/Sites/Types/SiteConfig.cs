@@ -83,7 +83,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
         /// </summary>
         private bool Equals(Site other)
         {
-            return string.Equals(Id, other.Id) && AllocatedIpv4 == other.AllocatedIpv4  && AllocatedIpv6 == other.AllocatedIpv6 && ExcludedRoutes.SequenceEqual(other.ExcludedRoutes)  && Gateways.SequenceEqual(other.Gateways)  && EntitlementBasedRouting == other.EntitlementBasedRouting  && Routes.SequenceEqual(other.Routes);
+            return string.Equals(Id, other.Id) && AllocatedIpv4 == other.AllocatedIpv4  && AllocatedIpv6 == other.AllocatedIpv6 && ExcludedRoutes.SequenceEqual(other.ExcludedRoutes)  && Gateways.SequenceEqual(other.Gateways)  && EntitlementBasedRouting == other.EntitlementBasedRouting  && Routes.SequenceEqual(other.Routes) && Equals(SpaConfigWithMode, other.SpaConfigWithMode);
         }
 
         public override bool Equals(object obj)
@@ -104,10 +104,10 @@ namespace Shared.Client.Logic.Components.Sites.Types
                 int hashCode = (Id != null ? Id.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (AllocatedIpv4 != null ? AllocatedIpv4.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (AllocatedIpv6 != null ? AllocatedIpv6.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Gateways != null ? Gateways.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Gateways != null ? Gateways.Aggregate(0, (h, g) => (h * 397) ^ g.GetHashCode()) : 0);
                 hashCode = (hashCode * 397) ^ EntitlementBasedRouting.GetHashCode();
-                hashCode = (hashCode * 397) ^ (Routes != null ? Routes.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (ExcludedRoutes != null ? ExcludedRoutes.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Routes != null ? Routes.Aggregate(0, (h, r) => (h * 397) ^ (r?.GetHashCode() ?? 0)) : 0);
+                hashCode = (hashCode * 397) ^ (ExcludedRoutes != null ? ExcludedRoutes.Aggregate(0, (h, r) => (h * 397) ^ (r?.GetHashCode() ?? 0)) : 0);
                 hashCode = (hashCode * 397) ^ (SpaConfigWithMode != null ? SpaConfigWithMode.GetHashCode() : 0);
                 
                 return hashCode;
@@ -223,7 +223,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
         protected bool Equals(SiteConfig other)
         {
             return BlockLocalDnsRequests.Equals(other.BlockLocalDnsRequests) &&
-                   Equals(RingfenceRules, other.RingfenceRules) &&
+                   (RingfenceRules == other.RingfenceRules || RingfenceRules != null && other.RingfenceRules != null && RingfenceRules.SequenceEqual(other.RingfenceRules)) &&
                    ClientCertificateP12 == other.ClientCertificateP12 &&
                    CaCert == other.CaCert &&
                    Sites.SequenceEqual(other.Sites) &&
@@ -251,13 +251,13 @@ namespace Shared.Client.Logic.Components.Sites.Types
             {
                 var hashCode = ClientCertificateP12 != null ? ClientCertificateP12.GetHashCode() : 0;
                 hashCode = (hashCode*397) ^ (CaCert != null ? CaCert.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (Sites != null ? Sites.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (Sites != null ? Sites.Aggregate(0, (h, site) => (h*397) ^ site.GetHashCode()) : 0);
                 hashCode = (hashCode*397) ^ (Id != null ? Id.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (DnsServers != null ? DnsServers.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (DnsSearchDomains != null ? DnsSearchDomains.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (Controllers != null ? Controllers.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (DnsServers != null ? DnsServers.Aggregate(0, (h, d) => (h*397) ^ (d?.GetHashCode() ?? 0)) : 0);
+                hashCode = (hashCode*397) ^ (DnsSearchDomains != null ? DnsSearchDomains.Aggregate(0, (h, d) => (h*397) ^ (d?.GetHashCode() ?? 0)) : 0);
+                hashCode = (hashCode*397) ^ (Controllers != null ? Controllers.Aggregate(0, (h, c) => (h*397) ^ (c?.GetHashCode() ?? 0)) : 0);
                 hashCode = (hashCode*397) ^ BlockLocalDnsRequests.GetHashCode();
-                hashCode = (hashCode*397) ^ (RingfenceRules != null ? RingfenceRules.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (RingfenceRules != null ? RingfenceRules.Aggregate(0, (h, r) => (h*397) ^ (r?.GetHashCode() ?? 0)) : 0);
                 hashCode = (hashCode*397) ^ VerifyFirewall.GetHashCode();
                 hashCode = (hashCode*397) ^ VerifyRoutes.GetHashCode();
                 return hashCode;
