@@ -363,6 +363,11 @@ namespace Shared.Client.Logic.Components.Gateway
 
                     Log.Info($"Successfully logged into gateway '{_gatewayDebugString}'.");
                 }
+                else
+                {
+                    // Without a claims token the login stays pending until a token arrives.
+                    return loginResult;
+                }
 
                 // A token that came in during the login gets sent right away as an update in the
                 // same pass.
@@ -409,11 +414,11 @@ namespace Shared.Client.Logic.Components.Gateway
 
         private ProcessResult HandleLoginRequest(IControlChannelClient controlChannelClient)
         {
-            // With no claims token no login is sent, and Success is reported so the timeout goes
+            // With no claims token no login is sent, and Aborted is reported so the timeout goes
             // inactive until a token event.
             if (_loginRequestHandler == null && !CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
             {
-                return ProcessResult.Success;
+                return ProcessResult.Aborted;
             }
 
             if (!_loginRequestHandler.ResultCollected())
