@@ -52,9 +52,8 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
                 return null;
             }
 
-            // The API version comes from the site entitlement, so each site's channel speaks the
-            // version that site announced.
-            var factory = new ControlChannelFactory(entitlement!.SiteInfo.ApiVersion, siteName, gatewayName,
+            // The channel speaks the protocol version the caller requests for this gateway.
+            var factory = new ControlChannelFactory(protocolVersion, siteName, gatewayName,
                 _tunCommunicationFactory, _remedyConsumer,
                 _siteStatusProvider,
                 _tokenProvider, _certificateProvider,
