@@ -27,11 +27,12 @@ namespace Shared.Client.Logic.Components.ControlChannel
         IControlChannelEvents
     {
         private readonly IRpcCommunication _rpc;
+        private readonly IControlChannelRemedyEvents _remedyEvents;
         private readonly int _clientVersion;
 
         /// <summary>
         /// Subscribes to the remedy events in the constructor, so every server push from the shared
-        /// RPC service is re-raised through this instance's own events.
+        /// RPC service is re-raised through this instance's own events until Dispose.
         /// </summary>
         public ControlChannelClient(IRpcCommunication rpc, IControlChannelRemedyEvents controlChannelRemedyClientRpcService, int clientVersion)
         {
@@ -41,6 +42,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             _clientVersion = clientVersion;
             _rpc = rpc;
             _rpc.OnDisconnected += HandleDisconnect;
+            _remedyEvents = controlChannelRemedyClientRpcService;
             controlChannelRemedyClientRpcService.OnDisplayMessage += NotifyOnDisplayMessage;
             controlChannelRemedyClientRpcService.OnReason += NotifyOnReason;
             controlChannelRemedyClientRpcService.OnEnterPassword += NotifyOnEnterPassword;
@@ -75,6 +77,14 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // Unhooks first so that disposing the RPC link cannot trigger HandleDisconnect a
             // second time; the explicit call below then raises the closed event exactly once.
             _rpc.OnDisconnected -= HandleDisconnect;
+            _remedyEvents.OnDisplayMessage -= NotifyOnDisplayMessage;
+            _remedyEvents.OnReason -= NotifyOnReason;
+            _remedyEvents.OnEnterPassword -= NotifyOnEnterPassword;
+            _remedyEvents.OnOtpAuth -= NotifyOnOtpAuth;
+            _remedyEvents.OnTokenRenewal -= NotifyOnTokenRenewal;
+            _remedyEvents.OnTokenRevocation -= NotifyOnRevocation;
+            _remedyEvents.OnSessionRemoved -= NotifyOnSessionRemoved;
+            _remedyEvents.OnAppUpdate -= NotifyOnAppUpdate;
             _rpc.Dispose();
             HandleDisconnect();
         }
