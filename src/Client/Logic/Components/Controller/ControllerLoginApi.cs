@@ -246,11 +246,11 @@ namespace Shared.Client.Logic.Components.Controller
             }
             catch (CertificateInvalidException)
             {
-                // A rejected certificate gets one retry with the next CA. The retry's password
-                // warning is not collected.
+                // A rejected certificate gets a retry with the next CA, whose failures are
+                // converted like the first attempt's.
                 if (!_controllerApi.MigrateNextCaCertificate(_controllerUrl))
                     throw;
-                _controllerApi.UpdateClaimsToken(loginData.DeviceInfo, loginData.IdentityProvider);
+                LoginController(loginData, authenticationDisplayMessage);
             }
             catch (HttpSeeOtherException)
             {
