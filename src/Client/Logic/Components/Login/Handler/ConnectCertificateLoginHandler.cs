@@ -39,7 +39,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override bool CanAutoLogin(bool allowAutoLogin)
         {
-            return _settingsManager.IsService || _provider.RememberMe();
+            return _settingsManager.IsService || (allowAutoLogin && _provider.RememberMe());
         }
         protected override string AutoLoginText(CertificateLoginAction action)
         {
