@@ -128,7 +128,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             // cancel.
             _cancelled = true;
             // Discards the provider's token when enrolment is cancelled.
-            _provider.DiscardToken();
+            _provider?.DiscardToken();
             Finish(_previousState);
         }
     }
