@@ -165,6 +165,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     Finish(new LoginHandlerResult(LoginState.SelectedProvider, new ErrorMessage(e.Message)));
                     return;
                 }
+                catch (HttpPreconditionFailedException)
+                {
+                    fido2Task.Canceled = true;
+                    GoBackToLogin(new ErrorMessage(DisplayMessages.OnBoardingFailedError));
+                    return;
+                }
                 finally
                 {
                     // Unless cancelled, HasResult is set and processing is requested. This also
