@@ -40,6 +40,7 @@ namespace Shared.Client.Logic.Components.UserAction
                     return;
                 }
 
+                _providerHandler = providerHandler;
                 _provider = providerHandler.Provider;
 
                 var enterPasswordAction =
@@ -64,6 +65,7 @@ namespace Shared.Client.Logic.Components.UserAction
             // Any earlier handler is cleaned up before a new one is made from the stored provider.
             CleanUpProviderHandler();
             _providerHandler = Logic.CreateProviderHandlerFromProvider(_provider);
+            var callbackDone = false;
 
             try
             {
@@ -71,6 +73,7 @@ namespace Shared.Client.Logic.Components.UserAction
                 // validating so no provider session outlives the attempt.
                 _providerHandler?.RenewToken(0, () =>
                 {
+                    callbackDone = true;
                     var provider = _providerHandler?.Provider as SamlProvider;
                     if (provider?.Token == null)
                     {
@@ -92,8 +95,11 @@ namespace Shared.Client.Logic.Components.UserAction
                 Log.Warn($"SAML token renewal failed '{errorMessageException.Message}'");
                 action.ErrorMessage = errorMessageException.UiError.IfGlobalOtherwiseLocalError();
             }
-            // Runs after every path, also after a callback that already updated the prompt.
-            Logic.RequestNewInput(action);
+            // Skipped when the callback already ran and updated the prompt.
+            if (!callbackDone)
+            {
+                Logic.RequestNewInput(action);
+            }
         }
 
         private void HandleEnterPasswordCredentialResult(EnterPasswordCredentialsAction credentialsAction)
