@@ -151,8 +151,8 @@ namespace Shared.Client.Logic.Components.UserAction
                 }
                 action.FIDO2Task = null;
             };
-            // Events are reset after OnActivate and OnDeactivate are added, so only OnCancel stays
-            // attached to the prompt afterwards.
+            // ResetEvents clears only OnCancel and OnUserInput, so OnActivate and OnDeactivate stay
+            // attached beside the OnCancel added below.
             action.ResetEvents();
             action.OnCancel += () =>
             {
