@@ -69,7 +69,11 @@ namespace Shared.Client.Logic.Components.ClientApps
 
         public void Clear()
         {
-            _clientApps?.Clear();
+            lock (_sourceChangeLock)
+            {
+                SourceChanged = true;
+                _clientApps?.Clear();
+            }
         }
         
     }

@@ -40,6 +40,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 // The result is cleared on read, so a second GetResult without a new result throws
                 // NullReferenceException. Check ResultCollected or WaitForResult first.
                 _result = null;
+                _waitForResult.Reset();
                 if (result.Exception != null)
                     throw result.Exception;
                 return result.Result;

@@ -78,8 +78,10 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
                 // Events are received after receiver thread has been started.
                 textTransmitter.Start();
 
-                // A second successful call replaces the earlier receiver and status provider
-                // without disposing them, and CleanUp then disposes only the latest pair.
+                // A second successful call disposes the earlier receiver and status provider
+                // before replacing them.
+                _controlChannelReceiver?.Dispose();
+                _controlChannelStatusProvider?.Dispose();
                 _controlChannelReceiver = new ControlChannelReceiver(_gatewayName, controlChannel, _remedyConsumer, _tokenProvider);
 
                 // Subscribes to site and channel events. It has to be disposed through CleanUp, or

@@ -182,7 +182,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // If no name was typed and nothing is selected, the input is requested again
                 // without an error. A typed but unknown name gets a validation message.
-                if (loginAction.SelectedProviderName == null)
+                if (string.IsNullOrEmpty(loginAction.SelectedProviderName))
                 {
                     RequestNewInput(loginAction);
                 }
