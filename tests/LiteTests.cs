@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Communication.Rpc;
+using Shared.Proxy;
+using Shared.Vpn;
 using Xunit;
 
 namespace Tests
@@ -71,6 +74,24 @@ namespace Tests
                 Assert.Throws<RpcException>(() => ui.Rpc.Request<object>("respondClientUpdate", "no-such-id"));
                 Assert.DoesNotContain("GET /download/installer.sh", controller.Log());
                 Assert.False(Directory.Exists(Path.Combine(client.DataFolder, "installer")));
+            }
+        }
+
+        /// <summary>The proxy's control callback hands each packet to the site, which joins the fragments.</summary>
+        [Fact]
+        public void FragmentedControlMessageReachesTheControlChannelWhole()
+        {
+            using (var device = new ProxyTunDevice(null, "127.0.0.1", (ushort)ClientProcess.FreePort(), (ushort)ClientProcess.FreePort(), 1))
+            {
+                var messages = new List<string>();
+                device.OnControlChannelMessageReceived += (site, message) => messages.Add(((JObject)message).ToString(Newtonsoft.Json.Formatting.None));
+                var proxySite = new VpnProxySite(new VpnSite("Office", "100.64.1.10", null, new List<string>(), new List<VpnGateway>(), new List<string>(), null, false), device);
+                var fragments = SitesConnectTests.Fragments(out var text);
+                foreach (var fragment in fragments)
+                {
+                    proxySite.HandleControlPacket(fragment, fragment.Length, true);
+                }
+                Assert.Equal(new[] { text }, messages);
             }
         }
     }

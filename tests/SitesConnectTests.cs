@@ -1,7 +1,12 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using Newtonsoft.Json.Linq;
+using Shared.Openssl;
+using Shared.Vpn;
 using Xunit;
 
 namespace Tests
@@ -146,6 +151,56 @@ namespace Tests
                     Run.Printed(run.Controller, $"gateway {gateway} login accepted", 2);
                 }
             }
+        }
+
+        /// <summary>
+        /// A JSON-RPC text of 65532 bytes as the gateway sends it: fragments of 65529 bytes at most
+        /// ([4] inner subtype 7, [5] compression 0, [6..9] bytes still to come), so the last one holds 3.
+        /// </summary>
+        internal static List<byte[]> Fragments(out string text)
+        {
+            const string head = "{\"jsonrpc\":\"2.0\",\"method\":\"on_display_message\",\"params\":{\"message\":\"";
+            text = head + new string('m', 65532 - head.Length - 3) + "\"}}";
+            var data = Encoding.ASCII.GetBytes(text);
+            var fragments = new List<byte[]>();
+            for (var pos = 0; pos < data.Length; pos += 65529)
+            {
+                var length = Math.Min(65529, data.Length - pos);
+                var fragment = new byte[10 + length];
+                fragment[0] = 0xFA;
+                fragment[1] = 8;
+                BinaryPrimitives.WriteUInt16BigEndian(fragment.AsSpan(2), (ushort)(6 + length));
+                fragment[4] = 7;
+                BinaryPrimitives.WriteInt32BigEndian(fragment.AsSpan(6), data.Length - pos - length);
+                Array.Copy(data, pos, fragment, 10, length);
+                fragments.Add(fragment);
+            }
+            return fragments;
+        }
+
+        private sealed class Tun : ITunDevice
+        {
+            public readonly List<string> Messages = new List<string>();
+            public bool WritePacket(byte[] pkt, int len) => true;
+            public void SetSiteStatus(string site, string gwid, string gwhost, string gwip, TunSiteStatus status, SslErrorCode error, int protocolVersion) { }
+            public void Restart() { }
+            public void SendTo(string site, string msg) => Messages.Add(msg);
+        }
+
+        /// <summary>The packet loop hands each control packet read from the tunnel to the site, which joins the fragments.</summary>
+        [Fact]
+        public void FragmentedControlMessageReachesTheTunnelDeviceWhole()
+        {
+            var site = new VpnSite("Office", "100.64.1.10", null, new List<string>(), new List<VpnGateway>(), new List<string>(), null, false);
+            var tun = new Tun();
+            typeof(VpnSite).GetField("_tun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(site, tun);
+            var handle = typeof(VpnSite).GetMethod("HandleControlPacket", BindingFlags.NonPublic | BindingFlags.Instance);
+            var fragments = Fragments(out var text);
+            foreach (var fragment in fragments)
+            {
+                handle.Invoke(site, new object[] { fragment, fragment.Length, false });
+            }
+            Assert.Equal(new[] { text }, tun.Messages);
         }
     }
 }

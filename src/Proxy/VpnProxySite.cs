@@ -620,7 +620,7 @@ namespace Shared.Proxy
                         // 4-byte header, each fragment carries the inner subtype (byte 4) and the
                         // compression (byte 5). Bytes 6..9 hold a big-endian count of the bytes
                         // that still follow this fragment's data, and the data starts at byte 10.
-                        if (controlPacketLen <= 11)
+                        if (controlPacketLen <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug("Too short fragment");
                             fragmentPacketPos = 0;
@@ -630,7 +630,7 @@ namespace Shared.Proxy
                         var fragSubtype = packet[CTRL_MSG_HDR_SIZE];
                         var fragCompression = packet[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE];
                         var fragOffset = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
-                        var fragLen = (uint)(controlPacketLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        var fragLen = (uint)(controlPacketLen - CTRL_FRAGMENT_HDR_SIZE);
                         var pos = CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE;
                         // On the first fragment, the total length is the data in hand plus the
                         // bytes still to come. The size check keeps later int casts of 5 + total

@@ -585,7 +585,7 @@ namespace Shared.Vpn
                 case VpnSubTypeFragment:
                     {
                         // Fragmentation is not supported via UDP
-                        if (msglen <= CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                        if (msglen <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log("Too short fragment");
                             fragmentPacketPos = 0;
@@ -595,7 +595,7 @@ namespace Shared.Vpn
                         // This is the count of bytes that follow this chunk, so the last fragment
                         // carries 0.
                         uint fragmentLength = GetUInt32(packet, 6);
-                        uint currentChunkLength = (uint)(msglen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint currentChunkLength = (uint)(msglen - CTRL_FRAGMENT_HDR_SIZE);
                         // A position of 0 means no message is being assembled, so this fragment
                         // opens a new one. Its remaining count plus its own chunk gives the total
                         // size of the message.
