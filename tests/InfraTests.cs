@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -150,6 +151,29 @@ namespace Tests
             }
 
             listener.Dispose();
+        }
+
+        /// <summary>A refused port fails the connect, and a host that never answers fails it once its timeout is up.</summary>
+        [Fact]
+        public void ConnectFailsWhenRefusedAndWithinItsTimeout()
+        {
+            Assert.Throws<IOException>(() => Connect(FreePort()));
+
+            // A listener with a full backlog drops further connection requests unanswered.
+            using (var full = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                full.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                full.Listen(0);
+                var port = ((IPEndPoint) full.LocalEndPoint).Port;
+                for (var i = 0; i < 3; i++)
+                {
+                    _ = new TcpClient().ConnectAsync(IPAddress.Loopback, port);
+                }
+                var socket = new SocketCommunication(new Uri($"http://127.0.0.1:{port}/"), 1, "test client");
+                var connect = Task.Run(() => Assert.Throws<IOException>(() => socket.Connect()));
+                Assert.True(connect.Wait(5000), "Connect outlasted its timeout");
+                socket.Dispose();
+            }
         }
     }
 }

@@ -75,21 +75,21 @@ namespace Shared.Openssl
             // Waits at most _timeout milliseconds; success means the attempt completed, not that
             // it connected.
             var success = asyncResult.AsyncWaitHandle.WaitOne(_timeout);
+            if (!success)
+            {
+                Shared.Debug.Log.Debug("Connect [" + _debugName + "]: Connection failed.");
+                throw new IOException("Connection failed.");
+            }
+
             try
             {
-                // EndConnect failures are only logged; a refused connect that finished in time
-                // does not throw here.
+                // A refused connect that finished in time throws here.
                 _socket.EndConnect(asyncResult);
             }
             catch (SocketException e)
             {
                 Shared.Debug.Log.Debug("Connect [" + _debugName + "] Exception: " + e.Message);
-            }
-
-            if (!success)
-            {
-                Shared.Debug.Log.Debug("Connect [" + _debugName + "]: Connection failed.");
-                throw new IOException("Connection failed.");
+                throw new IOException("Connection failed.", e);
             }
         }
 
@@ -103,11 +103,14 @@ namespace Shared.Openssl
                 try
                 {
                     _socket.Shutdown(SocketShutdown.Both);
-                    _socket.Close();
                 }
                 catch
                 {
                     // ignored
+                }
+                finally
+                {
+                    _socket.Close();
                 }
 
                 _socket = null;
