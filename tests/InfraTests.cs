@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -123,6 +124,9 @@ namespace Tests
                 accepted.SetResult(connection);
             };
             listener.Start();
+            // The listening socket keeps its packets to the first hop.
+            var server = ((TcpListener) typeof(TcpSocketListener).GetField("_tcpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener)).Server;
+            Assert.Equal(1, (int) server.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
             var client = new WebsocketClientConnection(Connect(port), "test");
             client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/ui"));
             Assert.True(accepted.Task.Wait(5000));

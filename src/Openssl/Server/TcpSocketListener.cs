@@ -88,6 +88,7 @@ namespace Shared.Openssl.Server
                             if (_running)
                             {
                                 Log.Warn("Listener stopped working unexpectedly: " + e.Message);
+                                _tcpListener.Stop();
                                 StartNewListener();
                             }
                         }
@@ -104,7 +105,7 @@ namespace Shared.Openssl.Server
                 _tcpListener = new TcpListener(new IPEndPoint(IPAddress.Loopback, this._port));
                 // TTL of 1 keeps packets from being routed past the first hop.
                 _tcpListener.Server.SetSocketOption(
-                    SocketOptionLevel.Socket,
+                    SocketOptionLevel.IP,
                     SocketOptionName.IpTimeToLive, 1);
                 _tcpListener.Start();
                 Log.Debug("start after listen " + _name);
