@@ -234,7 +234,7 @@ namespace Shared.Cryptography
         /// </summary>
         public static byte[] SignDataSHA512RSA(X509Certificate2 certificate, byte[] data, out bool requiresPin)
         {
-            using (var rsa = certificate.PrivateKey as RSACryptoServiceProvider)
+            using (var rsa = certificate.GetRSAPrivateKey() as RSACryptoServiceProvider)
             {
                 if (rsa == null)
                 {
