@@ -27,6 +27,12 @@ namespace Shared.Openssl
         private IntPtr _czHandle;
         private readonly string _debugName;
         private readonly object _disposeLock = new object();
+        /// <summary>
+        /// Read and Send calls inside the shim; while there are any, Dispose leaves the handle in
+        /// _closingHandle and the last of them disconnects it.
+        /// </summary>
+        private int _calls;
+        private IntPtr _closingHandle;
 
         public OpenSslSocket(Uri url, string validationCertificate, SpaConfig spa, int? timeout = null, string debugName = "")
         {
@@ -124,7 +130,16 @@ namespace Shared.Openssl
             }
             // A short write is treated as a lost link: the handle is released before throwing, so
             // later calls fail as not connected.
-            var octetsWritten = OpenSslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
+            int octetsWritten;
+            var handle = Enter();
+            try
+            {
+                octetsWritten = OpenSslWrapper.shim_write(handle, data, data.Length, _timeout);
+            }
+            finally
+            {
+                Leave();
+            }
             if (octetsWritten != data.Length)
             {
                 Dispose();
@@ -164,7 +179,16 @@ namespace Shared.Openssl
             }
             var result = new byte[16384];
             // extraTimeout adds to the base timeout for this read only.
-            var octetsRead = OpenSslWrapper.shim_read(_czHandle, result, result.Length, _timeout + extraTimeout);
+            int octetsRead;
+            var handle = Enter();
+            try
+            {
+                octetsRead = OpenSslWrapper.shim_read(handle, result, result.Length, _timeout + extraTimeout);
+            }
+            finally
+            {
+                Leave();
+            }
             // Zero or negative means closed or failed; the handle is released and the caller gets
             // an exception, never an empty array.
             if (octetsRead > 0)
@@ -191,16 +215,45 @@ namespace Shared.Openssl
             var threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
             return $"{_debugName} {this.PrintAddress()} H{_czHandle} [[{threadId}]]";
         }
+        /// <summary>
+        /// Counts a call into the shim and returns the handle it uses; each call is matched by
+        /// Leave.
+        /// </summary>
+        private IntPtr Enter()
+        {
+            lock (_disposeLock)
+            {
+                _calls++;
+                return _czHandle;
+            }
+        }
+
+        private void Leave()
+        {
+            lock (_disposeLock)
+            {
+                if (--_calls == 0 && _closingHandle != IntPtr.Zero)
+                {
+                    OpenSslWrapper.shim_disconnect(_closingHandle);
+                    _closingHandle = IntPtr.Zero;
+                }
+            }
+        }
+
         public void Dispose()
         {
             // Lock makes concurrent Dispose calls, including the ones inside Send and Read,
-            // disconnect only once.
+            // disconnect only once. A Read or Send still inside the shim keeps the handle until
+            // it returns.
             lock (_disposeLock)
             {
                 if (_czHandle != IntPtr.Zero)
                 {
                     Log.Debug(this.DebugInformation() + " : Dispose " + _debugName);
-                    OpenSslWrapper.shim_disconnect(_czHandle);
+                    if (_calls == 0)
+                        OpenSslWrapper.shim_disconnect(_czHandle);
+                    else
+                        _closingHandle = _czHandle;
                     _czHandle = IntPtr.Zero;
                 }
             }
