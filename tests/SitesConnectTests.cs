@@ -187,20 +187,26 @@ namespace Tests
             public void SendTo(string site, string msg) => Messages.Add(msg);
         }
 
-        /// <summary>The packet loop hands each control packet read from the tunnel to the site, which joins the fragments.</summary>
+        /// <summary>
+        /// The packet loop hands each control packet read from the tunnel to the site: UTF-8 text
+        /// and a message in fragments reach the tunnel device whole.
+        /// </summary>
         [Fact]
-        public void FragmentedControlMessageReachesTheTunnelDeviceWhole()
+        public void ControlMessagesReachTheTunnelDeviceWhole()
         {
             var site = new VpnSite("Office", "100.64.1.10", null, new List<string>(), new List<VpnGateway>(), new List<string>(), null, false);
             var tun = new Tun();
             typeof(VpnSite).GetField("_tun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(site, tun);
             var handle = typeof(VpnSite).GetMethod("HandleControlPacket", BindingFlags.NonPublic | BindingFlags.Instance);
+            const string greeting = "{\"jsonrpc\":\"2.0\",\"method\":\"on_display_message\",\"params\":{\"message\":\"Grüße\"}}";
+            var packet = new byte[] { 0xFA, 7, 0, 0, 0 }.Concat(Encoding.UTF8.GetBytes(greeting)).ToArray();
+            handle.Invoke(site, new object[] { packet, packet.Length, false });
             var fragments = Fragments(out var text);
             foreach (var fragment in fragments)
             {
                 handle.Invoke(site, new object[] { fragment, fragment.Length, false });
             }
-            Assert.Equal(new[] { text }, tun.Messages);
+            Assert.Equal(new[] { greeting, text }, tun.Messages);
         }
     }
 }

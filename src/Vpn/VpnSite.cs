@@ -474,7 +474,7 @@ namespace Shared.Vpn
                         break;
                     }
 
-                    _tun.SendTo(Name, Encoding.ASCII.GetString(toForward, pos, msglen));
+                    _tun.SendTo(Name, Encoding.UTF8.GetString(toForward, pos, msglen));
                     break;
                 case VpnSubTypeRoutes:
                     Log("ROUTES");
@@ -988,7 +988,7 @@ namespace Shared.Vpn
             // it is being replayed.
             if (cache == true)
                 UpdateCachedTokens(msg);
-            var data = Encoding.ASCII.GetBytes(msg);
+            var data = Encoding.UTF8.GetBytes(msg);
             int len = data.Length;
             /* build package */
             byte[] buf = new byte[CTRL_MSG_HDR_SIZE + 1 /* compression */ + len];
