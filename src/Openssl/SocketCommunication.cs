@@ -103,14 +103,11 @@ namespace Shared.Openssl
                 try
                 {
                     _socket.Shutdown(SocketShutdown.Both);
+                    _socket.Close();
                 }
                 catch
                 {
                     // ignored
-                }
-                finally
-                {
-                    _socket.Close();
                 }
 
                 _socket = null;

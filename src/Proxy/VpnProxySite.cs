@@ -846,7 +846,7 @@ namespace Shared.Proxy
                     buffer[2] = (byte) ((fragmentDataLen + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     buffer[3] = (byte) ((fragmentDataLen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     buffer[4] = VpnSubTypeJsonRpc;
-                    buffer[5] = packet[CTRL_MSG_HDR_SIZE];
+                    buffer[5] = ZlibCompression;
                     // This is the count of bytes still to send after this fragment, in the form
                     // the reassembly in HandleControlPacket checks. For example, 100000 bytes
                     // split as 65529 + 34471 gives 34471 on the first fragment and 0 on the last.

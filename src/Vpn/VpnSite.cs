@@ -1046,7 +1046,7 @@ namespace Shared.Vpn
                     fragment[2] = (byte)((fragmentLength + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     fragment[3] = (byte)((fragmentLength + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragment[4] = VpnSubTypeJsonRpc;
-                    fragment[5] = buf[CTRL_MSG_HDR_SIZE];
+                    fragment[5] = ZlibCompression;
                     int fragmentRemaining = len - fragmentPos - fragmentLength;
                     fragment[6] = (byte)((fragmentRemaining >> 24) & 0xff);
                     fragment[7] = (byte)((fragmentRemaining >> 16) & 0xff);

@@ -88,7 +88,6 @@ namespace Shared.Openssl.Server
                             if (_running)
                             {
                                 Log.Warn("Listener stopped working unexpectedly: " + e.Message);
-                                _tcpListener.Stop();
                                 StartNewListener();
                             }
                         }
