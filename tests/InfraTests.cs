@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -225,6 +226,9 @@ namespace Tests
                 accepted.SetResult(connection);
             };
             listener.Start();
+            // The listening socket keeps its packets to the first hop.
+            var server = ((TcpListener) typeof(TcpSocketListener).GetField("_tcpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener)).Server;
+            Assert.Equal(1, (int) server.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
             var client = new WebsocketClientConnection(Connect(port), "test");
             client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/ui"));
             Assert.True(accepted.Task.Wait(5000));
@@ -282,6 +286,29 @@ namespace Tests
             scheduler.Reset();
 
             Assert.Equal(1, triggered);
+        }
+
+        /// <summary>A refused port fails the connect, and a host that never answers fails it once its timeout is up.</summary>
+        [Fact]
+        public void ConnectFailsWhenRefusedAndWithinItsTimeout()
+        {
+            Assert.Throws<IOException>(() => Connect(FreePort()));
+
+            // A listener with a full backlog drops further connection requests unanswered.
+            using (var full = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                full.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                full.Listen(0);
+                var port = ((IPEndPoint) full.LocalEndPoint).Port;
+                for (var i = 0; i < 3; i++)
+                {
+                    _ = new TcpClient().ConnectAsync(IPAddress.Loopback, port);
+                }
+                var socket = new SocketCommunication(new Uri($"http://127.0.0.1:{port}/"), 1, "test client");
+                var connect = Task.Run(() => Assert.Throws<IOException>(() => socket.Connect()));
+                Assert.True(connect.Wait(5000), "Connect outlasted its timeout");
+                socket.Dispose();
+            }
         }
     }
 }
