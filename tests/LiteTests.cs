@@ -176,7 +176,7 @@ namespace Tests
             }
         }
 
-        /// <summary>The proxy's control callback hands each packet to the site, which joins the fragments.</summary>
+        /// <summary>The proxy's control callback hands each packet to the site: UTF-8 text and a message in fragments arrive whole.</summary>
         [Fact]
         public void FragmentedControlMessageReachesTheControlChannelWhole()
         {
@@ -185,12 +185,16 @@ namespace Tests
                 var messages = new List<string>();
                 device.OnControlChannelMessageReceived += (site, message) => messages.Add(((JObject)message).ToString(Newtonsoft.Json.Formatting.None));
                 var proxySite = new VpnProxySite(new VpnSite("Office", "100.64.1.10", null, new List<string>(), new List<VpnGateway>(), new List<string>(), null, false), device);
+                const string greeting = "{\"jsonrpc\":\"2.0\",\"method\":\"on_display_message\",\"params\":{\"message\":\"Grüße\"}}";
+                var json = System.Text.Encoding.UTF8.GetBytes(greeting);
+                var packet = new byte[] { 0xFA, 7, 0, (byte)(json.Length + 1), 0 }.Concat(json).ToArray();
+                proxySite.HandleControlPacket(packet, packet.Length, true);
                 var fragments = SitesConnectTests.Fragments(out var text);
                 foreach (var fragment in fragments)
                 {
                     proxySite.HandleControlPacket(fragment, fragment.Length, true);
                 }
-                Assert.Equal(new[] { text }, messages);
+                Assert.Equal(new[] { greeting, text }, messages);
             }
         }
     }

@@ -507,7 +507,7 @@ namespace Shared.Proxy
                             break;
                         }
 
-                        _tun.SendTo(Name, Encoding.ASCII.GetString(jsonPacket, jsonPos, controlPacketLen));
+                        _tun.SendTo(Name, Encoding.UTF8.GetString(jsonPacket, jsonPos, controlPacketLen));
                         break;
                     }
                 case VpnSubTypeRoutes:
@@ -794,7 +794,7 @@ namespace Shared.Proxy
                 // cache tokens
                 UpdateCachedTokens(msg);
             }
-            byte[] encoded = Encoding.ASCII.GetBytes(msg);
+            byte[] encoded = Encoding.UTF8.GetBytes(msg);
             var encodedLen = encoded.Length;
             var packet = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + encodedLen];
             packet[0] = VpnTypeCtrl;
