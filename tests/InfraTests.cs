@@ -156,6 +156,21 @@ namespace Tests
         [Fact]
         public void WebsocketCarriesTextLongerThanOneFrame()
         {
+            var listener = ConnectWebsocket(out var client, out var server);
+
+            // The sender splits this into a 64 KiB frame and a continuation frame.
+            var text = new string('x', 70000);
+            client.SendMessage(text);
+            Assert.Equal(text, server.ReadMessage());
+
+            client.Dispose();
+            server.Dispose();
+            listener.Dispose();
+        }
+
+        /// <summary>Starts a websocket listener on a free port and connects a client to it.</summary>
+        private static TcpSocketListener ConnectWebsocket(out WebsocketClientConnection client, out WebsocketServerConnection server)
+        {
             var port = FreePort();
             var accepted = new TaskCompletionSource<WebsocketServerConnection>();
             var listener = new TcpSocketListener(port, "websocket test");
@@ -166,18 +181,11 @@ namespace Tests
                 accepted.SetResult(connection);
             };
             listener.Start();
-            var client = new WebsocketClientConnection(Connect(port), "test");
+            client = new WebsocketClientConnection(Connect(port), "test");
             client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/ui"));
             Assert.True(accepted.Task.Wait(5000));
-
-            // The sender splits this into a 64 KiB frame and a continuation frame.
-            var text = new string('x', 70000);
-            client.SendMessage(text);
-            Assert.Equal(text, accepted.Task.Result.ReadMessage());
-
-            client.Dispose();
-            accepted.Task.Result.Dispose();
-            listener.Dispose();
+            server = accepted.Task.Result;
+            return listener;
         }
 
         private class ServerService : IJsonRpcService
@@ -216,25 +224,13 @@ namespace Tests
         [Fact]
         public void JsonRpcOverWebsocket()
         {
-            var port = FreePort();
-            var accepted = new TaskCompletionSource<WebsocketServerConnection>();
-            var listener = new TcpSocketListener(port, "websocket test");
-            listener.OnConnectionOpen += communication =>
-            {
-                var connection = new WebsocketServerConnection(communication, "test");
-                connection.Start();
-                accepted.SetResult(connection);
-            };
-            listener.Start();
+            var listener = ConnectWebsocket(out var client, out var server);
             // The listening socket keeps its packets to the first hop.
-            var server = ((TcpListener) typeof(TcpSocketListener).GetField("_tcpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener)).Server;
-            Assert.Equal(1, (int) server.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
-            var client = new WebsocketClientConnection(Connect(port), "test");
-            client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/ui"));
-            Assert.True(accepted.Task.Wait(5000));
+            var socket = ((TcpListener) typeof(TcpSocketListener).GetField("_tcpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener)).Server;
+            Assert.Equal(1, (int) socket.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
 
             var serverService = new ServerService();
-            using (var serverRpc = new JsonRpcWorker(serverService, accepted.Task.Result, "server", false))
+            using (var serverRpc = new JsonRpcWorker(serverService, server, "server", false))
             using (var clientRpc = new JsonRpcWorker(new ClientService(), client, "client", true))
             {
                 serverService.Worker = serverRpc;
