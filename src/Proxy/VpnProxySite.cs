@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Shared.Client.Spa;
@@ -702,7 +703,7 @@ namespace Shared.Proxy
                             // This runs on the proxy's thread, which ReconnectSite must not pause.
                             if (!CheckAppHealth())
                             {
-                                new System.Threading.Thread(() => _tun.ReconnectSite(this)) { IsBackground = true }.Start();
+                                new Thread(() => _tun.ReconnectSite(this)) { IsBackground = true }.Start();
                             }
                         }
                         else
