@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native "shim" library that src/Openssl/ProxyWrapper.cs loads with
+ * Stand-in for the native "shim" library that src/Openssl/OpenSslWrapper.cs loads with
  * DllImport("shim"), written in C over OpenSSL and zlib.
  * It provides the shim_* calls the C# code makes: TLS/DTLS client connect with CA pinning,
  * server-name check and optional PKCS#12 client certificate; read/write with timeouts; packet
@@ -42,7 +42,7 @@
 
 #include "shim.h"
 
-/* SslErrorCode values (ProxyWrapper.cs) */
+/* SslErrorCode values (OpenSslWrapper.cs) */
 enum
 {
     ERR_NONE = 0,

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native "shim" library: the calls src/Openssl/ProxyWrapper.cs and
+ * Stand-in for the native "shim" library: the calls src/Openssl/OpenSslWrapper.cs and
  * src/FIDO2/FIDO2Wrapper.cs make, plus helpers shared by shim.c and fido2.c.
  */
 #ifndef SHIM_H
