@@ -30,8 +30,7 @@ namespace Shared.FIDO2
         private const string DLLNAME = "shim";
 
         /// <summary>
-        /// The returned string is a result, or an error message when errorCode is set. The
-        /// attribute placed before the doc comment keeps that comment from attaching to the method.
+        /// The returned string is a result, or an error message when errorCode is set.
         /// </summary>
         [DllImport(DLLNAME)]
         /// <summary>
