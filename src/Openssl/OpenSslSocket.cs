@@ -86,13 +86,13 @@ namespace Shared.Openssl
             var spaString = _spa == null ? "none" : "udp-tcp";
             _czHandle = OpenSslWrapper.shim_connect(
                 serverName, address2Connect, _url.Port, _timeout,
-                false, false, // reconnect, server_mode
-                null, // device=
+                false, false, // tunnel, dtls
+                null, // no client certificate
                 _validationCertificate, // validation cert
                 spaString,
                 _spa?.Name,
                 _spa?.Key,
-                null, // no server_key_passwd
+                null, // no client version
                 out var error);
             // Throws on a zero handle, so after Connect returns the socket is usable.
             this.HandleException(_czHandle, error);
