@@ -193,14 +193,14 @@ namespace Shared.Openssl
             // an exception, never an empty array.
             if (octetsRead > 0)
             {
-                var ret2 = new byte[octetsRead];
-                Array.Copy(result, ret2, octetsRead);
+                var received = new byte[octetsRead];
+                Array.Copy(result, received, octetsRead);
                 if (Log.IsDumpEnabled)
                 {
-                    var data2dump = BufferAsString(ret2);
+                    var data2dump = BufferAsString(received);
                     Log.Dump($"{this.DebugInformation()} : Read: octetCount {octetsRead}, data: '{data2dump}'");
                 }
-                return ret2;
+                return received;
             }
             else
             {

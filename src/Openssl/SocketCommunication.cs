@@ -159,9 +159,9 @@ namespace Shared.Openssl
                 var octetsRead = _socket.Receive(result);
                 if (octetsRead > 0)
                 {
-                    var ret2 = new byte[octetsRead];
-                    Array.Copy(result, ret2, octetsRead);
-                    return ret2;
+                    var received = new byte[octetsRead];
+                    Array.Copy(result, received, octetsRead);
+                    return received;
                 }
 
                 Log.Debug(string.Format("Read [{0}]: Connection failed: octetsRead '{1}'. closing...", _debugName,
