@@ -108,8 +108,7 @@ namespace Shared.Openssl
             if (handle == IntPtr.Zero)
             {
                 Log.Debug(DebugInformation() + " : Connect: Connection failed");
-                var errorCode = error.error_code;
-                throw errorCode.ToException();
+                throw error.error_code.ToException();
             }
 
             Log.Debug(this.DebugInformation() + " : Connect: Connected " + _debugName);
