@@ -64,17 +64,17 @@ namespace Shared.Openssl
             out OpenSslError errorCode);
 
         [DllImport(DLLNAME)]
-        public static extern void shim_disconnect(IntPtr b);
+        public static extern void shim_disconnect(IntPtr handle);
 
         /// <summary>
         /// These return native counts or status codes. The len argument must not exceed buf.Length,
         /// because native code writes into the managed array.
         /// </summary>
         [DllImport(DLLNAME)]
-        public static extern int shim_read(IntPtr b, byte[] buf, int len, int timeout);
+        public static extern int shim_read(IntPtr handle, byte[] buf, int len, int timeout);
 
         [DllImport(DLLNAME)]
-        public static extern int shim_write(IntPtr b, byte[] buf, int len, int timeout = 0);
+        public static extern int shim_write(IntPtr handle, byte[] buf, int len, int timeout = 0);
 
         [DllImport(DLLNAME)]
         public static extern string shim_pkcs12_create(string clientCertificate, string clientPrivateKey);
@@ -102,7 +102,7 @@ namespace Shared.Openssl
         public static extern string shim_get_ssl_version();
 
         [DllImport(DLLNAME)]
-        public static extern int shim_read_packet(IntPtr b, byte[] buf, int len, int timeout);
+        public static extern int shim_read_packet(IntPtr handle, byte[] buf, int len, int timeout);
         /// <summary>
         /// The inpos and outpos arguments are offsets into the buffers. Each length must fit within
         /// its array after the offset is applied.
@@ -115,7 +115,7 @@ namespace Shared.Openssl
         [DllImport(DLLNAME)]
         public static extern void shim_log_device(string msg);
         [DllImport(DLLNAME)]
-        public static extern int shim_get_protocol_version(IntPtr b);
+        public static extern int shim_get_protocol_version(IntPtr handle);
         [DllImport(DLLNAME)]
         public static extern int shim_mum_enable();
 
