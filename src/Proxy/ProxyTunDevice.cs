@@ -747,7 +747,7 @@ namespace Shared.Proxy
                     bool hasDnsMapping = false;
                     foreach (string domain in vpnDeployment.SearchDomains ?? new List<string>())
                     {
-                        string gw = domain;
+                        string searchDomain = domain;
                         if (domain.StartsWith("dns.server."))
                         {
                             hasDnsMapping = true;
@@ -764,8 +764,8 @@ namespace Shared.Proxy
                                 {
                                     periods++;
                                 }
-                                gw = domain.Substring(idx + 1);
-                                Log.Info("DNS Server: " + domain.Substring(dnsStart, (idx == -1 ? domain.Length : idx) - dnsStart) + " will be used for DNS Search Domain: " + gw);
+                                searchDomain = domain.Substring(idx + 1);
+                                Log.Info("DNS Server: " + domain.Substring(dnsStart, (idx == -1 ? domain.Length : idx) - dnsStart) + " will be used for DNS Search Domain: " + searchDomain);
                             }
                             else
                             {
@@ -773,20 +773,20 @@ namespace Shared.Proxy
                                 int idx = domain.IndexOf('.', dnsStart);
                                 if (idx != -1)
                                 {
-                                    gw = domain.Substring(idx + 1);
-                                    Log.Info("DNS Server: " + domain.Substring(dnsStart, idx - dnsStart) + " will be used for DNS Search Domain: " + gw);
+                                    searchDomain = domain.Substring(idx + 1);
+                                    Log.Info("DNS Server: " + domain.Substring(dnsStart, idx - dnsStart) + " will be used for DNS Search Domain: " + searchDomain);
                                 }
                                 else
                                 {
-                                    gw = string.Empty;
+                                    searchDomain = string.Empty;
                                     Log.Warn("Invalid DNS Search Domain: " + domain);
                                 }
                             }
                         }
-                        if (gw != string.Empty)
+                        if (searchDomain != string.Empty)
                         {
-                            SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, gw);
-                            Log.Info("DNS domain: " + gw);
+                            SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, searchDomain);
+                            Log.Info("DNS domain: " + searchDomain);
                         }
                     }
 
