@@ -814,36 +814,36 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
                 // The route must have the form "address/prefix". Input without a '/' throws at
                 // routeparts[1].
-                string[] routeparts = routeIp4.Split('/');
+                string[] routeparts = route.Split('/');
 
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routeparts[0], routeparts[1], siteId);
             }
         }
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] routeparts = routeIp4.Split('/');
+                string[] routeparts = route.Split('/');
 
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routeparts[0], routeparts[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] routeparts = routeIp4.Split('/');
+                string[] routeparts = route.Split('/');
 
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routeparts[0], routeparts[1], siteId);
             }
         }
