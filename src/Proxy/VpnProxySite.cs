@@ -630,7 +630,7 @@ namespace Shared.Proxy
                         }
                         var fragSubtype = packet[CTRL_MSG_HDR_SIZE];
                         var fragCompression = packet[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE];
-                        var fragOffset = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
+                        var fragRemaining = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
                         var fragLen = (uint)(controlPacketLen - CTRL_FRAGMENT_HDR_SIZE);
                         var pos = CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE;
                         // On the first fragment, the total length is the data in hand plus the
@@ -638,7 +638,7 @@ namespace Shared.Proxy
                         // from overflowing.
                         if (fragmentPacketPos == 0)
                         {
-                            if (fragOffset > int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE - fragLen)
+                            if (fragRemaining > int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE - fragLen)
                             {
                                 Log.Debug("Too large fragmented message");
                                 fragmentPacket = null;
@@ -646,12 +646,12 @@ namespace Shared.Proxy
                             }
                             fragmentSubtype = fragSubtype;
                             fragmentCompression = fragCompression;
-                            fragmentTotalLength = fragOffset + fragLen;
+                            fragmentTotalLength = fragRemaining + fragLen;
                             // The 5-byte prefix is left free so the finished buffer can be passed
                             // back in as an ordinary control packet with its compression byte.
                             fragmentPacket = new byte[5 + fragLen];
                         }
-                        else if (fragSubtype != fragmentSubtype || fragCompression != fragmentCompression || (long)fragmentTotalLength - fragmentPacketPos != (long)fragOffset + fragLen)
+                        else if (fragSubtype != fragmentSubtype || fragCompression != fragmentCompression || (long)fragmentTotalLength - fragmentPacketPos != (long)fragRemaining + fragLen)
                         {
                             Log.Debug("Out of order fragment");
                             fragmentPacketPos = 0;
