@@ -771,7 +771,7 @@ namespace Shared.Proxy
                 if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug("Route " + route + " was removed, removing from SdpProxy");
-                    _tun.RemoveSiteRoute((long)ProxySiteId, route);
+                    _tun.RemoveSiteRoute(ProxySiteId, route);
                 }
             }
             foreach (string route in routes)
@@ -781,7 +781,7 @@ namespace Shared.Proxy
                     if (!Routes.Exists(x => x.Equals(route)))
                     {
                         Log.Debug("Route " + route + " was added, updating in SdpProxy");
-                        _tun.AddSiteRoute((long)ProxySiteId, route);
+                        _tun.AddSiteRoute(ProxySiteId, route);
                     }
                 }
             }
