@@ -372,9 +372,9 @@ namespace Shared.Proxy
                 Log.Info("Closing VpnTunnel from Site '" + Name + "'");
                 // The field is zeroed before the native disconnect, so later SendTo or ping
                 // replies see Zero instead of the closed context.
-                IntPtr tmp = _tunnelCtx;
+                IntPtr oldTunnelCtx = _tunnelCtx;
                 _tunnelCtx = IntPtr.Zero;
-                OpenSslWrapper.shim_disconnect(tmp);
+                OpenSslWrapper.shim_disconnect(oldTunnelCtx);
             }
         }
 
