@@ -419,7 +419,7 @@ namespace Shared.Proxy
         {
             // Every control packet has a 4-byte header: type, subtype and a big-endian 16-bit
             // payload length.
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 return;
             }
@@ -428,14 +428,14 @@ namespace Shared.Proxy
             {
                 // For example, bytes 2..3 of 0x01 0x02 give 258, so len must be 262.
                 controlPacketLen = packet[2] * 256 + packet[3];
-                if (4 + controlPacketLen != len)
+                if (CTRL_MSG_HDR_SIZE + controlPacketLen != len)
                 {
                     Log.Info("Invalid control packet.");
                     return;
                 }
             } else
             {
-                controlPacketLen = len - 4;
+                controlPacketLen = len - CTRL_MSG_HDR_SIZE;
             }
             byte subType = packet[1];
             switch (subType)
