@@ -594,7 +594,7 @@ namespace Shared.Vpn
                         }
                         // This is the count of bytes that follow this chunk, so the last fragment
                         // carries 0.
-                        uint fragmentLength = GetUInt32(packet, 6);
+                        uint fragmentRemaining = GetUInt32(packet, 6);
                         uint currentChunkLength = (uint)(msglen - CTRL_FRAGMENT_HDR_SIZE);
                         // A position of 0 means no message is being assembled, so this fragment
                         // opens a new one. Its remaining count plus its own chunk gives the total
@@ -604,7 +604,7 @@ namespace Shared.Vpn
                             // The total plus the rebuilt header has to fit in an int, because the
                             // buffer length and the final HandleControlPacket length are both
                             // ints.
-                            if (fragmentLength > int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE - currentChunkLength)
+                            if (fragmentRemaining > int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE - currentChunkLength)
                             {
                                 Log("Too long fragmented message");
                                 fragmentPacketPos = 0;
@@ -613,7 +613,7 @@ namespace Shared.Vpn
                             }
                             fragmentSubtype = packet[4];
                             fragmentCompression = packet[5];
-                            fragmentTotalLength = fragmentLength + currentChunkLength;
+                            fragmentTotalLength = fragmentRemaining + currentChunkLength;
                             // The buffer starts at the size of the first chunk only. It grows
                             // below as later fragments arrive, so a large declared total is not
                             // allocated up front.
@@ -621,7 +621,7 @@ namespace Shared.Vpn
                         }
                         else if (packet[4] != fragmentSubtype || packet[5] != fragmentCompression
                             || currentChunkLength > fragmentTotalLength - fragmentPacketPos
-                            || fragmentTotalLength - fragmentPacketPos != fragmentLength + currentChunkLength)
+                            || fragmentTotalLength - fragmentPacketPos != fragmentRemaining + currentChunkLength)
                         {
                             Log("Out of order fragment");
                             fragmentPacketPos = 0;
