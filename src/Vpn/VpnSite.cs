@@ -991,12 +991,12 @@ namespace Shared.Vpn
             var data = Encoding.UTF8.GetBytes(msg);
             int len = data.Length;
             /* build package */
-            byte[] buf = new byte[CTRL_MSG_HDR_SIZE + 1 /* compression */ + len];
+            byte[] buf = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + len];
             /* set headers */
             buf[0] = VpnTypeCtrl;
             buf[1] = VpnSubTypeJsonRpc;
-            buf[4] = Uncompressed;
-            Buffer.BlockCopy(data, 0, buf, CTRL_MSG_HDR_SIZE + 1, len);
+            buf[CTRL_MSG_HDR_SIZE] = Uncompressed;
+            Buffer.BlockCopy(data, 0, buf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
             // Only messages over 100 bytes are packed. The output limit is the input length, so
             // packing succeeds only when the result is smaller; otherwise the uncompressed copy
             // that is already in buf is sent.
