@@ -86,13 +86,13 @@ namespace Shared.Openssl
             var spaString = _spa == null ? "none" : "udp-tcp";
             _czHandle = OpenSslWrapper.shim_connect(
                 serverName, address2Connect, _url.Port, _timeout,
-                false, false, // reconnect, server_mode
-                null, // device=
+                false, false, // tunnel, dtls
+                null, // no client certificate
                 _validationCertificate, // validation cert
                 spaString,
                 _spa?.Name,
                 _spa?.Key,
-                null, // no server_key_passwd
+                null, // no client version
                 out var error);
             // Throws on a zero handle, so after Connect returns the socket is usable.
             this.HandleException(_czHandle, error);
@@ -108,8 +108,7 @@ namespace Shared.Openssl
             if (handle == IntPtr.Zero)
             {
                 Log.Debug(DebugInformation() + " : Connect: Connection failed");
-                var errorCode = error.error_code;
-                throw errorCode.ToException();
+                throw error.error_code.ToException();
             }
 
             Log.Debug(this.DebugInformation() + " : Connect: Connected " + _debugName);
@@ -193,14 +192,14 @@ namespace Shared.Openssl
             // an exception, never an empty array.
             if (octetsRead > 0)
             {
-                var ret2 = new byte[octetsRead];
-                Array.Copy(result, ret2, octetsRead);
+                var received = new byte[octetsRead];
+                Array.Copy(result, received, octetsRead);
                 if (Log.IsDumpEnabled)
                 {
-                    var data2dump = BufferAsString(ret2);
+                    var data2dump = BufferAsString(received);
                     Log.Dump($"{this.DebugInformation()} : Read: octetCount {octetsRead}, data: '{data2dump}'");
                 }
-                return ret2;
+                return received;
             }
             else
             {

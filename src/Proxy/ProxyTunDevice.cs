@@ -747,7 +747,7 @@ namespace Shared.Proxy
                     bool hasDnsMapping = false;
                     foreach (string domain in vpnDeployment.SearchDomains ?? new List<string>())
                     {
-                        string gw = domain;
+                        string searchDomain = domain;
                         if (domain.StartsWith("dns.server."))
                         {
                             hasDnsMapping = true;
@@ -764,8 +764,8 @@ namespace Shared.Proxy
                                 {
                                     periods++;
                                 }
-                                gw = domain.Substring(idx + 1);
-                                Log.Info("DNS Server: " + domain.Substring(dnsStart, (idx == -1 ? domain.Length : idx) - dnsStart) + " will be used for DNS Search Domain: " + gw);
+                                searchDomain = domain.Substring(idx + 1);
+                                Log.Info("DNS Server: " + domain.Substring(dnsStart, (idx == -1 ? domain.Length : idx) - dnsStart) + " will be used for DNS Search Domain: " + searchDomain);
                             }
                             else
                             {
@@ -773,20 +773,20 @@ namespace Shared.Proxy
                                 int idx = domain.IndexOf('.', dnsStart);
                                 if (idx != -1)
                                 {
-                                    gw = domain.Substring(idx + 1);
-                                    Log.Info("DNS Server: " + domain.Substring(dnsStart, idx - dnsStart) + " will be used for DNS Search Domain: " + gw);
+                                    searchDomain = domain.Substring(idx + 1);
+                                    Log.Info("DNS Server: " + domain.Substring(dnsStart, idx - dnsStart) + " will be used for DNS Search Domain: " + searchDomain);
                                 }
                                 else
                                 {
-                                    gw = string.Empty;
+                                    searchDomain = string.Empty;
                                     Log.Warn("Invalid DNS Search Domain: " + domain);
                                 }
                             }
                         }
-                        if (gw != string.Empty)
+                        if (searchDomain != string.Empty)
                         {
-                            SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, gw);
-                            Log.Info("DNS domain: " + gw);
+                            SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, searchDomain);
+                            Log.Info("DNS domain: " + searchDomain);
                         }
                     }
 
@@ -814,36 +814,36 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
                 // The route must have the form "address/prefix". Input without a '/' throws at
                 // routeparts[1].
-                string[] routeparts = routeIp4.Split('/');
+                string[] routeparts = route.Split('/');
 
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routeparts[0], routeparts[1], siteId);
             }
         }
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] routeparts = routeIp4.Split('/');
+                string[] routeparts = route.Split('/');
 
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routeparts[0], routeparts[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] routeparts = routeIp4.Split('/');
+                string[] routeparts = route.Split('/');
 
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routeparts[0], routeparts[1], siteId);
             }
         }

@@ -372,9 +372,9 @@ namespace Shared.Proxy
                 Log.Info("Closing VpnTunnel from Site '" + Name + "'");
                 // The field is zeroed before the native disconnect, so later SendTo or ping
                 // replies see Zero instead of the closed context.
-                IntPtr tmp = _tunnelCtx;
+                IntPtr oldTunnelCtx = _tunnelCtx;
                 _tunnelCtx = IntPtr.Zero;
-                OpenSslWrapper.shim_disconnect(tmp);
+                OpenSslWrapper.shim_disconnect(oldTunnelCtx);
             }
         }
 
@@ -419,7 +419,7 @@ namespace Shared.Proxy
         {
             // Every control packet has a 4-byte header: type, subtype and a big-endian 16-bit
             // payload length.
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 return;
             }
@@ -428,14 +428,14 @@ namespace Shared.Proxy
             {
                 // For example, bytes 2..3 of 0x01 0x02 give 258, so len must be 262.
                 controlPacketLen = packet[2] * 256 + packet[3];
-                if (4 + controlPacketLen != len)
+                if (CTRL_MSG_HDR_SIZE + controlPacketLen != len)
                 {
                     Log.Info("Invalid control packet.");
                     return;
                 }
             } else
             {
-                controlPacketLen = len - 4;
+                controlPacketLen = len - CTRL_MSG_HDR_SIZE;
             }
             byte subType = packet[1];
             switch (subType)
@@ -630,7 +630,7 @@ namespace Shared.Proxy
                         }
                         var fragSubtype = packet[CTRL_MSG_HDR_SIZE];
                         var fragCompression = packet[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE];
-                        var fragOffset = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
+                        var fragRemaining = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
                         var fragLen = (uint)(controlPacketLen - CTRL_FRAGMENT_HDR_SIZE);
                         var pos = CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE;
                         // On the first fragment, the total length is the data in hand plus the
@@ -638,7 +638,7 @@ namespace Shared.Proxy
                         // from overflowing.
                         if (fragmentPacketPos == 0)
                         {
-                            if (fragOffset > int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE - fragLen)
+                            if (fragRemaining > int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE - fragLen)
                             {
                                 Log.Debug("Too large fragmented message");
                                 fragmentPacket = null;
@@ -646,12 +646,12 @@ namespace Shared.Proxy
                             }
                             fragmentSubtype = fragSubtype;
                             fragmentCompression = fragCompression;
-                            fragmentTotalLength = fragOffset + fragLen;
+                            fragmentTotalLength = fragRemaining + fragLen;
                             // The 5-byte prefix is left free so the finished buffer can be passed
                             // back in as an ordinary control packet with its compression byte.
                             fragmentPacket = new byte[5 + fragLen];
                         }
-                        else if (fragSubtype != fragmentSubtype || fragCompression != fragmentCompression || (long)fragmentTotalLength - fragmentPacketPos != (long)fragOffset + fragLen)
+                        else if (fragSubtype != fragmentSubtype || fragCompression != fragmentCompression || (long)fragmentTotalLength - fragmentPacketPos != (long)fragRemaining + fragLen)
                         {
                             Log.Debug("Out of order fragment");
                             fragmentPacketPos = 0;
@@ -771,7 +771,7 @@ namespace Shared.Proxy
                 if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug("Route " + route + " was removed, removing from SdpProxy");
-                    _tun.RemoveSiteRoute((long)ProxySiteId, route);
+                    _tun.RemoveSiteRoute(ProxySiteId, route);
                 }
             }
             foreach (string route in routes)
@@ -781,7 +781,7 @@ namespace Shared.Proxy
                     if (!Routes.Exists(x => x.Equals(route)))
                     {
                         Log.Debug("Route " + route + " was added, updating in SdpProxy");
-                        _tun.AddSiteRoute((long)ProxySiteId, route);
+                        _tun.AddSiteRoute(ProxySiteId, route);
                     }
                 }
             }
