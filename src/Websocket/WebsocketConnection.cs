@@ -179,9 +179,9 @@ namespace Shared.Websocket
 
     private byte[] ReadPayload(WebsocketFrame frame)
     {
-      var endOfReveicedData = (int)frame.PayloadLength + frame.PayloadOffset;
+      var endOfReceivedData = (int)frame.PayloadLength + frame.PayloadOffset;
       var payload = new byte[frame.PayloadLength];
-      var rest = new byte[_memoryStream.Length - endOfReveicedData];
+      var rest = new byte[_memoryStream.Length - endOfReceivedData];
 
       _memoryStream.Seek(frame.PayloadOffset, SeekOrigin.Begin);
       _memoryStream.Read(payload, 0, payload.Length);
@@ -226,8 +226,8 @@ namespace Shared.Websocket
         Debug.Log.Dump("-> '"+message+"'");
       }
 
-      var x = Encoding.UTF8.GetBytes(message);
-      WebsocketConnectionTransmit.SendWebsocketData(Stream, false, x, _useMasking);
+      var octets = Encoding.UTF8.GetBytes(message);
+      WebsocketConnectionTransmit.SendWebsocketData(Stream, false, octets, _useMasking);
     }
 
     public string ReadMessage()

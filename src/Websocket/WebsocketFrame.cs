@@ -11,9 +11,9 @@ namespace Shared.Websocket
     public bool IsDataFrame => this.Opcode.IsData();
     public bool IsBinaryData => this.Opcode == WebsocketOpcode.Binary;
     public bool IsTextData => this.Opcode == WebsocketOpcode.Text;
-    public bool IsFragment => (byte)this.Opcode == (byte)0 && !this.IsFin;
-    public bool IsFirstFragment => (byte)this.Opcode != (byte)0 && !this.IsFin;
-    public bool IsLastFragment => (byte)this.Opcode == (byte)0 && this.IsFin;
+    public bool IsFragment => this.Opcode == WebsocketOpcode.Continuation && !this.IsFin;
+    public bool IsFirstFragment => this.Opcode != WebsocketOpcode.Continuation && !this.IsFin;
+    public bool IsLastFragment => this.Opcode == WebsocketOpcode.Continuation && this.IsFin;
     public byte[] MaskingKey { get; set; }
     public WebsocketOpcode Opcode { get; set; }
     public WebsocketPayload Payload { get; set; }

@@ -22,12 +22,12 @@ namespace Shared.Websocket
       }
       else if (payload.Data.Length < 65536)
       {
-        length = (byte)126;
+        length = 126;
         extraSize = ((ushort)payload.Data.Length).ToByteArray(ByteOrder.BigEndian);
       }
       else
       {
-        length = (byte)127;
+        length = 127;
         extraSize = ((long)payload.Data.Length).ToByteArray(ByteOrder.BigEndian);
       }
 

@@ -28,14 +28,14 @@ namespace Shared.Websocket.Server
         request = responseReader.FeedData(bytes);
       } while (request == null);
 
-      SendFakeResponse(request);
+      SendHandshakeResponse(request);
 
       StartLogic();
     }
 
     public HttpUri RequestUri { get; private set; }
 
-    private void SendFakeResponse(HttpRequest request)
+    private void SendHandshakeResponse(HttpRequest request)
     {
       RequestUri = request.Path;
       var secret = request.Headers.GetString("Sec-WebSocket-Key") + WebsocketClientConnection.ServerGuid;
