@@ -1,7 +1,7 @@
 namespace Shared.Service
 {
     /// <summary>
-    /// Pairs an error kind with a message. The new() constraint is not used inside this class.
+    /// Pairs an error kind with a message.
     /// </summary>
     public class ServiceError<TErrorEnum> where TErrorEnum : new()
     {

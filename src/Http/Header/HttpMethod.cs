@@ -1,10 +1,10 @@
 namespace Shared.Http.Header
 {
+    /// <summary>
+    /// Only these four verbs are represented.
+    /// </summary>
     public enum HttpMethod
     {
-        /// <summary>
-        /// Only these four verbs are represented.
-        /// </summary>
         Get,
         Post,
         Put,
