@@ -14,9 +14,9 @@ namespace Shared.Utility
             // or 1 items are left untouched.
             for (var i = items.Length; i > 1; i--)
             {
-                var seed = rand.Next(i);
-                var temp = items[seed];
-                items[seed] = items[i-1];
+                var swapIndex = rand.Next(i);
+                var temp = items[swapIndex];
+                items[swapIndex] = items[i-1];
                 items[i-1] = temp;
             }
         }

@@ -56,24 +56,24 @@ namespace Shared.Utility.Json
         /// Turns a JSON array into object[] and returns anything else unchanged, so callers can
         /// handle one value or many.
         /// </summary>
-        public static object SingleOrArrayHack(object s)
+        public static object SingleOrArrayHack(object json)
         {
-            var jsonArray = s as JArray;
+            var jsonArray = json as JArray;
             if (jsonArray != null)
             {
-                return ((JToken)jsonArray).ToObject<object[]>();
+                return jsonArray.ToObject<object[]>();
             }
 
-            return s;
+            return json;
         }
 
         /// <summary>
         /// Reads a property from a JObject, falling back from "a_b" to "a-b". Primitive values are
         /// unwrapped to CLR values. Non-objects give null.
         /// </summary>
-        public static object GetPropertyValue(object s, string propertyName)
+        public static object GetPropertyValue(object json, string propertyName)
         {
-            var jo = s as JObject;
+            var jo = json as JObject;
             object value = null;
             if (jo != null)
             {
