@@ -27,12 +27,12 @@ namespace Shared.Http
         public void WriteBinary(HttpMethod method, HttpUri uri, HttpMimeType mimeType, byte[] payloadData, HttpHeaderDictionary dictionary)
         {
             // Copies the caller's headers so the added entries do not change their dictionary.
-            var dict2 = new HttpHeaderDictionary(dictionary);
+            var headers = new HttpHeaderDictionary(dictionary);
             // Length counts bytes, so for text WriteText must encode before this.
-            dict2.Add("Content-Length", payloadData.Length);
-            dict2.Add("Content-Type", mimeType.Mime);
-            dict2.Add("Connection", "keep-alive");
-            var header = HeaderToOctets(method, uri, dict2);
+            headers.Add("Content-Length", payloadData.Length);
+            headers.Add("Content-Type", mimeType.Mime);
+            headers.Add("Connection", "keep-alive");
+            var header = HeaderToOctets(method, uri, headers);
             var requestContent = new byte[header.Length + payloadData.Length];
             Array.Copy(header, requestContent, header.Length);
             Array.Copy(payloadData, 0, requestContent, header.Length, payloadData.Length);
@@ -42,9 +42,9 @@ namespace Shared.Http
         private byte[] HeaderToOctets(HttpMethod method, HttpUri uri, HttpHeaderDictionary dictionary)
         {
             // Host is added on a further copy, kept apart from the body headers.
-            var dict2 = new HttpHeaderDictionary(dictionary);
-            dict2.Add("Host", this._hostname.HostName);
-            var text = HttpRequestHeader.Write(method, uri, dict2);
+            var headers = new HttpHeaderDictionary(dictionary);
+            headers.Add("Host", this._hostname.HostName);
+            var text = HttpRequestHeader.Write(method, uri, headers);
             return System.Text.Encoding.UTF8.GetBytes(text);
         }
     }

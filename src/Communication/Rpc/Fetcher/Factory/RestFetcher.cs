@@ -120,10 +120,10 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
 
                     result = _restConnection.Request<TReturnType>(method, path, inData, extraInfo, extraTimeout);
                 }
-                catch (FormatException e2)
+                catch (FormatException e)
                 {
-                    Log.Debug(string.Format("Incorrect format received on request. Exception: {0}", e2.Message));
-                    throw new IOException("Not a valid controller.", e2);
+                    Log.Debug(string.Format("Incorrect format received on request. Exception: {0}", e.Message));
+                    throw new IOException("Not a valid controller.", e);
                 }
                 catch (Exception e) when (e is IOException || (e is HttpException httpException &&
                                                                httpException.StatusCode >= 500))
