@@ -33,7 +33,7 @@ namespace Shared.Service
         
         public StoredConfigurationContract get_config()
         {
-            Log.Info("Recieved get config request");
+            Log.Info("Received get config request");
             return _configureParser.GetConfig(IgnoreAuthenticationParameters);
         }
         
@@ -41,7 +41,7 @@ namespace Shared.Service
 
         public GenericContract remove_config()
         {
-            Log.Info("Recieved request to remove config");
+            Log.Info("Received request to remove config");
             var result = _configureParser.RemoveConfig();
             // Any change to the stored configuration is followed by a reload and a logout, so the
             // client signs in again with the new settings.
@@ -51,7 +51,7 @@ namespace Shared.Service
 
         public ConfigurationResponseContract send_config(JContainer configurationObject)
         {
-            Log.Info("Recieved requested configuration");
+            Log.Info("Received requested configuration");
 
             // Binds the raw JSON to the contract here because the RPC layer hands over an untyped
             // container.
