@@ -19,8 +19,8 @@ namespace Shared.Websocket
     private MemoryStream _memoryStream = new MemoryStream();
     private MemoryStream _textFragments = new MemoryStream();
     private bool _running = true;
-    private DateTime _timeSinceLastPacketReceive = DateTime.UtcNow;
-    private DateTime _timeSinceLastPacketSent = DateTime.UtcNow;
+    private DateTime _lastPacketReceiveTime = DateTime.UtcNow;
+    private DateTime _lastPacketSentTime = DateTime.UtcNow;
     private WebsocketConnectionLogicUpdater _updater;
     protected Task ReadTask;
 
@@ -36,8 +36,8 @@ namespace Shared.Websocket
       _name = name;
     }
 
-    public double TimeSinceLastPacketReceive => (DateTime.UtcNow - _timeSinceLastPacketReceive).TotalSeconds;
-    public double TimeSinceLastPacketSent => (DateTime.UtcNow - _timeSinceLastPacketSent).TotalSeconds;
+    public double TimeSinceLastPacketReceive => (DateTime.UtcNow - _lastPacketReceiveTime).TotalSeconds;
+    public double TimeSinceLastPacketSent => (DateTime.UtcNow - _lastPacketSentTime).TotalSeconds;
 
     public WebsocketStatus Status { get; private set; }
 
@@ -58,7 +58,7 @@ namespace Shared.Websocket
     {
       Shared.Debug.Log.Trace("Received ping message");
       WebsocketConnectionTransmit.SendPongMessage(Stream, new WebsocketPayload(UnmaskTextIfNeeded(frame)), _useMasking);
-      _timeSinceLastPacketSent = DateTime.UtcNow;
+      _lastPacketSentTime = DateTime.UtcNow;
     }
 
     private static void HandlePong()
@@ -151,7 +151,7 @@ namespace Shared.Websocket
           return null;
         }
 
-        _timeSinceLastPacketReceive = DateTime.UtcNow;
+        _lastPacketReceiveTime = DateTime.UtcNow;
 
         var payload = ReadPayload(frame);
         frame.Payload = new WebsocketPayload(payload);
@@ -219,7 +219,7 @@ namespace Shared.Websocket
         throw new IOException("Timed out");
       }
 
-      _timeSinceLastPacketSent = DateTime.UtcNow;
+      _lastPacketSentTime = DateTime.UtcNow;
 
       if (Debug.Log.IsDumpEnabled)
       {
@@ -272,8 +272,8 @@ namespace Shared.Websocket
 
     protected void StartLogic()
     {
-      _timeSinceLastPacketReceive = DateTime.UtcNow;
-      _timeSinceLastPacketSent = DateTime.UtcNow;
+      _lastPacketReceiveTime = DateTime.UtcNow;
+      _lastPacketSentTime = DateTime.UtcNow;
 
       SetStatus(WebsocketStatus.Open);
 
