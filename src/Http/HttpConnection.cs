@@ -37,15 +37,15 @@ namespace Shared.Http
         {
             // Clears leftover parser state from the previous response.
             _responseReader.CleanUp();
-            var finished = true;
+            var waiting = true;
             HttpResponse resp = null;
-            while (finished)
+            while (waiting)
             {
                 var buffer = _stream.Read(extraTimeout);
                 resp = _responseReader.FeedData(buffer);
                 if (resp != null)
                 {
-                    finished = false;
+                    waiting = false;
                 }
             }
 
