@@ -11,19 +11,19 @@ namespace Shared.Websocket
   public class WebsocketConnectionLogic
   {
     public const float TimeBetweenPings = 5.0f;
-    private readonly ICommunication _websocketConnection;
+    private readonly ICommunication _stream;
     private readonly bool _masking;
     public TimePassed TimeSincePing = 0;
 
-    public WebsocketConnectionLogic(ICommunication websocketConnection, bool masking)
+    public WebsocketConnectionLogic(ICommunication stream, bool masking)
     {
-      _websocketConnection = websocketConnection;
+      _stream = stream;
       _masking = masking;
     }
 
     private void SendPing()
     {
-      WebsocketConnectionTransmit.SendPingMessage(_websocketConnection, _masking);
+      WebsocketConnectionTransmit.SendPingMessage(_stream, _masking);
     }
 
     public void Update(TimePassed passed)
