@@ -14,7 +14,7 @@ namespace Shared.Communication.Rpc.Interfaces
     public interface IRpcCommunication : IDisposable
     {
         /// <summary>
-        /// Start the communciation read thread.
+        /// Start the communication read thread.
         /// </summary>
         void Start();
 
