@@ -19,9 +19,9 @@ namespace Shared.Base.Types {
         public override bool Equals(object obj)
         {
             if (obj is null) return false;
-            if (!(obj is ComparableDictionary list)) return false;
+            if (!(obj is ComparableDictionary dictionary)) return false;
 
-            return Equals(list);
+            return Equals(dictionary);
         }
 
         protected bool Equals(ComparableDictionary other)
