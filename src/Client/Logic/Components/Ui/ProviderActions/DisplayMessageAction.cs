@@ -6,7 +6,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     /// <summary>
     /// Informational step that shows a message and asks for nothing back.
     /// </summary>
-    public class DisplayMessageAction : UserAction<LiveDisplayMesssageActionContract>
+    public class DisplayMessageAction : UserAction<LiveDisplayMessageActionContract>
     {
         /// <summary>
         /// An empty source is passed, since a plain message has no remedy display name.
@@ -27,16 +27,16 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
             return "Message: " + Message;
         }
 
-        protected override void SubmitResponse(LiveDisplayMesssageActionContract contract)
+        protected override void SubmitResponse(LiveDisplayMessageActionContract contract)
         {
             Log.Trace("[FeedTask: displayMessage]");
             Submit();
         }
 
-        protected override LiveDisplayMesssageActionContract CreateRemedyContract()
+        protected override LiveDisplayMessageActionContract CreateRemedyContract()
         {
             Log.Debug("[Contract: displayMessageAction]");
-            return new LiveDisplayMesssageActionContract(Message);
+            return new LiveDisplayMessageActionContract(Message);
         }
     }
 }

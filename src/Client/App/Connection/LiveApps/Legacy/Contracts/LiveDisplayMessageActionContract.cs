@@ -5,12 +5,12 @@ namespace Shared.Client.App.Connection.LiveApps.Legacy.Contracts {
     /// Remedy action that only shows Message.
     /// </summary>
     [DataContract]
-    public class LiveDisplayMesssageActionContract : LiveRemedyActionContract {
+    public class LiveDisplayMessageActionContract : LiveRemedyActionContract {
         public override string Type {
             get { return "display_message"; }
         }
 
-        public LiveDisplayMesssageActionContract(string message) : base(message) {
+        public LiveDisplayMessageActionContract(string message) : base(message) {
         }
     }
 }
