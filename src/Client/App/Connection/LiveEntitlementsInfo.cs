@@ -14,7 +14,7 @@ namespace Shared.Client.App.Connection
 		public string SiteName { get; set; }
 
 		[DataMember(Name="connectedGateway")]
-		public string ConnectedGateWay { get; set; }
+		public string ConnectedGateway { get; set; }
 
 		[DataMember(Name="entitlements")]
 		public List<LiveEntitlementEntryContract> Entitlements { get; set; }
