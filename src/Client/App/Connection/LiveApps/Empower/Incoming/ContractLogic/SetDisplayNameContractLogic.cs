@@ -27,7 +27,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
             // error code -10 with the validation message.
             if (!DisplayNameValidation.Validate(contract.Name, out var displayName, out var errorMessage))
             {
-                return EmpowerJsonRpcResult.CreateError(-10,
+                return EmpowerJsonRpcResult.CreateError(EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode,
                     errorMessage.Message);
             }
 

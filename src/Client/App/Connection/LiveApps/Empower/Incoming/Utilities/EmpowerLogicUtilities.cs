@@ -52,7 +52,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
 
             if (!string.IsNullOrEmpty(errorString))
             {
-                jsonRpcResult = EmpowerJsonRpcResult.CreateError(-10,
+                jsonRpcResult = EmpowerJsonRpcResult.CreateError(EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode,
                     errorString);
                 return false;
             }
