@@ -38,7 +38,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
             processingAction.OnProcessingDone += readErrors;
             // The completion task is created before the action runs so that a completion raised
             // during actionFunc is not missed.
-            var task = processingAction.CreateCompletionTask(30000);
+            var task = processingAction.CreateCompletionTask(EmpowerJsonRpcConstants.JsonRpcTimeout);
             actionFunc(action);
             // Blocks the calling thread until the action completes or 30000 ms pass; false here
             // means the timeout was hit.
@@ -64,7 +64,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         /// <summary>
         /// Wait for the next view action update, or null after <paramref name="timeout"/>.
         /// </summary>
-        public static System.Threading.Tasks.Task<IViewAction> GetViewActionTask(EmpowerActionCenter actionCenter, int timeout = 30000)
+        public static System.Threading.Tasks.Task<IViewAction> GetViewActionTask(EmpowerActionCenter actionCenter, int timeout = EmpowerJsonRpcConstants.JsonRpcTimeout)
         {
             // The source cancels itself after the timeout, which drives the null result below.
             var cancellationToken = new CancellationTokenSource(timeout);
@@ -108,7 +108,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         /// <summary>
         /// Wait until a condition is fulfilled in a view model, giving up after <paramref name="retryTimeout"/>.
         /// </summary>
-        public static bool WaitUntilCondition(Func<IViewAction, bool> conditionAction, EmpowerActionCenter actionCenter, out IViewAction foundViewAction, int retryTimeout = 10000, int actionTimeout = 30000)
+        public static bool WaitUntilCondition(Func<IViewAction, bool> conditionAction, EmpowerActionCenter actionCenter, out IViewAction foundViewAction, int retryTimeout = EmpowerJsonRpcConstants.WaitActionTimeout, int actionTimeout = EmpowerJsonRpcConstants.JsonRpcTimeout)
         {
             foundViewAction = null;
             var task = WaitUntilConditionTask(conditionAction, actionCenter, retryTimeout, actionTimeout);
@@ -120,7 +120,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         /// <summary>
         /// Wait until a condition is fulfilled in a view model, giving up after <paramref name="retryTimeout"/>.
         /// </summary>
-        public static System.Threading.Tasks.Task<Tuple<bool, IViewAction>> WaitUntilConditionTask(Func<IViewAction, bool> conditionAction, EmpowerActionCenter actionCenter, int retryTimeout = 10000, int actionTimeout = 30000)
+        public static System.Threading.Tasks.Task<Tuple<bool, IViewAction>> WaitUntilConditionTask(Func<IViewAction, bool> conditionAction, EmpowerActionCenter actionCenter, int retryTimeout = EmpowerJsonRpcConstants.WaitActionTimeout, int actionTimeout = EmpowerJsonRpcConstants.JsonRpcTimeout)
         {
             // retryTimeout bounds the whole wait; each single wait for an update is bounded
             // separately by actionTimeout.

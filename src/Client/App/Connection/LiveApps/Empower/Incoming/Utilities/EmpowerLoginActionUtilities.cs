@@ -271,8 +271,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
             }
             // The view update wait is started before the jump so that an update raised during
             // actionFunc is caught.
-            var viewActionTask = EmpowerLogicUtilities.GetViewActionTask(actionCenter, 30000);
-            var resultTask = processingAction.CreateCompletionTask(30000);
+            var viewActionTask = EmpowerLogicUtilities.GetViewActionTask(actionCenter, EmpowerJsonRpcConstants.JsonRpcTimeout);
+            var resultTask = processingAction.CreateCompletionTask(EmpowerJsonRpcConstants.JsonRpcTimeout);
             actionFunc(loginAction);
             if (!resultTask.Result)
             {
