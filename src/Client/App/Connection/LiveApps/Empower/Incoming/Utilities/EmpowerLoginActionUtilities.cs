@@ -54,17 +54,17 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
                 return false;
             }
             
-            if (!(currentViewAction is ControllerUrlLoginAction controlerUrlAction))
+            if (!(currentViewAction is ControllerUrlLoginAction controllerUrlAction))
             {
                 Log.Warn($"Still not in controller URL.");
                 jsonRpcResult = EmpowerJsonRpcResult.CreateErrorWithCustomMessage(DisplayMessages.LoginValidationFailed);
                 return false;
             }
             
-            controlerUrlAction.ControllerUrlDisplayString = url;
-            if (!ProcessActionSubmit(controlerUrlAction, out jsonRpcResult))
+            controllerUrlAction.ControllerUrlDisplayString = url;
+            if (!ProcessActionSubmit(controllerUrlAction, out jsonRpcResult))
             {
-                var errorMessage = GetValidationError(controlerUrlAction);
+                var errorMessage = GetValidationError(controllerUrlAction);
                 Log.Warn($"Controller could not be reached. '{errorMessage}'");
                 jsonRpcResult = EmpowerJsonRpcResult.CreateErrorWithCustomMessage(errorMessage);
                 return false;
@@ -141,14 +141,14 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
             }
             
             // Retry each action till controller url display message appears.
-            if (!TryGotoController(loginAction, actionCenter, out var viewAction) || !(viewAction is ControllerUrlLoginAction controlerUrlAction))
+            if (!TryGotoController(loginAction, actionCenter, out var viewAction) || !(viewAction is ControllerUrlLoginAction controllerUrlAction))
             {
                 Log.Warn($"Unable to start server processing");
                 jsonRpcResult = EmpowerJsonRpcResult.CreateErrorWithCustomMessage(GetError(viewAction));
                 return false;
             }
 
-            if (!ProcessActionSubmit(controlerUrlAction, out jsonRpcResult))
+            if (!ProcessActionSubmit(controllerUrlAction, out jsonRpcResult))
             {
                 var errorMessage = GetError(viewAction);
                 Log.Warn($"Server could not be reached '{errorMessage}'");
