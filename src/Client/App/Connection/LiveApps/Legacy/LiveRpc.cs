@@ -61,10 +61,10 @@ namespace Shared.Client.App.Connection.LiveApps.Legacy {
         /// Any reason that is not a string, including null, reaches the logic as null.
         /// </summary>
         public void logout(object reason) {
-            string loginInformation = reason as string;
+            string logoutReason = reason as string;
             Log.Debug("received logout");
             lock (_logic) {
-                _logic.Logout(loginInformation);
+                _logic.Logout(logoutReason);
             }
         }
 
