@@ -68,7 +68,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
     /// Callback signatures for pushing changes in view action, sites, state, user actions, current
     /// view and shortcuts.
     /// </summary>
-    public delegate void ViewActionUpdatedDelegate(Logic.Components.Ui.ProviderActions.Types.IViewAction loginAction);
+    public delegate void ViewActionUpdatedDelegate(Logic.Components.Ui.ProviderActions.Types.IViewAction viewAction);
 
     public delegate void SitesUpdatedDelegate(List<Site> sites);
 

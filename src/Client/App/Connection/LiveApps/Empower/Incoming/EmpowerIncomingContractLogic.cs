@@ -51,9 +51,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
         /// <summary>
         /// Stores whatever view action arrives; contracts run later check its type themselves.
         /// </summary>
-        private void ViewActionUpdated(IViewAction loginAction)
+        private void ViewActionUpdated(IViewAction viewAction)
         {
-            _viewAction = loginAction;
+            _viewAction = viewAction;
         }
 
         public void Logout(bool shutdown = false)
