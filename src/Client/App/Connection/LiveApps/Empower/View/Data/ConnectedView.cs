@@ -115,12 +115,12 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
         /// </summary>
         private List<UserActionDataContract> GetUserActionContracts(ModelData model)
         {
-            var renewInsteadOfUserAction = model.UserActions
+            var renewActions = model.UserActions
                 .Where(action => action is IRenewUserAction)
                 .ToList();
-            if (renewInsteadOfUserAction.Count > 0)
+            if (renewActions.Count > 0)
             {
-                return renewInsteadOfUserAction.Select(CreateContract).ToList();
+                return renewActions.Select(CreateContract).ToList();
             }
 
             return model.UserActions.Select(CreateContract).ToList();
@@ -130,7 +130,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
         {
             // ShortName is the first three characters, so "Berlin" gives "Ber"; names of three
             // characters or fewer are used whole. A null site name would throw here.
-            var connectedData = new List<SitesDataContract>(model.Sites
+            var sites = new List<SitesDataContract>(model.Sites
                 .Select(site => new SitesDataContract
                 {
                     Name = site.Name,
@@ -149,7 +149,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
                 })?.ToList();
             return new ConnectedDataContract
             {
-                Sites = connectedData,
+                Sites = sites,
                 UserActions = userActions,
                 AppShortcuts = appShortcuts,
                 Profile = EmpowerOutgoingContractLogic.CreateProfileContract(_empowerActionCenter, null)
