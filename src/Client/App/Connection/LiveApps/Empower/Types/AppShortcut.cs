@@ -31,9 +31,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Types
             return shortcutStore;
         }
 
-        private static List<AppShortcut> FromClientApp(IEnumerable<StoredClientApp> storedClientApp)
+        private static List<AppShortcut> FromClientApp(IEnumerable<StoredClientApp> storedClientApps)
         {
-            return storedClientApp
+            return storedClientApps
                 .Select(app => new AppShortcut
                 {
                     Id = app.ClientApp.Id,

@@ -25,7 +25,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Types
             LiveTunServiceContract tunServiceSettings,
             List<IUserAction> userActions,
             List<Site> sites,
-            List<AppShortcut> appShortcut
+            List<AppShortcut> appShortcuts
         )
         {
             View = view;
@@ -33,7 +33,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Types
             Sites = sites;
             AppSettings = appSettings;
             TunServiceSettings = tunServiceSettings;
-            AppShortcuts = appShortcut;
+            AppShortcuts = appShortcuts;
         }
 
         /// <summary>
