@@ -37,7 +37,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         public static bool ProcessActionSubmit(IUserAction userAction,
             out EmpowerJsonRpcResult jsonRpcResult)
         {
-            return ProcessAction(userAction, new System.Action<IUserAction>(action =>
+            return ProcessAction(userAction, (action =>
             {
                 action.Submit();
             }), out jsonRpcResult);
