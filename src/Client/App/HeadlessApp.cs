@@ -15,8 +15,6 @@ namespace Shared.Client.App
 
 		public void Run()
 		{
-			// The install runs on its own thread so the logic and the VPN start without waiting
-			// for it.
 			LongThread.Run(InstallClientAsync, "headless app async install"); //Do not wait for this to complete before starting the logic and thus the VPN.
 
 			StartBusinessLogic();

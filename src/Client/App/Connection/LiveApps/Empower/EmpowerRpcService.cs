@@ -30,7 +30,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         [AllowOnlyOnMainConnection(true)]
         public object setDisplayName(string name)
         {
-            // The name is logged as given, so a null name shows up as empty quotes.
             Log.Debug("setDisplayName with '" + name + "'");
             return _incomingContractLogic.ContractResponse<SetDisplayNameContract>(new SetDisplayNameContractLogic(new SetDisplayNameContract {Name = name}));
         }

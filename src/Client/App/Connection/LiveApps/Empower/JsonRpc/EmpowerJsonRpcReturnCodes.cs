@@ -19,9 +19,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
         public static readonly EmpowerJsonRpcResult FullUrlInvalid = EmpowerJsonRpcResult.CreateError(-100, DisplayMessages.JsonRpcFullUrlInvalid);
         public static readonly EmpowerJsonRpcResult LoginStateInvalid = EmpowerJsonRpcResult.CreateError(-101, DisplayMessages.JsonRpcLoginStateInvalid);
         public static readonly EmpowerJsonRpcResult MimeStateInvalid = EmpowerJsonRpcResult.CreateError(-102, DisplayMessages.JsonRpcMimeStateInvalid);
-        /// <summary>
-        /// Unlike the others, these two fields are not readonly, so they can be reassigned.
-        /// </summary>
         public static EmpowerJsonRpcResult BadUriFormatError = EmpowerJsonRpcResult.CreateError(-200, DisplayMessages.JsonRpcBadUriFormat);
         public static EmpowerJsonRpcResult SamlStopServerError = EmpowerJsonRpcResult.CreateError(-1100, DisplayMessages.JsonRpcSamlStopServer);
 

@@ -2,8 +2,7 @@ using System.Runtime.Serialization;
 
 namespace Shared.Client.App.Connection.LiveApps.Legacy.Contracts {
     /// <summary>
-    /// Common fields for every sign-in step. It has no DataContract attribute of its own; each
-    /// derived class inherits these members.
+    /// Common fields for every sign-in step.
     /// </summary>
     public abstract class LiveLoginContract : LiveActionContract {
         protected LiveLoginContract() {

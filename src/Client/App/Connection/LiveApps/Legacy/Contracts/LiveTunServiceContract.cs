@@ -2,7 +2,7 @@ using System.Runtime.Serialization;
 
 namespace Shared.Client.App.Connection.LiveApps.Legacy.Contracts {
     /// <summary>
-    /// Tunnel state. Connected can only be set inside this assembly.
+    /// Tunnel state.
     /// </summary>
     [DataContract]
     public class LiveTunServiceContract {
