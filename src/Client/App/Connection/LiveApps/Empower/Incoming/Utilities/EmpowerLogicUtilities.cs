@@ -67,7 +67,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
         public static System.Threading.Tasks.Task<IViewAction> GetViewActionTask(EmpowerActionCenter actionCenter, int timeout = EmpowerJsonRpcConstants.JsonRpcTimeout)
         {
             // The source cancels itself after the timeout, which drives the null result below.
-            var cancellationToken = new CancellationTokenSource(timeout);
+            var cancellationSource = new CancellationTokenSource(timeout);
             var taskCompletionSource = new System.Threading.Tasks.TaskCompletionSource<IViewAction>();
             var locker = new object();
             ViewActionUpdatedDelegate onViewActionUpdated = null;
@@ -92,13 +92,13 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Utilities
             actionCenter.OnViewActionUpdated += onViewActionUpdated;
             // When the timeout fires first, the task completes with null, so callers must treat
             // null as "no update in time".
-            cancellationToken.Token.Register(() =>
+            cancellationSource.Token.Register(() =>
             {
                 lock (locker)
                 {
                     actionCenter.OnViewActionUpdated -= onViewActionUpdated;
                     taskCompletionSource.TrySetResult(null);
-                    cancellationToken.Dispose();
+                    cancellationSource.Dispose();
                 }
             });
 
