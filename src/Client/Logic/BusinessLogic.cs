@@ -48,7 +48,7 @@ namespace Shared.Client.Logic
         private readonly LoginLogicFactory _loginLogicFactory;
         private readonly TunDriverLogicFactory _tunDriverLogicFactory;
         private readonly ClientIdleLogicFactory _clientIdleLogicFactory;
-        private readonly ClientAppsFactory _clientAppsesFactory;
+        private readonly ClientAppsFactory _clientAppsFactory;
         private readonly UserApprovalLogic _userApprovalLogic;
         private readonly IVersionUpdateLogic _versionUpdateLogic;
         private readonly ITokenProvider _tokenProvider;
@@ -138,7 +138,7 @@ namespace Shared.Client.Logic
             _sitesLogicFactory = sitesLogicFactory;
             _siteStatusProviderFactory = siteStatusProviderFactory;
             _clientIdleLogicFactory = clientIdleLogicFactory;
-            _clientAppsesFactory = clientAppsFactory;
+            _clientAppsFactory = clientAppsFactory;
             _userApprovalLogic = userApprovalLogic;
             _versionUpdateLogic = versionUpdateLogic;
             _tokenProvider = tokenProvider;
@@ -400,7 +400,7 @@ namespace Shared.Client.Logic
                 _userActionLifeCycleLogic = _userActionLogicFactory.Create(_loginData);
                 _userActionLifeCycleLogic.Consume(_loginData.Consumables);
                 _sitesLogic = _sitesLogicFactory.Create(_siteStatusProvider, _userActionLifeCycleLogic);
-                _clientAppLogic = _clientAppsesFactory.Create(_sitesLogic, _userActionLifeCycleLogic);
+                _clientAppLogic = _clientAppsFactory.Create(_sitesLogic, _userActionLifeCycleLogic);
                 _clientAppLogic.ParseEntitlementToken(_actionCenterProvider.EntitlementTokens);
                 _controllerLogic = _controllerLogicFactory.Create(_loginData);
                 _controllerLogic.OnLogout += HandleOnLogout;
