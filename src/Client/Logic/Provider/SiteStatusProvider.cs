@@ -154,7 +154,7 @@ namespace Shared.Client.Logic.Provider
 
                     // The raw error code is cast to the enum, so any site reporting this code
                     // triggers the CA check.
-                    var sitesWithErrorCA = _sites.Statuses.Any(status => (TunDriverError) status.Value.ErrorCode == TunDriverError.CaCertificateNotFound);
+                    var sitesWithErrorCA = _sites.Statuses.Any(status => (TunDriverError) status.Value.ErrorCode == TunDriverError.BadServerCertificate);
                     if (sitesWithErrorCA && !HasChangesToDeploy)
                     {
                         Log.Info("TUN driver rejected the gateway certificate. Will check for the next CA certificate.");
@@ -192,7 +192,7 @@ namespace Shared.Client.Logic.Provider
             Log.Trace($"errorCode '{errorCode}'");
             switch ((TunDriverError) errorCode)
             {
-                case TunDriverError.InvalidIpAddress:
+                case TunDriverError.IpAddressChanged:
                 {
                     Log.Info("Device IP address has changed. Will update entitlement tokens.");
                     // Marking the entitlement tokens as expiring is what makes them be fetched
@@ -201,7 +201,7 @@ namespace Shared.Client.Logic.Provider
                     _untrustedClaimsHandler.StartScheduledDeviceClaimUpdate();
                     break;
                 }
-                case TunDriverError.TT_ERRC_TUNNEL_INCONTEGRITY:
+                case TunDriverError.IntegrityCheckFailed:
                     Log.Info("Integrity check failed. Client will reconnect.");
                     break;
             }

@@ -23,12 +23,7 @@ namespace Shared.Client.Logic.Provider.Interfaces
         IpAddressChanged,
         SuspendedResumed,
         IntegrityCheckFailed,
-        Unknown,
-
-        // Other names used for the values above (they do not shift the numbering).
-        CaCertificateNotFound = BadServerCertificate,
-        InvalidIpAddress = IpAddressChanged,
-        TT_ERRC_TUNNEL_INCONTEGRITY = IntegrityCheckFailed
+        Unknown
     }
 
     public delegate void SiteConfigUpdated(SiteConfig siteConfig);
