@@ -252,9 +252,9 @@ namespace Shared.Client.Logic.Provider
         {
             lock (_internalLock)
             {
-                var tmp = _disconnectedSites;
+                var disconnectedSites = _disconnectedSites;
                 _disconnectedSites = new List<DisconnectedGateway>();
-                return tmp;
+                return disconnectedSites;
             }
         }
 
