@@ -35,9 +35,7 @@ namespace Shared.Client.Tokens
 			// Later keys overwrite existing ones.
 			foreach (var keyValuePair in dict)
 			{
-				var val = keyValuePair.Value;
-				var key = keyValuePair.Key;
-				AddClaim(key, val);
+				AddClaim(keyValuePair.Key, keyValuePair.Value);
 			}
 		}
 
