@@ -63,10 +63,10 @@ namespace Shared.Client.Tokens
 
 			// Standard base64 decoding, so base64url text with '-' or '_' or missing padding makes
 			// this throw FormatException.
-			var claimsBytes = Convert.FromBase64String(splitEncrypted[0]);
-			var claimsJson = Encoding.UTF8.GetString(claimsBytes);
-			var claims = claimsJson.ToObject<JwtHeaderContract>();
-			return claims;
+			var headerBytes = Convert.FromBase64String(splitEncrypted[0]);
+			var headerJson = Encoding.UTF8.GetString(headerBytes);
+			var header = headerJson.ToObject<JwtHeaderContract>();
+			return header;
 		}
 		
 		protected static byte[] ParseJwtToBytes(string jwt)
@@ -127,12 +127,12 @@ namespace Shared.Client.Tokens
 			return new ClaimsToken(encryptedClaimsToken, ParseConvertedClaimsToken(claimsTokenContract));
 		}
 
-		public static AuthorizationData ParseAuthorizationData(AuthorizationResponseContract entitlementTokenContract)
+		public static AuthorizationData ParseAuthorizationData(AuthorizationResponseContract authorizationResponse)
 		{
 			var entitlements = new List<EntitlementToken>();
 
 			// A missing site list is treated as empty, so the result then has no entitlements.
-			var sites = entitlementTokenContract.Sites ?? new List<SiteInfoContract>();
+			var sites = authorizationResponse.Sites ?? new List<SiteInfoContract>();
 			foreach (var siteInfo in sites)
 			{
 				var token = ParseEntitlementToken(siteInfo);
@@ -145,10 +145,10 @@ namespace Shared.Client.Tokens
 			}
 
 			// Throws if RingfenceRules is null, unlike Sites above.
-			var ringfenceRules = new List<RingfenceRuleContract>(entitlementTokenContract.RingfenceRules);
+			var ringfenceRules = new List<RingfenceRuleContract>(authorizationResponse.RingfenceRules);
 			// With device ringfencing on and no rules, one rule is added that blocks all incoming
 			// IPv4 and IPv6 traffic.
-			if (entitlementTokenContract.DeviceRingfence && ringfenceRules.Count == 0)
+			if (authorizationResponse.DeviceRingfence && ringfenceRules.Count == 0)
 			{
 				var defaultRingfenceRule = new RingfenceRuleContract
 				{
@@ -162,17 +162,17 @@ namespace Shared.Client.Tokens
 			}
 
 			// The UI list follows the order of the entitlements, one entry for each token.
-			return new AuthorizationData(entitlements, entitlements.Select(token => token.UiInfo).ToList(), ringfenceRules, entitlementTokenContract.TamperProofing,
-			                             entitlementTokenContract.ClientUpdateUrl, entitlementTokenContract.MessageOfTheDay);
+			return new AuthorizationData(entitlements, entitlements.Select(token => token.UiInfo).ToList(), ringfenceRules, authorizationResponse.TamperProofing,
+			                             authorizationResponse.ClientUpdateUrl, authorizationResponse.MessageOfTheDay);
 		}
 
 		private static EntitlementToken ParseEntitlementToken(SiteInfoContract siteInfoContract)
 		{
 			var compressedEncodedText = siteInfoContract.EntitlementToken;
 
-			var claimsBase64 = ParseJwtToBytes(compressedEncodedText);
+			var compressedBytes = ParseJwtToBytes(compressedEncodedText);
 			// Entitlement tokens are always decompressed, and their header is not read.
-			var tokenContract = DecompressToken(claimsBase64).ToObject<EntitlementTokenContract>();
+			var tokenContract = DecompressToken(compressedBytes).ToObject<EntitlementTokenContract>();
 
 			// AllocatedIp must not be null here.
 			var entitlementInfo = new EntitlementTokenInfo(tokenContract.TokenId, tokenContract.AllocatedIp.V4,
