@@ -175,9 +175,9 @@ namespace Shared.Client.DeviceClaims
         }
 
         /// <summary>
-        /// Get all IP adress available to all NNICs except loopback and 169.254.0.0/16
+        /// Get all IP addresses of the network cards that are up, except loopback, IPv6 link-local and 169.254.0.0/16
         /// </summary>
-        /// <returns>Return all IP adress available as a List os string representations totale unique IP ddresses exists</returns>
+        /// <returns>Each distinct IP address once, as a string</returns>
         private static ComparableList GetClientIps()
         {
             var ipAddresses = new List<String>();
