@@ -257,8 +257,8 @@ namespace Shared.Client.DeviceClaims
                     return;
                 }
 
-                var crd = Utility.Json.Serializer.ToObject<Dictionary<string, string>>(provisionedConfig);
-                crd.TryGetValue(ManagedAppConfigControllerUrl, out var ctrlUrl);
+                var configValues = Utility.Json.Serializer.ToObject<Dictionary<string, string>>(provisionedConfig);
+                configValues.TryGetValue(ManagedAppConfigControllerUrl, out var ctrlUrl);
                 if (!string.IsNullOrEmpty(ctrlUrl))
                 {
                     Log.Info("Loading managed controller url: " + ctrlUrl);
