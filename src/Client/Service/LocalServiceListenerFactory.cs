@@ -20,7 +20,6 @@ namespace Shared.Client.Service
 
         public IServiceListener CreateServiceListener()
         {
-            // The argument order differs from this constructor: the action center comes first.
             return new TcpServiceListener(_actionCenter, _servicePort, _quitOnConnectionLost);
         }
     }

@@ -30,7 +30,6 @@ namespace Shared.Client.Tokens
 
         public override string ToString()
         {
-            // Username is not included in this text, although the other fields are.
             return $"TokenId: {TokenId}, DistinguishedName: {DistinguishedName}, FirstName: {FirstName}, LastName: {LastName}, ExpirationTime: {ExpirationTime}";
         }
     }

@@ -25,7 +25,6 @@ namespace Shared.Client.Tokens
 
         public override string ToString()
         {
-            // Shows both addresses even when only one of them was allocated.
             return $"TokenId: {TokenId}, AllocatedIpv4: {AllocatedIpv4}, AllocatedIpv6: {AllocatedIpv6}, ExpirationTime: {ExpirationTime}";
         }
     }

@@ -16,7 +16,6 @@ namespace Shared.Client.Tokens
 
 		public override string ToString()
 		{
-			// Name is printed under the label "Id".
 			return $"Id: {Name}, ControlChannelUrl: {ControlChannelUrl}, VpndUrl: {VpndUrl}, VpnProtocol: {VpnProtocol}, Weight: {Weight}";
 		}
 	}

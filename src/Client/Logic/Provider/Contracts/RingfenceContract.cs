@@ -39,10 +39,6 @@ namespace Shared.Client.Logic.Provider.Contracts
             return Equals((RingfenceContract) obj);
         }
 
-        /// <summary>
-        /// Each field is folded in as hash * 397 ^ field hash; unchecked lets the product wrap on
-        /// overflow instead of throwing.
-        /// </summary>
         public override int GetHashCode()
         {
             unchecked

@@ -4,10 +4,6 @@ using System.Runtime.Serialization;
 
 namespace Shared.Client.Logic.Provider.Contracts
 {
-    /// <summary>
-    /// Member names in the serialized form are the camelCase names given in the DataMember
-    /// attributes.
-    /// </summary>
     [DataContract]
     public class UrlConfigContract
     {
