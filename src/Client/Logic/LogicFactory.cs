@@ -79,7 +79,7 @@ namespace Shared.Client.Logic
                                     providerHandlerFactory, ClientType.Full);
         }
 
-        // Constructor for when we create a defualt TunDriver using the supplied text-based communication factory.
+        // Constructor for when we create a default TunDriver using the supplied text-based communication factory.
         public LogicFactory(AppConfiguration appConfig, ITextCommunicationFactory pipeFactory, ActionCenter actionCenter,
                             IVersionUpdateLogic updateLogic, ClientType clientType)
             : this(appConfig,

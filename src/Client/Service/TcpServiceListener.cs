@@ -12,7 +12,7 @@ namespace Shared.Client.Service {
 
 		public TcpServiceListener(IActionCenterConsumer actionCenter, int port, bool quitOnConnectionLost)
 		{
-			// The last argument is passed as false; its meaning is not shown here.
+			// The full RPC set, not the limited one.
 			_liveAppHandler = new LiveAppHandler(actionCenter, quitOnConnectionLost, false);
 			_tcpListener = new TcpSocketListener(port, "Service", quitOnConnectionLost);
 			_tcpListener.OnConnectionOpen += Listener_OnConnectionOpen;

@@ -7,8 +7,8 @@ namespace Shared.Client.DeviceClaims.Interfaces
     public interface IDeviceScriptHandler
     {
         /// <summary>
-        /// Returns one dictionary and fills a second one, scriptsAlreadyExist, through the out
-        /// parameter.
+        /// Returns name → path of the scripts to download; scriptsAlreadyExist gets name → path of
+        /// the scripts already stored in their current version.
         /// </summary>
         Dictionary<string, string> CheckScripts(List<DeviceScriptChecksumContract> scriptChecksums, out Dictionary<string, string> scriptsAlreadyExist);
         /// <summary>

@@ -10,9 +10,7 @@ namespace Shared.Client.Logic.Provider
         public RsaKeyPair GenerateKeyPair()
         {
             var keys = OpenSslWrapper.shim_rsa_keygen(4096).Split(',');
-            // The shim returns two comma-separated parts; the second goes in as the first
-            // constructor argument and the first as the second, so the part order must match what
-            // RsaKeyPair expects.
+            // The shim gives the private key, a comma, then the public key.
             return new RsaKeyPair(keys[1], keys[0]);
         }
 

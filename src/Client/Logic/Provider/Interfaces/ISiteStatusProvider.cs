@@ -54,16 +54,15 @@ namespace Shared.Client.Logic.Provider.Interfaces
         bool FipsEnabled { get; }
 
         /// <summary>
-        /// Disconnected gateways are queued here and handed back by PopDisconnectedSites. The Pop
-        /// name suggests the queue is emptied on read.
+        /// Disconnected gateways are queued here; PopDisconnectedSites hands them back and empties
+        /// the queue.
         /// </summary>
         void AddDisconnectedSites(DisconnectedGateway disconnectedGateway);
 
         List<DisconnectedGateway> PopDisconnectedSites();
 
         /// <summary>
-        /// This property is write only, so callers can raise the flag but cannot read it back
-        /// through this interface.
+        /// Set when the site configuration has changes that are not deployed yet.
         /// </summary>
         bool HasChangesToDeploy { set; }
 
