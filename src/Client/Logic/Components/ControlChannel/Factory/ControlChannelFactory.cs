@@ -24,7 +24,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
         private readonly int _apiVersion;
         private readonly ITextMessageCommunicationFactory _communicationFactory;
         private readonly IRemedyConsumer _remedyConsumer;
-        private readonly ISiteStatusProvider _statusProvier;
+        private readonly ISiteStatusProvider _statusProvider;
         private readonly ITokenProvider _tokenProvider;
         private readonly ICertificateProvider _certificateProvider;
         private readonly string _siteName;
@@ -38,13 +38,13 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
         private ControlChannelStatusProvider _controlChannelStatusProvider;
 
         public ControlChannelFactory(int apiVersion, string siteName, string gatewayName, ITextMessageCommunicationFactory communicationFactory,
-                                     IRemedyConsumer remedyConsumer, ISiteStatusProvider statusProvier, ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
+                                     IRemedyConsumer remedyConsumer, ISiteStatusProvider statusProvider, ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
                                      int connectionTimeout, Uri controlChannelUrl)
         {
             _apiVersion = apiVersion;
             _communicationFactory = communicationFactory;
             _remedyConsumer = remedyConsumer;
-            _statusProvier = statusProvier;
+            _statusProvider = statusProvider;
             _tokenProvider = tokenProvider;
             _siteName = siteName;
             _gatewayName = gatewayName;
@@ -86,7 +86,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
 
                 // Subscribes to site and channel events. It has to be disposed through CleanUp, or
                 // the site provider keeps it alive.
-                _controlChannelStatusProvider = new ControlChannelStatusProvider(_siteName, _gatewayName, gatewayLogic, controlChannel, _statusProvier);
+                _controlChannelStatusProvider = new ControlChannelStatusProvider(_siteName, _gatewayName, gatewayLogic, controlChannel, _statusProvider);
                 return controlChannel;
             }
             catch (HttpNotAcceptableException ex)
