@@ -102,9 +102,9 @@ namespace Shared.Client.Logic.Components.ControlChannel
         {
             // The session-removed push carries no token id, so the current claims token id is
             // used. Its lifetime is set to zero, meaning it is treated as expired immediately.
-            var debugTemplate = _tokenProvider.ClaimsToken.Info.TokenId;
-            Log.Info($"Session removed for [{debugTemplate}] is received by '{_debugString}'. Will update the token if not logging out.");
-            _tokenProvider.UpdateTokenId(debugTemplate, 0);
+            var tokenId = _tokenProvider.ClaimsToken.Info.TokenId;
+            Log.Info($"Session removed for [{tokenId}] is received by '{_debugString}'. Will update the token if not logging out.");
+            _tokenProvider.UpdateTokenId(tokenId, 0);
         }
 
         #endregion
