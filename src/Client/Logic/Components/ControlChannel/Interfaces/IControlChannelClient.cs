@@ -34,7 +34,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
         NoEntitlementToken,
         TokenInvalid,
         NoSession,
-        NoVpndSubsciption,
+        NoVpndSubscription,
         ServerError
     }
 
