@@ -9,7 +9,6 @@ using Shared.Client.Tokens.Contracts;
 using Shared.Communication.Rpc;
 using Shared.Communication.Rpc.Interfaces;
 using Shared.Debug;
-using Exception = System.Exception;
 
 namespace Shared.Client.Logic.Components.ControlChannel
 {

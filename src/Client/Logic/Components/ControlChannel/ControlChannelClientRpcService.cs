@@ -7,7 +7,6 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Communication.JsonRpc.Interfaces;
 using Shared.Debug;
-using Exception = System.Exception;
 
 namespace Shared.Client.Logic.Components.ControlChannel
 {
@@ -83,9 +82,9 @@ namespace Shared.Client.Logic.Components.ControlChannel
         public void on_app_update(JObject apps)
         {
             Log.Debug("On Apps Update notification");
-            // The cast is redundant because apps is already a JObject. Each property name becomes
-            // a dictionary key with its value deserialized as an AppContract.
-            var contracts = ((JObject)apps).ToObject<Dictionary<string, AppContract>>();
+            // Each property name becomes a dictionary key with its value deserialized as an
+            // AppContract.
+            var contracts = apps.ToObject<Dictionary<string, AppContract>>();
             OnAppUpdate?.Invoke(new AppsContract {Apps = contracts});
         }
  
