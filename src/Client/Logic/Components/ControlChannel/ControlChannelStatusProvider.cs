@@ -1,7 +1,9 @@
 using System;
+using Shared.Base.Types;
 using Shared.Debug;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.ControlChannel
@@ -67,7 +69,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 Log.Info($"Site connection recovered on '{siteId}'.");
                 // Once the site is back, the gateway timeout goes back to inactive so it is not
                 // still waiting to reconnect.
-                _gatewayLogic.ChangeTimeoutBehavior(Shared.Base.Types.Timeout.Behavior.Inactive);
+                _gatewayLogic.ChangeTimeoutBehavior(Timeout.Behavior.Inactive);
             }
         }
 
@@ -84,14 +86,14 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // out instead of cycling through reconnects.
             if (reason == DisconnectReason.ApiIncompatible)
             {
-                _gatewayLogic.ChangeTimeoutBehavior(Shared.Base.Types.Timeout.Behavior.ForceNeverTimeout);
+                _gatewayLogic.ChangeTimeoutBehavior(Timeout.Behavior.ForceNeverTimeout);
             }
 
             // Incompatible API and internal server error mark the site as disconnected. General
             // errors do not, so only the timeout buffer above applies to them.
             if (reason == DisconnectReason.ApiIncompatible || reason == DisconnectReason.InternalServerError)
             {
-                _siteStatusProvider.AddDisconnectedSites(new Shared.Client.Logic.Components.Gateway.Types.DisconnectedGateway(_siteId, _gatewayId));
+                _siteStatusProvider.AddDisconnectedSites(new DisconnectedGateway(_siteId, _gatewayId));
             }
         }
     }

@@ -11,8 +11,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
         void OtpAuthentication(RemedyOtp remedyOtp);
         void RenewPassword(RemedyEnterPassword enterPassword);
         void Reason(RemedyReason remedyReason);
-        void TokenRenewal(global::Shared.Client.Logic.Components.ControlChannel.Types.TokenRenewal tokenRenewal);
-        void TokenRevocation(ControlChannel.Types.TokenRevocation tokenRevocation);
-        void SessionRemoved(Types.SessionRemoved reason);
+        void TokenRenewal(TokenRenewal tokenRenewal);
+        void TokenRevocation(TokenRevocation tokenRevocation);
+        void SessionRemoved(SessionRemoved reason);
     }
 }

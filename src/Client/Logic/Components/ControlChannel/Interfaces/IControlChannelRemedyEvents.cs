@@ -14,11 +14,11 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 
     public delegate void ReasonDelegate(RemedyReason remedyReason);
 
-    public delegate void TokenRenewalDelegate(global::Shared.Client.Logic.Components.ControlChannel.Types.TokenRenewal tokenRenewal);
+    public delegate void TokenRenewalDelegate(TokenRenewal tokenRenewal);
 
-    public delegate void TokenRevocationDelegate(global::Shared.Client.Logic.Components.ControlChannel.Types.TokenRevocation tokenRevocation);
+    public delegate void TokenRevocationDelegate(TokenRevocation tokenRevocation);
 
-    public delegate void SessionRemovedDelegate(global::Shared.Client.Logic.Components.ControlChannel.Types.SessionRemoved reason);
+    public delegate void SessionRemovedDelegate(SessionRemoved reason);
 
     /// <summary>
     /// Raised when the control channel sends an updated set of apps.
