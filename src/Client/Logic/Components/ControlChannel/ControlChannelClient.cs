@@ -112,8 +112,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         }
 
         /// <summary>
-        /// Each token may be null, which sends null for that field; here that presumably means only
-        /// the non-null tokens are updated.
+        /// Each token may be null, which sends null for that field.
         /// </summary>
         public IControlChannelRequestHandler<bool> BeginUpdateTokens(ClaimsToken? claimsToken,
             UntrustedClaimsToken? untrustedClaimsToken, EntitlementToken? entitlementToken)

@@ -164,7 +164,7 @@ namespace Shared.Client.Logic.Components.Gateway
 
         /// <summary>
         /// Unsubscribes from token events so a disposed instance never reacts to later tokens;
-        /// Nothing stops any further requests.
+        /// setting the action to Nothing stops any further requests.
         /// </summary>
         private void CleanUp()
         {

@@ -55,8 +55,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
 
         public IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic)
         {
-            // Dereferences ControlChannelUrl, so a null URL fails here, before any connection is
-            // attempted.
             Log.Debug($"controlChannelUrl '{ControlChannelUrl}'");
 
             var handler = new ControlChannelClientRpcService();

@@ -4,7 +4,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     using Types;
 
     /// <summary>
-    /// One delegate per prompt kind, matching the handler methods above.
+    /// One delegate per prompt kind, matching the methods of IControlChannelHandler.
     /// </summary>
     public delegate void DisplayMessageDelegate(RemedyDisplayMessage remedyDisplayMessage);
 

@@ -8,10 +8,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
     /// </summary>
     public class RemedyDisplayMessage : IRemedyControlChannelAction
     {
-        /// <summary>
-        /// The message comes before the identifier here, which matches the other remedy
-        /// constructors.
-        /// </summary>
         public RemedyDisplayMessage(string message, string actionIdentifier)
         {
             ActionIdentifier = actionIdentifier;

@@ -17,9 +17,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
 
         public string ActionIdentifier { get; set; }
 
-        /// <summary>
-        /// RemedyProperties is set only here, and the type reports itself as RenewPassword.
-        /// </summary>
         public RemedyEnterPassword(string message, RemedyProperties remedyProperties, string actionIdentifier)
         {
             Message = message;

@@ -8,9 +8,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
     /// </summary>
     public class RemedyOtpWithError : RemedyOtp
     {
-        /// <summary>
-        /// All the OTP fields come from the base class. Only the error text is added here.
-        /// </summary>
         public RemedyOtpWithError(string message, RemedyProperties remedyProperties, string actionIdentifier, string errorMessage) : base(message, remedyProperties, actionIdentifier)
         {
             ErrorMessage = errorMessage;

@@ -10,9 +10,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
     /// </summary>
     public class TokenRenewal : ITokenAction
     {
-        /// <summary>
-        /// timeLeft is stored as given and is not checked here.
-        /// </summary>
         public TokenRenewal(string tokenId, int timeLeft)
         {
             TokenId = tokenId;
@@ -26,7 +23,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
 
         public override string ToString()
         {
-            // TimeLeft is left out of this text.
             return $"{nameof(TokenId)}: {TokenId}, {nameof(Type)}: {Type}";
         }
     }

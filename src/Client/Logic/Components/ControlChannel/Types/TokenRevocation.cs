@@ -10,10 +10,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
     /// </summary>
     public class TokenRevocation : ITokenAction
     {
-        /// <summary>
-        /// The reason and time left are stored as given. The ToString output shows only the token
-        /// id and the type.
-        /// </summary>
         public TokenRevocation(string tokenId, string reason, int timeLeft)
         {
             TokenId = tokenId;

@@ -10,9 +10,6 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
     /// </summary>
     public class UntrustedClaimsTokenInvalidException : Exception
     {
-        /// <summary>
-        /// The message-only overload is for cases where there is no inner exception to wrap.
-        /// </summary>
         public UntrustedClaimsTokenInvalidException(string message) : base(message) { }
 
         public UntrustedClaimsTokenInvalidException(string message, Exception innerException) : base(message, innerException) { }

@@ -51,9 +51,6 @@ namespace Shared.Client.Logic.Components.Gateway.Types
             unchecked
             {
                 var hashCode = Weight;
-                // 397 is an odd multiplier that spreads the fields; unchecked lets the product
-                // wrap instead of throwing. Null strings hash as 0, matching string.Equals, which
-                // treats two nulls as equal.
                 hashCode = (hashCode * 397) ^ (Protocol != null ? Protocol.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Address != null ? Address.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Id != null ? Id.GetHashCode() : 0);

@@ -63,9 +63,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
         {
             return $"Gateways: {Gateways.ToArrayString()}, EntitlementBasedRouting: {EntitlementBasedRouting}, Routes: {Routes.ToArrayString()}, ExcludedRoutes: {ExcludedRoutes.ToArrayString()}, AllocatedIpv4: {AllocatedIpv4}, AllocatedIpv6: {AllocatedIpv6}, Id: {Id}";
         }
-        /// <summary>
-        /// Site is a struct, so neither side can be null and no null check is needed.
-        /// </summary>
+
         public static bool operator ==(Site a, Site b)
         {
             return a.Equals(b);
@@ -88,7 +86,6 @@ namespace Shared.Client.Logic.Components.Sites.Types
 
         public override bool Equals(object obj)
         {
-            // Only a boxed Site can match; any other type, including null, is unequal.
             if (!(obj is Site))
                 return false;
 
@@ -97,8 +94,6 @@ namespace Shared.Client.Logic.Components.Sites.Types
         
         public override int GetHashCode()
         {
-            // unchecked lets the multiply-and-xor wrap on overflow instead of throwing in a
-            // checked build.
             unchecked
             {
                 int hashCode = (Id != null ? Id.GetHashCode() : 0);
