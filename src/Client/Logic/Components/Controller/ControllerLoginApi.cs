@@ -234,14 +234,14 @@ namespace Shared.Client.Logic.Components.Controller
 
             try
             {
-                var c = _controllerApi.UpdateClaimsToken(loginData.DeviceInfo, loginData.IdentityProvider);
+                var postAuthResponse = _controllerApi.UpdateClaimsToken(loginData.DeviceInfo, loginData.IdentityProvider);
                 // A password warning is queued for the user interface; the consumables list is
                 // created on first use.
-                if (c.PasswordWarning != null)
+                if (postAuthResponse.PasswordWarning != null)
                 {
                     if (loginData.Consumables == null)
                         loginData.Consumables = new System.Collections.Generic.List<IConsumable>();
-                    loginData.Consumables.Add(new PasswordWarningConsumable(c.PasswordWarning.Message, c.PasswordWarning.Expires));
+                    loginData.Consumables.Add(new PasswordWarningConsumable(postAuthResponse.PasswordWarning.Message, postAuthResponse.PasswordWarning.Expires));
                 }
             }
             catch (CertificateInvalidException)
@@ -423,9 +423,9 @@ namespace Shared.Client.Logic.Components.Controller
                 {
                     otp = provider.Credentials.Password;
                 }
-                string challengeResponse = (seed as RadiusChallenge)?.State;
+                string radiusState = (seed as RadiusChallenge)?.State;
                 // A timeout of 0 is sent when the seed has no timeout.
-                var authResponse = _controllerApi.CoreApi.OnBoardWithOtp(_identityProvider, _deviceInfo, otp, challengeResponse, (seed as OtpSeedWithTimeout)?.Timeout ?? 0);
+                var authResponse = _controllerApi.CoreApi.OnBoardWithOtp(_identityProvider, _deviceInfo, otp, radiusState, (seed as OtpSeedWithTimeout)?.Timeout ?? 0);
                 // The key may be null when the provider does not support on-boarding; the cancel
                 // path then falls through to full post-authentication.
                 string onBoardingCookieKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, _identityProvider, _deviceInfo, true);
@@ -495,7 +495,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 var providerList = _controllerApi.RetrieveProviderNames(_controllerUrl);
 
-                var providerNames = providerList.Select(name => name.Name);
+                var providerNames = providerList.Select(provider => provider.Name);
                 Log.Info("Provider names: " + providerNames.ToArrayString());
 
                 return providerList;
