@@ -344,12 +344,12 @@ namespace Shared.Client.Logic.Components.Controller
             try
             {
                 // The name is escaped because it becomes a path segment.
-                var providerNamesContract = Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null, new object[0]);
-                if (providerNamesContract == null)
+                var providerContract = Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null, new object[0]);
+                if (providerContract == null)
                 {
                     return null;
                 }
-                return IdentityProvider.CreateDefaultProviderFromType(providerNamesContract.Name, providerNamesContract.DisplayName, providerNamesContract.Default, providerNamesContract.Type, providerNamesContract.RedirectUrl, Guid.Empty);
+                return IdentityProvider.CreateDefaultProviderFromType(providerContract.Name, providerContract.DisplayName, providerContract.Default, providerContract.Type, providerContract.RedirectUrl, Guid.Empty);
             }
             catch (HttpNotFoundException)
             {
@@ -361,19 +361,19 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                var providerNamesContract = Request<ProviderNameObject, object>($"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString("D"))}", null, new object[0]);
-                if (providerNamesContract == null)
+                var providerContract = Request<ProviderNameObject, object>($"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString("D"))}", null, new object[0]);
+                if (providerContract == null)
                 {
                     return null;
                 }
                 // Unlike lookup by name, the requested id is kept on the result; by-name and list
                 // results carry Guid.Empty.
                 return IdentityProvider.CreateDefaultProviderFromType(
-                    providerNamesContract.Name,
-                    providerNamesContract.DisplayName,
-                    providerNamesContract.Default,
-                    providerNamesContract.Type,
-                    providerNamesContract.RedirectUrl, id);
+                    providerContract.Name,
+                    providerContract.DisplayName,
+                    providerContract.Default,
+                    providerContract.Type,
+                    providerContract.RedirectUrl, id);
             }
             catch (HttpNotFoundException)
             {
