@@ -29,7 +29,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// The newest API version tried first; a controller that rejects it reports its own
         /// maximum, which callers then retry with.
         /// </summary>
-        private int ApiVersionInUse => 4;
+        public int ApiVersionInUse => 4;
 
         public bool IsInitialized => _implementation != null;
 

@@ -245,7 +245,7 @@ namespace Shared.Client.Logic.Components.Controller
             if (ShouldInitialize())
             {
                 Log.Info("Initializing controller client.");
-                _controllerApi.ReinitializeFetcher(controllerUrl, 4);
+                _controllerApi.ReinitializeFetcher(controllerUrl, _controllerApi.CoreApi.ApiVersionInUse);
                 return;
             }
 
