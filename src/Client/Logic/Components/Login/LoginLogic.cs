@@ -165,7 +165,7 @@ namespace Shared.Client.Logic.Components.Login
         private Task<LoginHandlerResult> StartNewLoginTask(ErrorMessage errorMessage, ErrorMessage logoutErrorMessage)
         {
             // Read before the check, because failing prerequisites send the flow to this state.
-            var previousState = _handler.StateToFixPrerequisites;
+            var fixPrerequisitesState = _handler.StateToFixPrerequisites;
             try
             {
                 _handler.CheckPrerequisites();
@@ -176,7 +176,7 @@ namespace Shared.Client.Logic.Components.Login
                 {
                     // The null return makes Process report false. The next call then builds the
                     // handler for this state and shows the error.
-                    _loginResult = new LoginHandlerResult(previousState, e.UiError.IfLocalOtherwiseGlobalError());
+                    _loginResult = new LoginHandlerResult(fixPrerequisitesState, e.UiError.IfLocalOtherwiseGlobalError());
                     return null;
                 }
             }
@@ -187,11 +187,11 @@ namespace Shared.Client.Logic.Components.Login
         private bool TryAutoLogin(LoginData loginData, out UiError uiError)
         {
             uiError = null;
-            var autoLoginStarted = false;
+            var autoLoginFinished = false;
             _handler = _loginHandlerFactory.CreateDisplayNameHandler();
             // Each successful AutoLogin moves one step on. The loop ends when a step can't
             // auto-login, login starts, or prerequisites fail.
-            while (!autoLoginStarted)
+            while (!autoLoginFinished)
             {
                 if (_handler.AutoLogin(out var result, _autoLogin, _restartWithNewControllerUrl))
                 {
@@ -211,24 +211,24 @@ namespace Shared.Client.Logic.Components.Login
 
                     // Prerequisites are checked on a temporary handler, so a failure installs the
                     // fix-up handler rather than the failing one.
-                    var temp = GetHandler(loginData, result.LoginState);
+                    var nextHandler = GetHandler(loginData, result.LoginState);
                     try
                     {
-                        temp.CheckPrerequisites();
-                        _handler = temp;
+                        nextHandler.CheckPrerequisites();
+                        _handler = nextHandler;
                         _previousLoginState = result.LoginState;
                     }
                     catch(ErrorMessageException e)
                     {
                         uiError = e.UiError;
-                        _handler = GetHandler(loginData, temp.StateToFixPrerequisites);
-                        autoLoginStarted = true;
+                        _handler = GetHandler(loginData, nextHandler.StateToFixPrerequisites);
+                        autoLoginFinished = true;
                     }
                 }
                 else
                 {
                     // Nothing more to do, the loop will exit on next iteration  
-                    autoLoginStarted = true;
+                    autoLoginFinished = true;
                 }
 
             }
