@@ -35,9 +35,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
 		public bool AutoLogin(out LoginHandlerResult loginResult, bool allowAutoLogin, bool displayAction = false)
 		{
-			var action = _consumerLoginAction;
 			// Turns off the wizard on the shared action before auto sign-in is tried.
-			action.WizardEnabled = false;
+			_consumerLoginAction.WizardEnabled = false;
 			loginResult = null;
 			if (!CanAutoLogin(allowAutoLogin))
 			{
@@ -90,11 +89,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
 			Log.Info("User input required for '" + GetType().Name + "'.");
 			var action = _consumerLoginAction;
 			action.ErrorMessage = errorMessage;
-			action = _consumerLoginAction;
 			action.LogoutErrorMessage = logoutErrorMessage;
 			DefaultActionData(_consumerLoginAction);
 
-			action = _consumerLoginAction;
 			// The subclass asked to skip this page, so the task is returned without attaching
 			// listeners.
 			if (action.GotoAuthentication)
@@ -102,17 +99,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
 				return _taskSource.Task;
 			}
 
-			action = _consumerLoginAction;
-			action.OnUserInput += HandleInputLoginLoginAction;
+			action.OnUserInput += HandleInputLoginAction;
 
-			action = _consumerLoginAction;
-			action.OnCancel += HandleCancelLoginLoginAction;
+			action.OnCancel += HandleCancelLoginAction;
 
 			RequestNewInput(_consumerLoginAction);
-			action = _consumerLoginAction;
 			// The logout message has already been handed over with the request above, so it is
 			// cleared to show it only once.
-			action.LogoutErrorMessage = null; // display only a valid time, removed then
+			action.LogoutErrorMessage = null;
 
 			return _taskSource.Task;
 		}
@@ -128,7 +122,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 			return _taskSource.Task;
 		}
 
-		private void HandleInputLoginLoginAction()
+		private void HandleInputLoginAction()
 		{
 			var action = _consumerLoginAction;
 			// Navigation flags are checked in this order: display name, controller URL, then
@@ -140,7 +134,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
 				return;
 			}
 
-			action = _consumerLoginAction;
 			if (action.GotoControllerUrl)
 			{
 				Log.Debug("GotoControllerUrl");
@@ -148,7 +141,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
 				return;
 			}
 
-			action = _consumerLoginAction;
 			if (action.GotoProvider)
 			{
 				Log.Debug("GotoIdentityProvider");
@@ -168,7 +160,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 			_taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
 		}
 
-		private void HandleCancelLoginLoginAction()
+		private void HandleCancelLoginAction()
 		{
 			Log.Debug("Process cancel for action");
 			RequestNewInput(_consumerLoginAction, true);
@@ -185,10 +177,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
 			Log.Debug($"Finish handler with new state '{result.LoginState}'");
 			var action = _consumerLoginAction;
 			// Unhooked before completion so a finished handler no longer reacts to UI events.
-			action.OnUserInput -= HandleInputLoginLoginAction;
+			action.OnUserInput -= HandleInputLoginAction;
 
-			action = _consumerLoginAction;
-			action.OnCancel -= HandleCancelLoginLoginAction;
+			action.OnCancel -= HandleCancelLoginAction;
 
 			CleanUp();
 
