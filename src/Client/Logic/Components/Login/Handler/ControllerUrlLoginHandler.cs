@@ -25,29 +25,29 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private readonly ISettingsManager _settingsManager;
         private readonly ISecureStorage _secureStorage;
         private readonly LoginData _loginData;
-        private readonly string _provideControllerUrl;
+        private readonly string _providedControllerUrl;
         private Uri _storedControllerUrl;
         private SpaConfig _spa;
         private bool _gotFullUrl;
 
         public ControllerUrlLoginHandler(IActionCenterProvider actionCenter, IControllerLoginApi controllerLoginApi,
             ISettingsManager settingsManager, ISecureStorage secureStorage,
-            LoginData loginData, string provideControllerUrl) : base(actionCenter)
+            LoginData loginData, string providedControllerUrl) : base(actionCenter)
         {
             _controllerLoginApi = controllerLoginApi;
             _settingsManager = settingsManager;
             _secureStorage = secureStorage;
             _loginData = loginData;
-            _provideControllerUrl = provideControllerUrl;
+            _providedControllerUrl = providedControllerUrl;
         }
 
         protected override void DefaultActionData(ControllerUrlLoginAction loginAction)
         {
             // An address handed in from outside takes priority over the saved one, and the saved
             // setup config is then not loaded.
-            if (!string.IsNullOrEmpty(_provideControllerUrl))
+            if (!string.IsNullOrEmpty(_providedControllerUrl))
             {
-                loginAction.ControllerUrlDisplayString = _provideControllerUrl;
+                loginAction.ControllerUrlDisplayString = _providedControllerUrl;
                 loginAction.ControllerUrl = UrlFormatter.NormalizedControllerUrl(loginAction.ControllerUrlDisplayString, out var _);
             }
             else
@@ -66,7 +66,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 loginAction.HasSavedUrl = true;
             }
-            if (!string.IsNullOrEmpty(_provideControllerUrl) || loginAction.ControllerUrl == null)
+            if (!string.IsNullOrEmpty(_providedControllerUrl) || loginAction.ControllerUrl == null)
             {
                 return;
             }
@@ -105,7 +105,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override bool CanAutoLogin(bool allowAutoLogin)
         {
-            return _settingsManager.ControllerUrl != null || !string.IsNullOrEmpty(_provideControllerUrl);
+            return _settingsManager.ControllerUrl != null || !string.IsNullOrEmpty(_providedControllerUrl);
         }
 
         protected override void RemoveErrorMessages(ControllerUrlLoginAction loginAction)
@@ -122,7 +122,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 return;
             }
             var normalizedUrl = UrlFormatter.NormalizedControllerUrl(loginAction.ControllerUrlDisplayString, out var spaConfig);
-            string fingerprint;
+            string newCertificate;
             if (normalizedUrl == null)
             {
                 string errorMessage = DisplayMessages.InvalidControllerUrl;
@@ -165,7 +165,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // The address and setup are saved only after the controller has accepted them; on
                 // failure nothing from this input is kept.
-                _controllerLoginApi.SetNewController(controllerUrl, out fingerprint);
+                _controllerLoginApi.SetNewController(controllerUrl, out newCertificate);
             }
             catch (ErrorMessageException e)
             {
@@ -185,19 +185,19 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 _secureStorage.ClearSpaConfig();
             }
-            if (fingerprint != null && !string.IsNullOrEmpty(loginAction.CaFingerprint))
+            if (newCertificate != null && !string.IsNullOrEmpty(loginAction.CaFingerprint))
             {
                 // URL contained a CA fingerprint. Check against the one received from the controller.
                 var currentFingerprint =
-                    TrustCertificateLoginHandler.RetrieveCertificateInfo(fingerprint,
+                    TrustCertificateLoginHandler.RetrieveCertificateInfo(newCertificate,
                         CertificateInfoType.FingerprintSha256);
                 if (currentFingerprint == loginAction.CaFingerprint)
                 {
                     Log.Info("It's a clean setup. Trusting the CA certificate provided from the controller.");
-                    _secureStorage.StoreCaCertificate(normalizedUrl.Host, fingerprint);
-                    // The matching CA is stored here, and clearing fingerprint skips the trust
+                    _secureStorage.StoreCaCertificate(normalizedUrl.Host, newCertificate);
+                    // The matching CA is stored here, and clearing newCertificate skips the trust
                     // prompt below.
-                    fingerprint = null;
+                    newCertificate = null;
                 }
                 else
                 {
@@ -209,9 +209,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
             // A certificate not yet trusted sends the user to the trust step, with the certificate
             // passed along in LoginData.
-            if (fingerprint != null && !_secureStorage.VerifyCertificate(fingerprint))
+            if (newCertificate != null && !_secureStorage.VerifyCertificate(newCertificate))
             {
-                _loginData.NewCertificate = fingerprint;
+                _loginData.NewCertificate = newCertificate;
                 Finish(LoginState.TrustCertificate);
                 return;
             }

@@ -46,11 +46,11 @@ namespace Shared.Client.Logic.Components.Login.Handler.Factory
             return new DisplayNameLoginHandler(_actionCenter, _settingsManager);
         }
 
-        public ControllerUrlLoginHandler CreateControllerUrlLoginHandler(string provideControllerUrl,
+        public ControllerUrlLoginHandler CreateControllerUrlLoginHandler(string providedControllerUrl,
             LoginData loginData)
         {
             return new ControllerUrlLoginHandler(_actionCenter, _controllerLoginApi, _settingsManager,
-                _secureStorage, loginData, provideControllerUrl);
+                _secureStorage, loginData, providedControllerUrl);
         }
 
         public TrustCertificateLoginHandler CreateTrustCertificateLoginHandler(LoginData loginData)
