@@ -95,10 +95,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
                     Finish(LoginState.OnBoardingOtp);
                 }
-                catch (ErrorMessageException on)
+                catch (ErrorMessageException onBoardingError)
                 {
-                    action.ErrorMessage = on.UiError.GlobalError;
-                    action.CredentialsErrorMessage = on.UiError.LocalError;
+                    action.ErrorMessage = onBoardingError.UiError.GlobalError;
+                    action.CredentialsErrorMessage = onBoardingError.UiError.LocalError;
                     RequestNewInput(action, false);
                 }
             }

@@ -168,9 +168,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     Finish(LoginState.OnBoardingOtp);
                     return true;
                 }
-                catch (ErrorMessageException on)
+                catch (ErrorMessageException onBoardingError)
                 {
-                    uiError = on.UiError;
+                    uiError = onBoardingError.UiError;
                 }
             }
             catch (ErrorMessageException e)
