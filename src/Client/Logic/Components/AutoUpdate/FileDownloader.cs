@@ -99,11 +99,11 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             }
 
             var downloadDestinationPath = _downloadDestinationPath;
-            var directionPath = new DirectoryInfo(downloadDestinationPath);
-            if (!directionPath.Exists)
+            var destinationDirectory = new DirectoryInfo(downloadDestinationPath);
+            if (!destinationDirectory.Exists)
             {
-                directionPath.Create();
-                SetFolderPermission(directionPath.FullName);
+                destinationDirectory.Create();
+                SetFolderPermission(destinationDirectory.FullName);
             }
 
             var downloadFileName = new Uri(url).LocalPath;
