@@ -43,7 +43,7 @@ namespace Shared.Client.Logic.Components.Controller
         public event DnsSettingsChanged OnDnsSettingsChanged;
 
         /// <summary>
-        /// Constructor of the Controller, taking a Managed of App Secure Storage
+        /// Creates the controller API over secure storage and the certificate and token providers.
         /// </summary>
         public ControllerApi(ISecureStorage secureStorage, ICertificateProvider certificateProvider, ITokenProvider tokenProvider,
             IUntrustedClaimsHandler untrustedClaimsHandler, int connectionTimeout)

@@ -176,8 +176,6 @@ namespace Shared.Client.Logic.Components.Controller
         {
             Log.Trace("[InitializeOtpSeed]");
             AuthorizationHeader authorizationHeader = CreateAuthorizationHeader(claimsToken);
-            // Guid format "D" gives the hyphenated 36-character form, e.g.
-            // 00000000-0000-0000-0000-000000000000 for Guid.Empty.
             var url = UriInitializeOtpSeedGet.Replace("{0}", providerId.ToString("D"));
             var response = Request<OtpInitializationResponseContract, object>("GET:" + url, null, authorizationHeader);
             return response.ToSeed();

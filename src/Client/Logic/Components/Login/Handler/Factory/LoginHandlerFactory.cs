@@ -77,8 +77,6 @@ namespace Shared.Client.Logic.Components.Login.Handler.Factory
                 case FIDO2Otp _:
                     return new OnBoardingOtpFIDO2LoginHandler(_actionCenter, _controllerLoginApi, _fido2Communication, provider, loginData, previousState);
                 default:
-                    // This handler takes the provider and login data in the reverse order from the
-                    // other two.
                     return new OnBoardingOtpLoginHandler(_actionCenter, _controllerLoginApi, loginData, provider, previousState);
             }
         }
