@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// This limits the idle checks to one every 5 units of time passed, not one on every
         /// Process call.
         /// </summary>
-        private readonly Timeout _idleTimeout = new Timeout((TimePassed)5.0, Timeout.Behavior.Normal);
+        private readonly Timeout _idleCheckTimeout = new Timeout((TimePassed)5.0, Timeout.Behavior.Normal);
 
         public ClientIdleLogic(ControllerApi controllerApi, ISystemInformationProvider systemInformationProvider)
         {
@@ -29,7 +29,7 @@ namespace Shared.Client.Logic.Components.Controller
         public void Process(Time currentTime)
         {
             // A limit of zero or less turns the inactivity check off.
-            if (_controllerApi.InactivityTimeoutMinutes <= 0 || !_idleTimeout.HasTimedOut(currentTime))
+            if (_controllerApi.InactivityTimeoutMinutes <= 0 || !_idleCheckTimeout.HasTimedOut(currentTime))
             {
                 return;
             }

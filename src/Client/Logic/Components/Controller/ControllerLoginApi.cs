@@ -68,7 +68,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// only the controller URL is required, with true the provider and device info must also be
         /// set.
         /// </summary>
-        private void IsOperationValid(bool checkAll = false)
+        private void EnsureOperationValid(bool checkAll = false)
         {
             if(_controllerUrl == null)
             {
@@ -174,7 +174,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Only the URL is checked here, because the provider and device info are set on the
             // next lines.
-            IsOperationValid();
+            EnsureOperationValid();
             _identityProvider = loginData.IdentityProvider;
             _deviceInfo = loginData.DeviceInfo;
 
@@ -316,7 +316,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public void RetrieveEntitlementToken(LoginData loginData)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
 
             try
             {
@@ -375,7 +375,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void UpdateVpnToken()
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
 
             try
             {
@@ -412,7 +412,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// </summary>
         public void ValidateOnBoardingOtp(IOtpSeed seed, string otp, ref bool canceled)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             Log.Info("Sending on-boarding OTP to controller.");
 
             try
