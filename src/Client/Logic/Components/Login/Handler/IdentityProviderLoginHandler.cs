@@ -118,12 +118,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
             var storedProviderExists = storedProvider != null;
 
             var preferredProvider = FindProvider(_preferredProvider);
-            var isPreferredProvider = preferredProvider != null;
+            var preferredProviderExists = preferredProvider != null;
 
             // The preferred provider beats the stored one when running as a service, or when
             // nothing stored matches. Otherwise the stored one is used, and if neither is found
             // the list has no selection.
-            if ((isPreferredProvider && _settingsManager.IsService) || (isPreferredProvider && !storedProviderExists))
+            if ((preferredProviderExists && _settingsManager.IsService) || (preferredProviderExists && !storedProviderExists))
             {
                 loginAction.SelectListProvider = preferredProvider;
             }
