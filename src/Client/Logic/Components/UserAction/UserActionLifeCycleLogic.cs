@@ -40,13 +40,13 @@ namespace Shared.Client.Logic.Components.UserAction
 		/// </summary>
 		public LogicStatus Status { get; } = LogicStatus.Idle;
 
+		private readonly IActionCenterProvider _actionCenterProvider;
+		private readonly IdentityProvider _identityProvider;
+		private readonly IRemedyActionHandler _remedyActionHandler;
 		/// <summary>
 		/// Every handler in the list receives this same queue indirectly through EnqueueAction, so
 		/// actions from all handlers are processed in one first-in, first-out order.
 		/// </summary>
-		private readonly IActionCenterProvider _actionCenterProvider;
-		private readonly IdentityProvider _identityProvider;
-		private readonly IRemedyActionHandler _remedyActionHandler;
 		private readonly Queue<IUserAction> _actionProcessingQueue;
 		/// <summary>
 		/// Doubles as the lock object for identifier reservation and for the end listener, so both
@@ -75,21 +75,21 @@ namespace Shared.Client.Logic.Components.UserAction
 			FIDO2Communication = fido2Communication;
 
 			var otpHandler = new OtpRemedyHandler(this);
-			var warningHandler = new DisplayMessageRemedyHandler(this);
+			var displayMessageHandler = new DisplayMessageRemedyHandler(this);
 			var reasonHandler = new ReasonRemedyHandler(this, untrustedClaimsHandler);
 			var passwordHandler = new PasswordRemedyHandler(this);
 			var passwordWarningHandler = new PasswordWarningRemedyHandler(this);
-			var moetdHandler = new MOTDHandler(this);
+			var motdHandler = new MOTDHandler(this);
 			// Consume and Process walk this list in order, so a handler earlier in the list always
 			// sees a consumable or action before the later ones.
 			_handlers = new List<UserActionLifeCycleHandler>
 			{
 				otpHandler,
-				warningHandler,
+				displayMessageHandler,
 				reasonHandler,
 				passwordHandler,
 				passwordWarningHandler,
-				moetdHandler
+				motdHandler
 			};
 		}
 
