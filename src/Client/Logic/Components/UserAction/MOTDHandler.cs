@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.Components.UserAction
     /// </summary>
     public class MOTDHandler : UserActionLifeCycleHandler
     {
-        private string LastMessage;
+        private string _lastMessage;
 
         public MOTDHandler(UserActionLifeCycleLogic logic) : base(logic)
         {
@@ -27,9 +27,9 @@ namespace Shared.Client.Logic.Components.UserAction
 
             // Only the most recent message is remembered, so A, B, A shows A twice; a null message
             // matches the initial null and is never shown first.
-            if (blueprint.Message == LastMessage)
+            if (blueprint.Message == _lastMessage)
             {
-                Log.Info($"Motd already shown this session. Ignoring.");
+                Log.Info("Motd already shown this session. Ignoring.");
                 return;
             }
 
@@ -40,7 +40,7 @@ namespace Shared.Client.Logic.Components.UserAction
 
             // Recorded before the request, so a duplicate arriving during the request is still
             // ignored.
-            LastMessage = blueprint.Message;
+            _lastMessage = blueprint.Message;
             RequestAction(motdAction, props);
         }
 
