@@ -12,15 +12,15 @@ namespace Shared.Client.Logic.Components.ClientApps.Remedies
     {
         public static IUserActionConsumable CreateConsumable(ClientAppRemedy clientAppRemedy)
         {
-            var remedy = clientAppRemedy.Params;
+            var remedyParams = clientAppRemedy.Params;
             var remedyType = RemedyType.GetRemedyType(clientAppRemedy.Type);
 
             // Each check compares by Value through RemedyType.Equals, since every RemedyType
             // property returns a new instance.
-            if (remedyType.Equals(RemedyType.DisplayMessage)) return CreateDisplayMessage(remedy);
-            if (remedyType.Equals(RemedyType.Otp)) return CreateOtp(remedy);
-            if (remedyType.Equals(RemedyType.Reason)) return CreateReason(remedy);
-            if (remedyType.Equals(RemedyType.Password)) return PasswordAuthentication(remedy);
+            if (remedyType.Equals(RemedyType.DisplayMessage)) return CreateDisplayMessage(remedyParams);
+            if (remedyType.Equals(RemedyType.Otp)) return CreateOtp(remedyParams);
+            if (remedyType.Equals(RemedyType.Reason)) return CreateReason(remedyParams);
+            if (remedyType.Equals(RemedyType.Password)) return CreateEnterPassword(remedyParams);
             // Unknown methods throw InvalidDataException, which ClientAppLogic catches and logs
             // when raised from an app press.
             throw new InvalidDataException($"Could not parse remedy type '{clientAppRemedy.Type}'");
@@ -47,7 +47,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Remedies
                 appRemedyParams.ActionIdentifier);
         }
 
-        private static RemedyEnterPassword PasswordAuthentication(ClientAppRemedyParams appRemedyParams)
+        private static RemedyEnterPassword CreateEnterPassword(ClientAppRemedyParams appRemedyParams)
         {
             return new RemedyEnterPassword(
                 appRemedyParams.Message,
