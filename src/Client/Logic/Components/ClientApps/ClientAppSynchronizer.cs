@@ -94,10 +94,10 @@ namespace Shared.Client.Logic.Components.ClientApps
             IEnumerable<LiveEntitlementsInfo> entitlementTokens)
         {
             var outputStore = new AppShortcutStore();
-            var siteTuples = entitlementTokens
+            var sites = entitlementTokens
                 .Select(token => new SiteEntitlements(token.SiteName, token.Entitlements));
             
-            foreach (var site in siteTuples)
+            foreach (var site in sites)
             {
                 var shortcutList = new List<AppShortcut>();
                 foreach (var action in site.Entitlements)

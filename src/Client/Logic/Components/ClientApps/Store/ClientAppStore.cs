@@ -95,9 +95,9 @@ namespace Shared.Client.Logic.Components.ClientApps.Store
                     obsoleteKeys.Add(storedSource.Key);
                 }
 
-                foreach (var storedSources in obsoleteKeys)
+                foreach (var obsoleteKey in obsoleteKeys)
                 {
-                    _storedSourceClientApps.TryRemove(storedSources, out _);
+                    _storedSourceClientApps.TryRemove(obsoleteKey, out _);
                 }
             }
         }
