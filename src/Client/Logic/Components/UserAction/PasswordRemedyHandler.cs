@@ -110,20 +110,20 @@ namespace Shared.Client.Logic.Components.UserAction
             ValidateEnterPassword(credentialsAction, enterPasswordInfo);
         }
 
-        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificationAction)
+        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificateAction)
         {
             try
             {
-                var signedData = certificationAction.CreateSignedDataFunction.Invoke();
+                var signedData = certificateAction.CreateSignedDataFunction.Invoke();
                 var enterPasswordInfo =
-                    EnterPasswordInfo.Certificate(certificationAction.RemedyProperties, signedData);
+                    EnterPasswordInfo.Certificate(certificateAction.RemedyProperties, signedData);
 
-                ValidateEnterPassword(certificationAction, enterPasswordInfo);
+                ValidateEnterPassword(certificateAction, enterPasswordInfo);
             }
             catch (CryptographicException e)
             {
-                certificationAction.ErrorMessage = new ErrorMessage(e.Message);
-                Logic.RequestNewInput(certificationAction);
+                certificateAction.ErrorMessage = new ErrorMessage(e.Message);
+                Logic.RequestNewInput(certificateAction);
             }
         }
 
@@ -154,9 +154,9 @@ namespace Shared.Client.Logic.Components.UserAction
                 HandleEnterPasswordSamlResult(samlAction);
             }
 
-            if (action is EnterPasswordCertificateAction certificationAction)
+            if (action is EnterPasswordCertificateAction certificateAction)
             {
-                HandleEnterPasswordCertificateResult(certificationAction);
+                HandleEnterPasswordCertificateResult(certificateAction);
             }
         }
     }
