@@ -22,7 +22,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
     public delegate void EntitlementTokenUpdatedDelegate();
     public delegate void TunDriverSettingsChangedDelegate();
 
-    public delegate void AppShortcutsDelegate(AppShortcutStore appShortcut);
+    public delegate void AppShortcutsDelegate(AppShortcutStore appShortcutStore);
 
     public delegate void SendCurrentStateDelegate();
 

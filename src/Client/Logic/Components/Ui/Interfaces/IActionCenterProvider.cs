@@ -48,7 +48,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
 
     public delegate void CreateProfileDelegate();
 
-    public delegate void ProviderNamesUpdatedDelegate(List<IdentityProvider> providerNames);
+    public delegate void ProviderNamesUpdatedDelegate(List<IdentityProvider> providers);
 
     public delegate void ValidateControllerDelegate(string controllerUrl);
 
