@@ -14,7 +14,6 @@ namespace Shared.Client.Logic.Components.ClientApps
         public bool SourceChanged { get; private set; }
         public bool IsOnline
         {
-            /* Public on purpose so anyone can read the property */
             get => _isOnline;
             set
             {
@@ -35,7 +34,6 @@ namespace Shared.Client.Logic.Components.ClientApps
         private List<ClientApp> _clientApps;
         public List<ClientApp> ClientApps
         {
-            /* Public on purpose so anyone can set the property */
             set
             {
                 // Setting and consuming share a lock so a list assigned during a consume is not

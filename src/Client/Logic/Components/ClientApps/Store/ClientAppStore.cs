@@ -48,7 +48,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Store
                 }
 
                 // Callers must check the return value; on failure the out value is a default
-                // ClientApp with null fields.
+                // StoredClientApp with null fields.
                 foundStoredClientApp = default;
                 return false;
             }

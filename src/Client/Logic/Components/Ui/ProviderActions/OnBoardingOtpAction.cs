@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     public class OnBoardingOtpAction : OnboardingLoginAction<LiveOnBoardingOtpContract>
     {
         /// <summary>
-        /// Hides any Message member of the base class; the contract reads this one.
+        /// The on-boarding message; the contract carries it to the interface.
         /// </summary>
         public string Message { get; set; }
 
