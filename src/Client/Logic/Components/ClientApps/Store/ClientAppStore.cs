@@ -48,7 +48,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Store
                 }
 
                 // Callers must check the return value; on failure the out value is a default
-                // ClientApp with null fields.
+                // StoredClientApp with null fields.
                 foundStoredClientApp = default;
                 return false;
             }
@@ -95,9 +95,9 @@ namespace Shared.Client.Logic.Components.ClientApps.Store
                     obsoleteKeys.Add(storedSource.Key);
                 }
 
-                foreach (var storedSources in obsoleteKeys)
+                foreach (var obsoleteKey in obsoleteKeys)
                 {
-                    _storedSourceClientApps.TryRemove(storedSources, out _);
+                    _storedSourceClientApps.TryRemove(obsoleteKey, out _);
                 }
             }
         }
