@@ -163,8 +163,8 @@ namespace Shared.Client.Logic.Components.Gateway
         }
 
         /// <summary>
-        /// Unsubscribes from token events so a disposed instance never reacts to later tokens;
-        /// setting the action to Nothing stops any further requests.
+        /// Unsubscribes from token events so a disposed instance never reacts to later tokens.
+        /// Setting the token action to Nothing stops any further requests.
         /// </summary>
         private void CleanUp()
         {
